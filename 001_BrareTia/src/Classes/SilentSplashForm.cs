@@ -1,0 +1,91 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+using EPO.Framework;
+
+namespace BrareTia
+{
+	public partial class SilentSplashForm : Form
+	{
+		private string fullPath = "";
+		private Bitmap staticLoadingImage = null;
+
+		private bool isDone = false;
+
+		public SilentSplashForm()
+		{
+			InitializeComponent();
+			this.Text = this.Text + " " + VersionInformation.VersionString;
+			if ( VersionInformation.SpecialVersionInfo != null ) this.Text = this.Text + " " + VersionInformation.SpecialVersionInfo;
+
+			try
+			{
+				string[] files = Directory.GetFiles( EPOApp.ApplicationRootPath
+					, "temp-*-*-.bmp"
+					, SearchOption.TopDirectoryOnly );
+
+				if ( files.Length == 1 )
+				{
+					using ( FileStream file = File.OpenRead( files[ 0 ] ) )
+					{
+						staticLoadingImage = (Bitmap)Bitmap.FromStream( file );
+					}
+
+					fullPath = EPOApp.CombinePaths( EPOApp.ApplicationRootPath, files[ 0 ] );
+
+					this.Size = new Size( staticLoadingImage.Width, staticLoadingImage.Height );
+
+					// look for location
+					// lets parse the file name
+					int idx = files[ 0 ].IndexOf( "temp-" );
+					string location = files[ 0 ].Substring( idx, files[ 0 ].Length - idx );
+					string[] loc = location.Split( new char[] { '-' } );
+
+					if ( loc.Length == 4 )
+					{
+						Location = new Point( int.Parse( loc[ 1 ] ), int.Parse( loc[ 2 ] ) );
+					}
+				}
+			}
+			catch {}
+		}
+
+		private void SilentSplashForm_Paint( object sender, PaintEventArgs e )
+		{
+			if ( staticLoadingImage != null )
+			{
+				e.Graphics.DrawImageUnscaled( staticLoadingImage, 0, 0 );
+			}
+		}
+
+		internal void SetProgressText( string value )
+		{
+			toolStripStatusLabel1.Text = value;
+		}
+
+		private void SilentSplashForm_FormClosed( object sender, FormClosedEventArgs e )
+		{
+			try
+			{
+				if ( !string.IsNullOrEmpty( fullPath ) ) File.Delete( fullPath );
+			}
+			catch {}
+		}
+
+		private void timer1_Tick( object sender, EventArgs e )
+		{
+			if ( isDone )
+			{
+				Close();
+				timer.Enabled = false;
+			}
+		}
+
+		internal void DoClose()
+		{
+			isDone = true;
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace         RalviVio {
+
+  public          interface IDebugInfoWriter {
+    void          OutputDebugInfo(int level);
+  }
+}
