@@ -4,14 +4,12 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Security.Principal;
-using LORVATRO;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Objects;
-using LORVATRO.Framework.Objects.Core;
-using LORVATRO.Interfaces;
-using LORVATRO.Interfaces.WinForms;
-using LORVATRO.Framework.WinForms;
-using LORVATRO.Framework.Security;
+using EPO;
+using EPO.Framework;
+using EPO.Framework.Objects;
+using EPO.Interfaces;
+using EPO.Interfaces.WinForms;
+using EPO.Framework.Security;
 
 namespace BrareTia
 {
@@ -90,7 +88,7 @@ namespace BrareTia
 			InitializeComponent();
             try
             {
-                LORVATROApp.Localize(this);
+                EPOApp.Localize(this);
             }
             catch { }
 

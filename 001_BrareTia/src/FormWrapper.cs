@@ -5,19 +5,13 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using LORVATRO;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Objects;
-using LORVATRO.Framework.Objects.Core;
-using LORVATRO.Framework.Objects.Cache;
-using LORVATRO.Framework.WinForms;
-using LORVATRO.Framework.Security.ADOM;
-using LORVATRO.Framework.Data;
-using LORVATRO.Framework.Data.WinForms;
-using LORVATRO.Interfaces;
-using LORVATRO.Interfaces.WinForms;
-using LORVATRO.Framework.Security;
-using LORVATRO.Database.Sql;
+using EPO;
+using EPO.Framework;
+using EPO.Framework.Objects;
+using EPO.Interfaces;
+using EPO.Interfaces.WinForms;
+using EPO.Framework.Security;
+using EPO.Database.Sql;
 
 namespace BrareTia
 {
@@ -206,7 +200,9 @@ namespace BrareTia
                 attached = false;
             }
             hostingHasMainMenu = null;
-            base.Dispose();
+            // Mono's Dispose is not guarded: when the wrapper is disposing its own control, don't start again
+            if (!Disposing && !IsDisposed)
+                base.Dispose();
         }
         #endregion
 
@@ -309,7 +305,7 @@ namespace BrareTia
 
             #endregion
 
-            #region LORVATRO.Interfaces.WinForms.IPersistedPluginLoader implementation
+            #region EPO.Interfaces.WinForms.IPersistedPluginLoader implementation
             public void Load()
             {
                 if (FormContents != null)
@@ -318,6 +314,8 @@ namespace BrareTia
                     if (ctrl != null)
                     {
                         Form wrapper = FormsApp.Application.CreateForm(ctrl);
+                        if (WindowPlacement != null)
+                            WindowPlacement.Restore(wrapper);
                         wrapper.Show(); // This is primary to restore the windows appearance upon restore
                     }
                 }

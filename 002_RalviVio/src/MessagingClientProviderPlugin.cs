@@ -1,11 +1,11 @@
 using System;
 using System.Collections;
 
-using LORVATRO.Framework.Extensions;
-using LORVATRO.Framework.Console;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Clients;
-using LORVATRO.Framework.Messaging.Encryption;
+using EPO.Framework.Extensions;
+using EPO.Framework.Console;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Clients;
+using EPO.Framework.Messaging.Encryption;
 
 using RalviVio.ConnectionHandlers;
 
@@ -311,6 +311,7 @@ namespace RalviVio
                         if (exception == null) exception = e;
                     }
                 }
+                if (exception != null) throw exception;
 			}
 
 			public void Store(Message message, string postBoxName)

@@ -1,5 +1,5 @@
 using System.Collections;
-using LORVATRO.Framework.Messaging.Clients;
+using EPO.Framework.Messaging.Clients;
 
 namespace RalviVio
 {

@@ -14,11 +14,9 @@ using EPO.Framework.Objects;
 using EPO.Framework.Security;
 using EPO.Framework.Remoting;
 using EPO.Framework.Plugins;
-using EPO.Framework.Configuration;
 using EPO.Interfaces.Security;
 using EPO.Interfaces.WinForms;
 using EPO.Interfaces.Server;
-using EPO.Interfaces.Server.WinForms;
 using EPO.Interfaces.EPointManager;
 
 namespace BrareTia
@@ -336,9 +334,10 @@ namespace BrareTia
 									acceptSavedServerName = false;
 								}
 
-								// Remove the first argument
-								string[] passargs = new string[args.Length-1];
-								Array.Copy(args, 1, passargs, 0, passargs.Length);
+								// Remove the -CI option with its name (and server)
+								int optionLength = acceptSavedServerName ? 2 : 3;
+								string[] passargs = new string[args.Length-optionLength];
+								Array.Copy(args, optionLength, passargs, 0, passargs.Length);
 								args = passargs;
 							}
 							else

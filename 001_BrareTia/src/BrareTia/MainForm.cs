@@ -38,6 +38,7 @@ namespace BrareTia
 			set
 			{
 				connectionName = value;
+				miOptionsAutomaticallyConnectToServer.Checked = ConnectionInfo.ReadFromRegistry( value).AutoConnect;
 				if( value != null)
 					this.Text += string.Format(" - {0}", value);
 			}
@@ -127,6 +128,7 @@ namespace BrareTia
 				{
 					components.Dispose();
 				}
+				timer.Dispose();
 			}
 			base.Dispose( disposing);
 		}
@@ -455,7 +457,7 @@ namespace BrareTia
 						return;
 				}
 
-				FormsApp.FireFormClosedHandler( this, this);
+				FormsApp.CheckControlForClosing( this, this, e);
 
 				if( !e.Cancel)
 				{
@@ -631,7 +633,7 @@ namespace BrareTia
 						IPersistedPluginLoader loader = fw.CreateLoader();
 
 						if( loader != null)
-							arr.Add( fw);
+							arr.Add( loader);
 
 						break;
 					}

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows.Forms;
 using EPO.Framework;
-using EPO.Framework.ImageProcessing;
 using EPO.Framework.Threading;
 using EPO.Interfaces.WinForms;
 

@@ -39,13 +39,12 @@ namespace BrareTia
 
 					// look for location
 					// lets parse the file name
-					int idx = files[ 0 ].IndexOf( "temp-" );
-					string location = files[ 0 ].Substring( idx, files[ 0 ].Length - idx );
-					string[] loc = location.Split( new char[] { '-' } );
+					System.Text.RegularExpressions.Match loc = System.Text.RegularExpressions.Regex.Match(
+						Path.GetFileName( files[ 0 ] ), @"^temp-(-?\d+)-(-?\d+)-\.bmp$" );
 
-					if ( loc.Length == 4 )
+					if ( loc.Success )
 					{
-						Location = new Point( int.Parse( loc[ 1 ] ), int.Parse( loc[ 2 ] ) );
+						Location = new Point( int.Parse( loc.Groups[ 1 ].Value ), int.Parse( loc.Groups[ 2 ].Value ) );
 					}
 				}
 			}
@@ -60,9 +59,11 @@ namespace BrareTia
 			}
 		}
 
+		private volatile string progressText = null;
+
 		internal void SetProgressText( string value )
 		{
-			toolStripStatusLabel1.Text = value;
+			progressText = value;
 		}
 
 		private void SilentSplashForm_FormClosed( object sender, FormClosedEventArgs e )
@@ -76,6 +77,8 @@ namespace BrareTia
 
 		private void timer1_Tick( object sender, EventArgs e )
 		{
+			string text = progressText;
+			if ( text != null && toolStripStatusLabel1.Text != text ) toolStripStatusLabel1.Text = text;
 			if ( isDone )
 			{
 				Close();

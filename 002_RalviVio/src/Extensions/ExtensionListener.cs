@@ -1,12 +1,12 @@
 using System;
 using System.Net.Sockets;
 using System.Net;
-using LORVATRO.Framework.Log;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Extensions;
-using LORVATRO.Framework.Extensions.Communications;
-using LORVATRO.Framework.Messaging.Settings;
-using LORVATRO.Framework.Net;
+using EPO.Framework.Log;
+using EPO.Framework;
+using EPO.Framework.Extensions;
+using EPO.Framework.Extensions.Communications;
+using EPO.Framework.Messaging.Settings;
+using EPO.Framework.Net;
 
 namespace RalviVio.Extensions
 {
@@ -16,7 +16,7 @@ namespace RalviVio.Extensions
 
         private readonly PostBoxManager postBoxManager;
         private MessageServiceSettings.ExtensionListenerInfo info;
-        private TcpListener listener = null;
+        private System.Net.Sockets.TcpListener listener = null;
 
         public ExtensionListener(PostBoxManager postBoxManager)
         {
@@ -120,7 +120,7 @@ namespace RalviVio.Extensions
                         {
                             // Stop the old listener
 
-                            TcpListener oldListener = listener;
+                            System.Net.Sockets.TcpListener oldListener = listener;
                             listener = null;
                             if (oldListener != null)
                                 oldListener.Stop();
@@ -130,7 +130,7 @@ namespace RalviVio.Extensions
                             {
                                 IPAddress listenOn = GetListenOn(newInfo);
 
-                                TcpListener newListener = new TcpListener(listenOn, newInfo.PortNumber);
+                                System.Net.Sockets.TcpListener newListener = new System.Net.Sockets.TcpListener(listenOn, newInfo.PortNumber);
                                 newListener.Start();
                                 listener = newListener;
                                 StartNewAccept(newListener);
@@ -150,12 +150,12 @@ namespace RalviVio.Extensions
         private class AcceptState
         {
             public AcceptSocketDelegate AcceptDelegate;
-            public TcpListener Listener;
+            public System.Net.Sockets.TcpListener Listener;
         }
 
         private delegate Socket AcceptSocketDelegate();
 
-        private void StartNewAccept(TcpListener listener)
+        private void StartNewAccept(System.Net.Sockets.TcpListener listener)
         {
             AcceptState state = new AcceptState();
             state.AcceptDelegate = listener.AcceptSocket;
@@ -208,8 +208,8 @@ namespace RalviVio.Extensions
                                     NetworkStream networkStream = new NetworkStream(socket, true);
 
                                     // Create a new connection
-                                    LORVATROApp.LogI("Creating new connection for {0}", remoteEnd.Address.ToString());
-                                    LORVATROConnection connection = new LORVATROConnection(networkStream);
+                                    EPOApp.LogI("Creating new connection for {0}", remoteEnd.Address.ToString());
+                                    EPOConnection connection = new EPOConnection(networkStream);
                                     connection.OnReceivedRequest += new ReceivedRequestHandler(connection_OnReceivedRequest);
                                     connection.Start();
                                     socket = null; // So finally does not close it
@@ -242,7 +242,7 @@ namespace RalviVio.Extensions
 
         #endregion
 
-        void connection_OnReceivedRequest(LORVATROConnection connection, IExtensionCommandInfo requestInfo)
+        void connection_OnReceivedRequest(EPOConnection connection, IExtensionCommandInfo requestInfo)
         {
             using (new LogHolder(GetType()))
             {
@@ -250,11 +250,11 @@ namespace RalviVio.Extensions
                 {
                     int cmdNumber = requestInfo.CommandNumber;
 
-                    foreach (IExtensionCommandHandler ch in (object[])LORVATROApp.FindPlugins(typeof(IExtensionCommandHandler)))
+                    foreach (IExtensionCommandHandler ch in (object[])EPOApp.FindPlugins(typeof(IExtensionCommandHandler)))
                     {
                         if (ch.HandlesCommand(requestInfo))
                         {
-                            LORVATROApp.LogI("Found a handler..Start handling.");
+                            EPOApp.LogI("Found a handler..Start handling.");
                             ch.StartHandling(requestInfo);
                             return;
                         }

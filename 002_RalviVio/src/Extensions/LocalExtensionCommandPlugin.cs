@@ -1,5 +1,5 @@
 using System.Collections;
-using LORVATRO.Framework.Extensions;
+using EPO.Framework.Extensions;
 using RalviVio.Extensions.Commands;
 
 namespace RalviVio.Extensions

@@ -3,24 +3,24 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using System.Security.Cryptography;
-using LORVATRO.Framework;
-using LORVATRO.Framework.IO;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Settings;
+using EPO.Framework;
+using EPO.Framework.IO;
+using EPO.Framework.Messaging;
+using EPO.Framework.Settings;
 
 namespace RalviVio.PostBoxes {
   public class PostBoxFile {
     private readonly string dataFile;
     private readonly string backupDataFile;
     public PostBoxFile(string dataFile)
-      :this(dataFile, Path.GetFileNameWithoutExtension(dataFile) + ".bak")
+      :this(dataFile, Path.Combine(Path.GetDirectoryName(dataFile), Path.GetFileNameWithoutExtension(dataFile) + ".bak"))
     {
     }
     private readonly ByteBuffer byteBuffer1 = new ByteBuffer(512, 8196);
     private readonly ByteBuffer byteBuffer2 = new ByteBuffer(512, 8196);
     private readonly CharBuffer charBuffer = new CharBuffer(512, 8196);
 
-		private readonly byte[] iv = LORVATRO.Framework.Settings.Encryption.Configuration.CreateIV("PostboxFile");
+		private readonly byte[] iv = EPO.Framework.Settings.Encryption.Configuration.CreateIV("PostboxFile");
 
     private static readonly Encoding encoding = System.Text.Encoding.UTF8;
 
@@ -47,7 +47,7 @@ namespace RalviVio.PostBoxes {
 			catch {
 				try {
 					int idx = 1;
-					string path = Path.GetFileNameWithoutExtension(dataFile) + ".corrupt";
+					string path = Path.Combine(Path.GetDirectoryName(dataFile), Path.GetFileNameWithoutExtension(dataFile) + ".corrupt");
 					while (true) {
 						string nextFile = path + idx.ToString();
 						if (!File.Exists(nextFile)) {
@@ -442,7 +442,7 @@ namespace RalviVio.PostBoxes {
               }
               break;
             case 3: {
-                SymmetricAlgorithm symAlg = LORVATRO.Framework.Settings.Encryption.Configuration.GetEncryptor(postBoxFile.iv);
+                SymmetricAlgorithm symAlg = EPO.Framework.Settings.Encryption.Configuration.GetEncryptor(postBoxFile.iv);
                 if (symAlg != null) {
                   using (MemoryStream ms = new MemoryStream(buf, 16, this.DataSize - 16, false)) {
                     int maxCharCount = this.DataSize - 16;//max buffer for transformed data
@@ -487,7 +487,7 @@ namespace RalviVio.PostBoxes {
 
       public static FileEntry Write(PostBoxFile postBoxFile, Stream fileStream, Message message) {
         string xml = message.MessageAsString;
-        SymmetricAlgorithm symAlg = LORVATRO.Framework.Settings.Encryption.Configuration.GetEncryptor(postBoxFile.iv);
+        SymmetricAlgorithm symAlg = EPO.Framework.Settings.Encryption.Configuration.GetEncryptor(postBoxFile.iv);
 
         int byteCount;
         byte[] buf;
@@ -524,6 +524,7 @@ namespace RalviVio.PostBoxes {
               throw;
             }
             catch {
+              maxXmlBytes = System.Text.Encoding.UTF8.GetByteCount(xml) + 5;
               continue;
             }
             break;
@@ -561,6 +562,7 @@ namespace RalviVio.PostBoxes {
               throw;
             }
             catch {
+              maxXmlBytes = System.Text.Encoding.UTF8.GetByteCount(xml) + 5;
               continue;
             }
             break;
@@ -698,7 +700,7 @@ namespace RalviVio.PostBoxes {
         }//lock(this)
       }
       catch (Exception ex) {
-        LORVATROApp.LogE("Unable to store message in file {0}, dropping message: {1}", this.dataFile, ex);
+        EPOApp.LogE("Unable to store message in file {0}, dropping message: {1}", this.dataFile, ex);
       }
     }
 		#endregion

@@ -1,8 +1,8 @@
 using System;
 using System.Threading;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Settings;
+using EPO.Framework;
+using EPO.Framework.Messaging;
+using EPO.Framework.Settings;
 using System.Runtime.CompilerServices;
 
 namespace RalviVio.PostBoxes {

@@ -320,6 +320,7 @@ namespace RalviVio
                                         catch (Exception e)
                                         {
                                             hadError = true;
+                                            lock (NetworkSettingsManager.checkSave) NetworkSettingsManager.checkSave.Add(nsm);
                                             EPOApp.LogE("Unable to save settings {0}: {1}", nsm.oldVersion, e);
                                         }
                                     }

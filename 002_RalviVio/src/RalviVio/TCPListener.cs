@@ -7,13 +7,13 @@ using System.Threading;
 using System.Text;
 using System.IO;
 using System.Security.Cryptography;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Console;
-using LORVATRO.Framework.Extensions;
-using LORVATRO.Framework.Log;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Encryption;
-using LORVATRO.Framework.Messaging.Commands;
+using EPO.Framework;
+using EPO.Framework.Console;
+using EPO.Framework.Extensions;
+using EPO.Framework.Log;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Encryption;
+using EPO.Framework.Messaging.Commands;
 
 
 namespace RalviVio
@@ -118,6 +118,11 @@ namespace RalviVio
 						catch (System.Threading.ThreadAbortException)
 						{
 							throw;
+						}
+						catch (Exception ex)
+						{
+							if (!terminateEvent.WaitOne(0, false))
+								EPOApp.LogE("Accepting a connection on port {0} failed: {1}", this.listenOn.Port, ex.Message);
 						}
 					}
 				}
@@ -262,7 +267,7 @@ namespace RalviVio
 									debugInfo.Identity = String.Format(CultureInfo.InvariantCulture, "{0}:{1}", socketRemote.Address, socketRemote.Port);
 							}
 
-							SymmetricAlgorithm symetricAlgorithm = LORVATRO.Framework.Messaging.Encryption.Configuration.GetEncryptor(this.encryptionKey, null);
+							SymmetricAlgorithm symetricAlgorithm = EPO.Framework.Messaging.Encryption.Configuration.GetEncryptor(this.encryptionKey, null);
 							if (a[0] == 33)
 							{
 								if (symetricAlgorithm == null)

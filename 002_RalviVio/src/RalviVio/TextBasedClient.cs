@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
-using LORVATRO.Framework.Messaging;
+using EPO.Framework.Messaging;
 
 namespace RalviVio
 {
@@ -23,6 +23,7 @@ namespace RalviVio
 				int read = stream.Read(buffer, 0, 1);
 				if (read <= 0)
 					return null;
+				lastWasCR = buffer[0] == '\r';
 				if ((nrChars <= 1024*1024) && buffer[0] != '\r' && buffer[0] != '\n')
 				{
 					nrChars++;
@@ -39,6 +40,17 @@ namespace RalviVio
 				return String.Empty;
 			StringBuilder sb = new StringBuilder(nrChars);
 			char[] buffer = new char[1024];
+			if (lastWasCR)
+			{
+				lastWasCR = false;
+				if (stream.Read(buffer, 0, 1) <= 0)
+					return null;
+				if (buffer[0] != '\n')
+				{
+					sb.Append(buffer[0]);
+					nrChars--;
+				}
+			}
 			while (nrChars > 0)
 			{
 				if (terminateEvent.WaitOne(0, false))
@@ -228,12 +240,13 @@ namespace RalviVio
 		#region Local member functions & functions implementing interface
 		public void OutputDebugInfo(int level)
 		{
-			LORVATRO.Framework.Output.WriteLine("   (no information available)");
+			EPO.Framework.Output.WriteLine("   (no information available)");
 		}
 		#endregion
 
 		#region Local fields
 		WaitHandle terminateEvent;
+		bool lastWasCR;
 		#endregion
 		PostBoxManager postBoxManager;
 	}

@@ -1,4 +1,4 @@
-using LORVATRO.Framework.Extensions;
+using EPO.Framework.Extensions;
 
 namespace RalviVio.Extensions.Commands
 {

@@ -1,6 +1,6 @@
-using LORVATRO.Framework.Extensions;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Clients;
+using EPO.Framework.Extensions;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Clients;
 
 namespace RalviVio.Extensions.Commands
 {

@@ -1,5 +1,5 @@
-using LORVATRO.Framework.Extensions;
-using LORVATRO.Framework.Messaging;
+using EPO.Framework.Extensions;
+using EPO.Framework.Messaging;
 
 namespace RalviVio.Extensions.Commands
 {

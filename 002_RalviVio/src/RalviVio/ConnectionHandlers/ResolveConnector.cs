@@ -5,13 +5,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Threading;
 using EPO.Framework;
-using EPO.Framework.Calendar;
 using EPO.Framework.Console;
-using EPO.Framework.DataAccess;
 using EPO.Framework.Log;
 using EPO.Framework.Messaging;
 using EPO.Framework.Messaging.Clients;
-using EPO.Framework.Messaging.Internal;
 using EPO.Framework.Threading;
 
 namespace RalviVio.ConnectionHandlers
@@ -231,6 +228,7 @@ namespace RalviVio.ConnectionHandlers
 						}
 					}
 				}
+				messages.Clear(); postBoxes.Clear();
 				throw;
 			}
 		}
@@ -839,7 +837,7 @@ namespace RalviVio.ConnectionHandlers
 																if (Helper.ContainsServerRouteInfo(available, routeId))
 																{
 																	ArrayList unavailableList = new ArrayList(unavailable);
-																	unavailableList.Remove(routeId);
+																	int i = Helper.IndexOfServerRouteInfo(unavailableList, routeId); if (i >= 0) unavailableList.RemoveAt(i);
 																	unavailable = (ServerRouteInfo[])unavailableList.ToArray(typeof(ServerRouteInfo));
 																}
 															}

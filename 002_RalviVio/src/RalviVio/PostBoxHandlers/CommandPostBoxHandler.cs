@@ -1,6 +1,6 @@
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Commands;
-using LORVATRO.Framework.Log;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Commands;
+using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {

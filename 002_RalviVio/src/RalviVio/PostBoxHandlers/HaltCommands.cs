@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
+using EPO.Framework;
+using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {

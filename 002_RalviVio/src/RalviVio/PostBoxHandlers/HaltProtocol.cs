@@ -1,5 +1,5 @@
 using System;
-using LORVATRO.Framework.Messaging;
+using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {

@@ -1,7 +1,7 @@
 using System;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Log;
+using EPO.Framework;
+using EPO.Framework.Messaging;
+using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {
@@ -52,7 +52,7 @@ namespace RalviVio.PostBoxHandlers
             if (messageObj.To.PostBox == null)
 				throw new ApplicationException("Message has no to element or that to element does not contain a postbox");
             if (messageObj.From.Count==0)
-                messageObj.From.Add(new ResolveTransit(LORVATROApp.DeviceName));
+                messageObj.From.Add(new ResolveTransit(EPOApp.DeviceName));
 
 			Transit trans = messageObj.To.GetFirst();
 			PostBox target;

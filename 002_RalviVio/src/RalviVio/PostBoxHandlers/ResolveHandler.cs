@@ -1,6 +1,6 @@
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Log;
+using EPO.Framework;
+using EPO.Framework.Messaging;
+using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {

@@ -1,6 +1,6 @@
 using System;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
+using EPO.Framework;
+using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {

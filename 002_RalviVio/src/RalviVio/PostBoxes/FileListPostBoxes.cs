@@ -1,8 +1,8 @@
 namespace RalviVio.PostBoxes
 {
-	using LORVATRO.Framework;
-	using LORVATRO.Framework.Messaging;
-	using LORVATRO.Framework.Threading;
+	using EPO.Framework;
+	using EPO.Framework.Messaging;
+	using EPO.Framework.Threading;
 	using System;
 	using System.Collections;
 	using System.Globalization;
@@ -159,7 +159,7 @@ namespace RalviVio.PostBoxes
 			{
 				lock (staticLock) {
 					if (basePath == null) {
-						basePath = LORVATROApp.ExpandFileName (@"Postboxes");
+						basePath = EPOApp.ExpandFileName (@"Postboxes");
 					}
 					return basePath;
 				}
@@ -211,7 +211,7 @@ namespace RalviVio.PostBoxes
 					continue;
 				}
 				string postBoxName = PostBoxFile.UnEscapePostBoxName (directoryPrefix, filePrefix, directoryName);
-				GetAllPostBoxesInDir (Path.Combine (dir, directory), directoryPrefix, filePrefix, prefix + postBoxName + "/", result);
+				GetAllPostBoxesInDir (directory, directoryPrefix, filePrefix, prefix + postBoxName + "/", result);
 			}
 		}
 

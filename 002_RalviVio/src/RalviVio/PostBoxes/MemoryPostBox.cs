@@ -1,7 +1,7 @@
 namespace RalviVio.PostBoxes
 {
-	using LORVATRO.Framework;
-	using LORVATRO.Framework.Messaging;
+	using EPO.Framework;
+	using EPO.Framework.Messaging;
 	using System;
 	using System.Collections;
 	using System.Threading;

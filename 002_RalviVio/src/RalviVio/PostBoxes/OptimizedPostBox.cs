@@ -1,8 +1,8 @@
 namespace RalviVio.PostBoxes
 {
-	using LORVATRO.Framework;
-	using LORVATRO.Framework.Messaging;
-	using LORVATRO.Framework.Threading;
+	using EPO.Framework;
+	using EPO.Framework.Messaging;
+	using EPO.Framework.Threading;
 	using System;
 	using System.Collections;
 	using System.Threading;

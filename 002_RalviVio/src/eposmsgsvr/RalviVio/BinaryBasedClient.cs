@@ -8,17 +8,17 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Console;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Connectors;
-using LORVATRO.Framework.Messaging.Clients;
-using LORVATRO.Framework.Objects;
+using EPO.Framework;
+using EPO.Framework.Console;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Connectors;
+using EPO.Framework.Messaging.Clients;
+using EPO.Framework.Objects;
 
 namespace RalviVio
 {
 
-    public class BinaryBasedClient : IDebugInfoWriter, LORVATRO.Framework.Extensions.IExtensionCommandHandler
+    public class BinaryBasedClient : IDebugInfoWriter, EPO.Framework.Extensions.IExtensionCommandHandler
     {
 
         private readonly WaitHandle terminateEvent;
@@ -83,7 +83,7 @@ namespace RalviVio
                 {
                     lock (saveMessageLock)
                     {
-                        using (StreamWriter sw = new StreamWriter(LORVATROApp.ExpandFileName(fileName), false, System.Text.Encoding.UTF8))
+                        using (StreamWriter sw = new StreamWriter(EPOApp.ExpandFileName(fileName), false, System.Text.Encoding.UTF8))
                         {
                             sw.Write(msg);
                         }
@@ -118,10 +118,10 @@ namespace RalviVio
                             else
                                 senderTime = now;
                             string message = reader.GetString();
-                            LORVATRO.Framework.Messaging.Message msg;
+                            EPO.Framework.Messaging.Message msg;
                             try
                             {
-                                msg = new LORVATRO.Framework.Messaging.Message(message);
+                                msg = new EPO.Framework.Messaging.Message(message);
                                 if (now != senderTime)
                                     msg.AdjustTime(senderTime, now);
                             }
@@ -151,10 +151,10 @@ namespace RalviVio
                             else
                                 senderTime = now;
                             string message = reader.GetString();
-                            LORVATRO.Framework.Messaging.Message msg;
+                            EPO.Framework.Messaging.Message msg;
                             try
                             {
-                                msg = new LORVATRO.Framework.Messaging.Message(message);
+                                msg = new EPO.Framework.Messaging.Message(message);
                                 if (now != senderTime)
                                     msg.AdjustTime(senderTime, now);
                             }
@@ -178,7 +178,7 @@ namespace RalviVio
                         {
                             string postBoxName = reader.GetString();
                             PostBox box = bbc.postBoxManager.Get(postBoxName);
-                            LORVATRO.Framework.Messaging.Message msg = box.Extract();
+                            EPO.Framework.Messaging.Message msg = box.Extract();
                             if (msg == null)
                             {
                                 bbc.hadRequest = true;
@@ -324,10 +324,10 @@ namespace RalviVio
                         {
                             bbc.hadRequest = true;
                             string id = reader.GetString();
-                            LORVATRO.Framework.Extensions.Communications.Packet.ReadState readState = new LORVATRO.Framework.Extensions.Communications.Packet.ReadState();
+                            EPO.Framework.Extensions.Communications.Packet.ReadState readState = new EPO.Framework.Extensions.Communications.Packet.ReadState();
                             int offset = reader.Offset;
                             int length = reader.Left;
-                            LORVATRO.Framework.Extensions.Communications.Packet answer = readState.Process(package.Data, ref offset, ref length);
+                            EPO.Framework.Extensions.Communications.Packet answer = readState.Process(package.Data, ref offset, ref length);
                             bbc.GotExtensionAnswer(id, answer);
                             return emptyByteArr;
                         }
@@ -959,12 +959,12 @@ namespace RalviVio
         private int nextId = 0;
         private Hashtable outstandingRequests = new Hashtable();
 
-        void GotExtensionAnswer(string id, LORVATRO.Framework.Extensions.Communications.Packet answer)
+        void GotExtensionAnswer(string id, EPO.Framework.Extensions.Communications.Packet answer)
         {
-            LORVATRO.Framework.Extensions.IExtensionCommandInfo commandInfo;
+            EPO.Framework.Extensions.IExtensionCommandInfo commandInfo;
             lock (this.extensionCommandsLock)
             {
-                commandInfo = (LORVATRO.Framework.Extensions.IExtensionCommandInfo)outstandingRequests[id];
+                commandInfo = (EPO.Framework.Extensions.IExtensionCommandInfo)outstandingRequests[id];
                 if (commandInfo != null)
                     outstandingRequests.Remove(id);
             }
@@ -972,7 +972,10 @@ namespace RalviVio
             {
                 try
                 {
-                    commandInfo.SendResponse(answer);
+                    if (answer == null)
+                        commandInfo.SendError("Unable to parse the response");
+                    else
+                        commandInfo.SendResponse(answer);
                 }
                 catch
                 {
@@ -982,7 +985,7 @@ namespace RalviVio
 
         private ServerStream extensionsServerStream = null;
 
-        public bool HandlesCommand(LORVATRO.Framework.Extensions.IExtensionCommandInfo commandInfo)
+        public bool HandlesCommand(EPO.Framework.Extensions.IExtensionCommandInfo commandInfo)
         {
             int commandNr = commandInfo.CommandNumber;
             lock (this.extensionCommandsLock)
@@ -1001,7 +1004,7 @@ namespace RalviVio
             return false;
         }
 
-        public void StartHandling(LORVATRO.Framework.Extensions.IExtensionCommandInfo commandInfo)
+        public void StartHandling(EPO.Framework.Extensions.IExtensionCommandInfo commandInfo)
         {
             string id = null;
             ServerStream serverStream;
@@ -1043,10 +1046,10 @@ namespace RalviVio
                             if (reader.GetByte() != 0x00)
                             {
                                 // OK answer
-                                LORVATRO.Framework.Extensions.Communications.Packet.ReadState readState = new LORVATRO.Framework.Extensions.Communications.Packet.ReadState();
+                                EPO.Framework.Extensions.Communications.Packet.ReadState readState = new EPO.Framework.Extensions.Communications.Packet.ReadState();
                                 int readPos = reader.Offset;
                                 int readLength = reader.Left;
-                                LORVATRO.Framework.Extensions.Communications.Packet answer = readState.Process(package.Data, ref readPos, ref readLength);
+                                EPO.Framework.Extensions.Communications.Packet answer = readState.Process(package.Data, ref readPos, ref readLength);
                                 if (answer == null)
                                     commandInfo.SendError("Unable to parse the response");
                                 else
@@ -1065,7 +1068,7 @@ namespace RalviVio
                     try
                     {
                         commandInfo.SendError(ex);
-                        LORVATROApp.LogE("Error abc: {0}. Stack: {1}", ex.Message, ex.StackTrace);
+                        EPOApp.LogE("Error abc: {0}. Stack: {1}", ex.Message, ex.StackTrace);
                     }
                     catch
                     {
@@ -1133,7 +1136,7 @@ namespace RalviVio
                             else
                                 waitTime = 2500;
 
-                            int waitHandleCount = 2 + activeWatchers.Count;
+                            int waitHandleCount = 2 + (activeWatchers.Count > 62 ? 0 : activeWatchers.Count);
                             if (waitHandles.Length != waitHandleCount)
                             {
                                 waitHandles = new WaitHandle[waitHandleCount];
@@ -1141,7 +1144,7 @@ namespace RalviVio
                                 waitHandles[1] = signalEvent;
                             }
 
-                            if (activeWatchers.Count != 0)
+                            if (waitHandleCount > 2)
                             {
                                 int i = 2;
                                 foreach (PostBoxWatcher watcher in activeWatchers)
@@ -1255,7 +1258,7 @@ namespace RalviVio
                 IClient myWatchingClient;
                 lock (watchingLock)
                 {
-                    terminated = false;
+                    terminated = true;
                     myWatchingClient = watchingClient;
                     watchingClient = null;
                 }
@@ -1278,7 +1281,7 @@ namespace RalviVio
                     serviceRequestsCopy = (Hashtable)outstandingRequests.Clone();
                     outstandingRequests.Clear();
                 }
-                foreach (LORVATRO.Framework.Extensions.IExtensionCommandInfo commandInfo in serviceRequestsCopy.Values)
+                foreach (EPO.Framework.Extensions.IExtensionCommandInfo commandInfo in serviceRequestsCopy.Values)
                     commandInfo.SendError("Connection is closed");
             }
             catch

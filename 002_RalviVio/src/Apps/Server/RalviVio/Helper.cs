@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using EPO.Framework.Messaging.Clients;
 using EPO.Framework.Messaging.Commands;
 using EPO.Framework.Messaging;
-using EPO.Framework.Configuration;
 using EPO.Framework.Xml;
 using EPO.Framework.Objects;
 using EPO.Framework.Settings;

@@ -10,9 +10,7 @@ using EPO.Framework.Console;
 using System.ComponentModel;
 using EPO.Framework.Net;
 using System.Security.Cryptography;
-using EPO.Framework.Configuration;
 using EPO.Framework.Log;
-using EPO.Framework.Messaging.Transports.Tcp;
 using EPO.Framework.Threading;
 
 namespace RalviVio

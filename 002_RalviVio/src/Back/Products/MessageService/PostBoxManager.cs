@@ -7,12 +7,8 @@ using EPO.Framework.Log;
 using EPO.Framework.Probes;
 using System.Globalization;
 using EPO.Framework.Messaging;
-using EPO.Framework.Maintenance;
 using EPO.Framework.Plugins;
 using EPO.Framework.Messaging.Clients;
-using EPO.Framework.Maintenance.Tasks;
-using EPO.Framework.Job_Management;
-using EPO.Framework.Requests.ExtensionLoadSettings;
 using RalviVio.ConnectionHandlers;
 using RalviVio.Extensions;
 

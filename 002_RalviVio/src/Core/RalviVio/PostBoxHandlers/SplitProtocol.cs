@@ -1,14 +1,10 @@
 using System;
 using System.Collections;
 using System.Xml;
-using LORVATRO.Framework.Control;
-using LORVATRO.Framework.Globalization;
-using LORVATRO.Framework.Log;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Threading;
-using LORVATRO.Framework.Tokens;
-using LORVATRO.Framework.TypeResolve;
-using LORVATRO.Framework.Xml;
+using EPO.Framework.Log;
+using EPO.Framework.Messaging;
+using EPO.Framework.Threading;
+using EPO.Framework.Xml;
 
 namespace RalviVio.PostBoxHandlers
 {

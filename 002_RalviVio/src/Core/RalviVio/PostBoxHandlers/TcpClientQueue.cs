@@ -2,17 +2,12 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Threading;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Console;
-using LORVATRO.Framework.Control;
-using LORVATRO.Framework.Globalization;
-using LORVATRO.Framework.Log;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Internal;
-using LORVATRO.Framework.Threading;
-using LORVATRO.Framework.Tokens;
-using LORVATRO.Framework.TypeResolve;
-using LORVATRO.Framework.Xml;
+using EPO.Framework;
+using EPO.Framework.Console;
+using EPO.Framework.Log;
+using EPO.Framework.Messaging;
+using EPO.Framework.Threading;
+using EPO.Framework.Xml;
 
 namespace RalviVio.PostBoxHandlers
 {
@@ -309,7 +304,7 @@ namespace RalviVio.PostBoxHandlers
 								if (this.postBoxManager.NetworkManager == null || this.postBoxManager.NetworkManager.GetEnabled(this.transit, this.encryptionKey))
 								{
 									bool available = GetAvailable();
-									if (lastWorkedAt < (DateTime.UtcNow + interval))
+									if ((lastWorkedAt + interval) < DateTime.UtcNow)
 									{
 										try
 										{

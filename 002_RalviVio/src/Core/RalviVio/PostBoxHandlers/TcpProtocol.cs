@@ -2,14 +2,10 @@ using System;
 using System.Collections;
 using System.Configuration;
 using System.Globalization;
-using LORVATRO.Framework.Control;
-using LORVATRO.Framework.Globalization;
-using LORVATRO.Framework.Log;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Threading;
-using LORVATRO.Framework.Tokens;
-using LORVATRO.Framework.TypeResolve;
-using LORVATRO.Framework.Xml;
+using EPO.Framework.Log;
+using EPO.Framework.Messaging;
+using EPO.Framework.Threading;
+using EPO.Framework.Xml;
 
 namespace RalviVio.PostBoxHandlers
 {
@@ -71,7 +67,7 @@ namespace RalviVio.PostBoxHandlers
                     {
                         try
                         {
-                            tcpProtocol.StartClientPostBoxHandlerFor(postBoxManager, postBoxName, LORVATRO.Framework.Messaging.Encryption.Configuration.DefaultEncryptionKey);
+                            tcpProtocol.StartClientPostBoxHandlerFor(postBoxManager, postBoxName, EPO.Framework.Messaging.Encryption.Configuration.DefaultEncryptionKey);
                         }
                         catch
                         {
@@ -207,7 +203,7 @@ namespace RalviVio.PostBoxHandlers
 
 			try
 			{
-                StartClientPostBoxHandlerFor(this.postBoxManager, queuePBName, LORVATRO.Framework.Messaging.Encryption.Configuration.DefaultEncryptionKey);
+                StartClientPostBoxHandlerFor(this.postBoxManager, queuePBName, EPO.Framework.Messaging.Encryption.Configuration.DefaultEncryptionKey);
 			}
 			catch
 			{

@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Threading;
 
-using LORVATRO.Framework.Messaging;
+using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxes
 {
@@ -64,6 +64,7 @@ namespace RalviVio.PostBoxes
 		{
 			ArrayList list = new ArrayList();
 
+			FileListPostBoxes.GetAllPostBoxesInDir("PB", "PBInter", list);
 			FileListPostBoxes.GetAllPostBoxesInDir("PB", "PBAlarm", list);
 			FileListPostBoxes.GetAllPostBoxesInDir("PB", "PBHigh", list);
 			FileListPostBoxes.GetAllPostBoxesInDir("PB", "PB", list);

@@ -4,7 +4,6 @@ using System.Security.Principal;
 
 using EPO.Framework;
 using EPO.Framework.Remoting;
-using EPO.Framework.Configuration;
 using EPO.Framework.Security;
 using EPO.Framework.Actions;
 using EPO.Interfaces.Server;

@@ -64,14 +64,14 @@ namespace FirebirdDatabaseTool
             using (FbConnection conn = new FbConnection(connectionString))
             {
                 conn.Open();
-                conn.InfoMessage += new FbInfoMessageEventHandler(conn_InfoMessage);
+                conn.InfoMessage += conn_InfoMessage;
                 FbBatchExecution fbe = new FbBatchExecution(conn);
 
 
                 using (StreamReader sr = new StreamReader(fileName))
                 {
                     foreach (var statement in SplitScript(sr))
-                        fbe.SqlStatements.Add(statement);
+                    { var s = new FbScript(statement); s.Parse(); fbe.AppendSqlStatements(s); }
                 }
                 fbe.CommandExecuting += fbe_CommandExecuting;
                 fbe.CommandExecuted += fbe_CommandExecuted;
@@ -99,19 +99,20 @@ namespace FirebirdDatabaseTool
 				if (args.Length >= 2)
 				{
                     isBatch = (args[args.Length - 1].ToLower() == "batch");
+                    int n = isBatch ? args.Length - 1 : args.Length;
 					string connString = args[1].Trim();
 
 					switch (args[0].ToUpper().Trim())
 					{
 					case "CREATE":
-						if (args.Length == 2 || args.Length == 3 || args.Length == 4)
+						if (n == 2 || n == 3)
 						{
                             if (!isBatch)
                             {
                                 Console.WriteLine("Creating database {0}", connString);
                             }
 							FbConnection.CreateDatabase(connString);
-							if (args.Length == 3 || args.Length == 4)
+							if (n == 3)
 							{
                                 if (!isBatch)
                                 {
@@ -127,14 +128,14 @@ namespace FirebirdDatabaseTool
 						}
 						break;
 					case "OVERWRITE":
-						if (args.Length == 2 || args.Length == 3 || args.Length == 4)
+						if (n == 2 || n == 3)
 						{
                             if (!isBatch)
                             {
                                 Console.WriteLine("Creating database {0} (overwrite if needed)", connString);
                             }
-							FbConnection.CreateDatabase(connString,true);
-							if (args.Length == 3 || args.Length == 4)
+							FbConnection.CreateDatabase(connString,overwrite: true);
+							if (n == 3)
 							{
                                 if (!isBatch)
                                 {
@@ -150,7 +151,7 @@ namespace FirebirdDatabaseTool
 						}
 						break;
 					case "DROP":
-						if (args.Length == 2 || args.Length == 3)
+						if (n == 2)
 						{
                             if (!isBatch)
                             {
@@ -166,7 +167,7 @@ namespace FirebirdDatabaseTool
 						break;
 					
 					case "EXECUTE":
-						if (args.Length == 3 || args.Length == 4)
+						if (n == 3)
 						{
                             if (!isBatch)
                             {
@@ -181,7 +182,7 @@ namespace FirebirdDatabaseTool
 						}
 						break;
 					case "EXECUTE2":
-						if (args.Length == 3)
+						if (n == 3)
 						{
 							Console.WriteLine("Executing sql-file {0}", args[2]);
 							DoExecuteSql2(connString, args[2]);
@@ -205,15 +206,14 @@ namespace FirebirdDatabaseTool
 
 		private static void DoExecuteSql2(string connectionString, string file)
 		{
-			var script = new FbScript(file);
+			var script = FbScript.LoadFromFile(file);
 			script.Parse();
 			using (FbConnection conn = new FbConnection(connectionString))
 			{
 				conn.Open();
 				Console.WriteLine("Connection opened");
 				var batch = new FbBatchExecution(conn);
-				foreach(string stmt in script.Results)
-					batch.SqlStatements.Add(stmt);
+				batch.AppendSqlStatements(script);
 				batch.Execute();
 			}
 		}

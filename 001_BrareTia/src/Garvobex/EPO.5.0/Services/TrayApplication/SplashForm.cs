@@ -691,6 +691,15 @@ public class WindowPlacement {
   [System.Runtime.InteropServices.DllImport("user32")]
   private static extern int GetWindowPlacement(IntPtr hwnd, ref WINDOWPLACEMENT lpwndpl);
 
+  // user32 is absent under Mono: there the form's own bounds and state stand in
+  private static bool TryGetWindowPlacement(Form form, ref WINDOWPLACEMENT windowPlacement) {
+    try {
+      return GetWindowPlacement(form.Handle, ref windowPlacement) != 0;
+    } catch (Exception) {
+      return false;
+    }
+  }
+
   [Flags]
   public enum Flag {
     Location = 1,
@@ -735,7 +744,11 @@ public class WindowPlacement {
     }
     WindowPlacement result = new WindowPlacement();
     WINDOWPLACEMENT windowPlacement = new WINDOWPLACEMENT();
-    GetWindowPlacement(form.Handle, ref windowPlacement);
+    windowPlacement.length = System.Runtime.InteropServices.Marshal.SizeOf(windowPlacement);
+    if (!TryGetWindowPlacement(form, ref windowPlacement)) {
+      Rectangle bounds = form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
+      windowPlacement.rcNormalPosition = new WINDOWPLACEMENT.RECT(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
+    }
     int left = windowPlacement.rcNormalPosition.Left;
     int top = windowPlacement.rcNormalPosition.Top;
     int width = windowPlacement.rcNormalPosition.Right-left;
@@ -808,7 +821,10 @@ public class WindowPlacement {
     if ((flags & Flag.State) != 0) {
       if (form.IsHandleCreated) {
         WINDOWPLACEMENT currentWindowPlacement = new WINDOWPLACEMENT();
-        GetWindowPlacement(form.Handle, ref currentWindowPlacement);
+        currentWindowPlacement.length = System.Runtime.InteropServices.Marshal.SizeOf(currentWindowPlacement);
+        if (!TryGetWindowPlacement(form, ref currentWindowPlacement)) {
+          currentWindowPlacement.showCmd = form.WindowState == FormWindowState.Normal ? 1 : 0;
+        }
         // Only change the state of a window that is shown normally.
         if (currentWindowPlacement.showCmd != 1) {
           return;

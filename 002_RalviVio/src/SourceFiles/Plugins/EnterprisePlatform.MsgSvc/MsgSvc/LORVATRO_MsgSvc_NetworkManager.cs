@@ -5,15 +5,14 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Globalization;
 
-using LORVATRO;
-using LORVATRO.Framework;
-using LORVATRO.Framework.Messaging;
-using LORVATRO.Framework.Messaging.Internal;
-using LORVATRO.Framework.Messaging.Clients;
-using LORVATRO.Framework.Threading;
-using LORVATRO.Framework.Net;
-using LORVATRO.Framework.Settings;
-using LORVATRO.Framework.Messaging.Settings;
+using EPO;
+using EPO.Framework;
+using EPO.Framework.Messaging;
+using EPO.Framework.Messaging.Clients;
+using EPO.Framework.Threading;
+using EPO.Framework.Net;
+using EPO.Framework.Settings;
+using EPO.Framework.Messaging.Settings;
 
 namespace RalviVio
 {
@@ -204,12 +203,12 @@ namespace RalviVio
 			private void Update(NetworkSettings netSettings)
 			{
 				//--- start by making sure that we are there.
-				DeviceEntry thisDevice = netSettings.FindDevice(LORVATROApp.DeviceName);
+				DeviceEntry thisDevice = netSettings.FindDevice(EPOApp.DeviceName);
 
 				if (thisDevice == null)
 				{
 					GetWriteLock();
-					thisDevice = netSettings.FindDevice(LORVATROApp.DeviceName, true);
+					thisDevice = netSettings.FindDevice(EPOApp.DeviceName, true);
 					ChangedNetworkSettings();
 					autoSave = true;
 				}
@@ -221,7 +220,7 @@ namespace RalviVio
 					{
 						string fullDnsName = Dns.GetHostName();
 
-						if (fullDnsName != null && fullDnsName != "" && fullDnsName.ToLower() != LORVATROApp.DeviceName.ToLower())
+						if (fullDnsName != null && fullDnsName != "" && fullDnsName.ToLower() != EPOApp.DeviceName.ToLower())
 						{
 							GetWriteLock();
 							thisDevice.FullDnsName = fullDnsName;
@@ -395,13 +394,13 @@ namespace RalviVio
 
 					if (changedNetworkSettings)
 					{
-						saved = saved || netManager.networkSettings.SaveIfNeeded(netSettings);
+						saved = netManager.networkSettings.SaveIfNeeded(netSettings) || saved;
 						changedNetworkSettings = false;
 					}
 
 					if (changedMessageServiceSettings)
 					{
-						saved = saved || netManager.messageServiceSettings.SaveIfNeeded(messageServiceSettings);
+						saved = netManager.messageServiceSettings.SaveIfNeeded(messageServiceSettings) || saved;
 						changedMessageServiceSettings = false;
 					}
 
@@ -411,7 +410,7 @@ namespace RalviVio
 						
 						if (postBoxManager != null)
 						{
-							RalviVio.ConnectionHandlers.ResolveConnectorManager connectorManager = postBoxManager.ResolveConnectorManager;
+							global::RalviVio.ConnectionHandlers.ResolveConnectorManager connectorManager = postBoxManager.ResolveConnectorManager;
 
 							if (connectorManager != null)
 								connectorManager.TriggerUpdate(true);
@@ -684,7 +683,7 @@ namespace RalviVio
 					}
 					catch (Exception ex)
 					{
-						LORVATROApp.LogE("Error: {0}", ex);
+						EPOApp.LogE("Error: {0}", ex);
 					}
 
 					//--- create the locators
@@ -701,7 +700,7 @@ namespace RalviVio
 						}
 						catch (Exception ex)
 						{
-							LORVATROApp.LogE("Unable to start locator on {0}: {1}", settings, ex);
+							EPOApp.LogE("Unable to start locator on {0}: {1}", settings, ex);
 
 							try { msl.Dispose(); } catch {}
 						}
@@ -746,7 +745,7 @@ namespace RalviVio
 							}
 							catch (Exception ex)
 							{
-								LORVATROApp.LogE("Unable to send discover request: {0}", ex);
+								EPOApp.LogE("Unable to send discover request: {0}", ex);
 							}
 						}
 
@@ -858,7 +857,7 @@ namespace RalviVio
 			private void locator_ServiceLocated(MessageServicesLocator locator, string device, string connectionString)
 			{
 				//--- don't include ourself
-				if (device == LORVATROApp.DeviceName)
+				if (device == EPOApp.DeviceName)
 					return;
 				
 				lock (this)
@@ -958,7 +957,7 @@ namespace RalviVio
 
 			using(NetworkSettingsHolder holder = new NetworkSettingsHolder(this))
 			{
-				DeviceEntry device = holder.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+				DeviceEntry device = holder.NetworkSettings.FindDevice(EPOApp.DeviceName);
 			
 				if (device == null)
 					return false;
@@ -1072,12 +1071,12 @@ namespace RalviVio
 			ArrayList newNonErrorResults = new ArrayList();
 
 			//--- find this device
-			DeviceEntry myDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+			DeviceEntry myDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName);
 
 			if (myDevice == null) // this shouldn't happen in this function...
 			{
 				settings.GetWriteLock();
-				myDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName, true);
+				myDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName, true);
 				settings.ChangedNetworkSettings();
 			}
 
@@ -1103,7 +1102,7 @@ namespace RalviVio
 
 				DeviceEntry destDevice = settings.NetworkSettings.FindDevice(result.Device);
 
-				if (destination == null)
+				if (destDevice == null)
 				{
 					settings.GetWriteLock();
 					destDevice = settings.NetworkSettings.FindDevice(result.Device, true);
@@ -1307,7 +1306,7 @@ namespace RalviVio
 					bool enabled = true;
 
 					// check skipping to skip areas
-					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (thisDevice != null)
 					{
@@ -1316,8 +1315,6 @@ namespace RalviVio
 						{
 							foreach (DestinationRouteEntry route in destination.Routes)
 							{
-								if (route.Enabled)
-								{
 									if (Object.Equals(route.Transit, transit))
 									{
 										if (route.Enabled)
@@ -1325,7 +1322,6 @@ namespace RalviVio
 										else
 											enabled = false;
 									}
-								}
 							}
 						}
 					}
@@ -1351,7 +1347,7 @@ namespace RalviVio
 				using (NetworkSettingsHolder settings = new NetworkSettingsHolder(this))
 				{
 					// check skipping to skip areas
-					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (thisDevice != null)
 					{
@@ -1448,7 +1444,7 @@ namespace RalviVio
 		/// Gets the resolve connector info about a known route.
 		/// </summary>
 		/// <returns>The resolve connector info</returns>
-		public RalviVio.ConnectionHandlers.ResolveConnectorInfo GetResolveConnectorInfo(Guid routeId)
+		public global::RalviVio.ConnectionHandlers.ResolveConnectorInfo GetResolveConnectorInfo(Guid routeId)
 		{
 			try 
 			{
@@ -1457,7 +1453,7 @@ namespace RalviVio
 					NetworkSettings networkSettings = settings.NetworkSettings;
 
 					//--- find this device
-					DeviceEntry thisDevice = networkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry thisDevice = networkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (thisDevice != null)
 					{
@@ -1468,7 +1464,7 @@ namespace RalviVio
 							{
 								if (routeId.Equals(route.RouteId))
 								{
-									RalviVio.ConnectionHandlers.ResolveConnectorInfo result = new RalviVio.ConnectionHandlers.ResolveConnectorInfo();
+									global::RalviVio.ConnectionHandlers.ResolveConnectorInfo result = new global::RalviVio.ConnectionHandlers.ResolveConnectorInfo();
 									TcpIpTransit tcpIpTransit = route.Transit as TcpIpTransit;
 
 									// this will need fixing for all transit types...
@@ -1539,8 +1535,8 @@ namespace RalviVio
 					if (planInfo == null)
 						planInfo = new PlanInfo(settings.NetworkSettings, new PlanningHelper(availableRoutes, unavailableRoutes));
 
-					reachableDevices = planInfo.GetReachableDevices(LORVATROApp.DeviceName);
-					reachableByDevices = planInfo.GetReachableByDevices(LORVATROApp.DeviceName);
+					reachableDevices = planInfo.GetReachableDevices(EPOApp.DeviceName);
+					reachableByDevices = planInfo.GetReachableByDevices(EPOApp.DeviceName);
 				}
 			}
 			finally
@@ -1599,7 +1595,7 @@ namespace RalviVio
 			return (Guid[]) routes.ToArray(typeof(Guid));
 		}
 
-		public RalviVio.ConnectionHandlers.ResolveConnectorInfo[] GetAllResolveConnectorInfos()
+		public global::RalviVio.ConnectionHandlers.ResolveConnectorInfo[] GetAllResolveConnectorInfos()
 		{
 			ArrayList result = new ArrayList();
 
@@ -1610,7 +1606,7 @@ namespace RalviVio
 					NetworkSettings networkSettings = settings.NetworkSettings;
 
 					//--- find this device
-					DeviceEntry thisDevice = networkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry thisDevice = networkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (thisDevice != null)
 					{
@@ -1619,7 +1615,7 @@ namespace RalviVio
 						{
 							foreach (DestinationRouteEntry route in destEntry.Routes)
 							{
-								RalviVio.ConnectionHandlers.ResolveConnectorInfo info = new RalviVio.ConnectionHandlers.ResolveConnectorInfo();
+								global::RalviVio.ConnectionHandlers.ResolveConnectorInfo info = new global::RalviVio.ConnectionHandlers.ResolveConnectorInfo();
 								TcpIpTransit tcpIpTransit = route.Transit as TcpIpTransit;
 
 								// this will need fixing for all transit types...
@@ -1652,7 +1648,7 @@ namespace RalviVio
 			{
 			}
 
-			return (RalviVio.ConnectionHandlers.ResolveConnectorInfo[]) result.ToArray(typeof(RalviVio.ConnectionHandlers.ResolveConnectorInfo));
+			return (global::RalviVio.ConnectionHandlers.ResolveConnectorInfo[]) result.ToArray(typeof(global::RalviVio.ConnectionHandlers.ResolveConnectorInfo));
 		}
 
 		#region public bool GetRouteAvailable(Guid routeId)
@@ -1688,6 +1684,7 @@ namespace RalviVio
 				{
 					if (available)
 						this.liveAvailableRoutes = new ServerRouteInfo[] {new ServerRouteInfo(routeId, publishedAtUtc)};
+					ClearPlannedRoutesCache();
 				}
 				else
 				{
@@ -1725,6 +1722,7 @@ namespace RalviVio
 				{
 					if (!available)
 						this.liveUnAvailableRoutes = new ServerRouteInfo[] {new ServerRouteInfo(routeId, publishedAtUtc)};
+					ClearPlannedRoutesCache();
 				}
 				else
 				{
@@ -1801,7 +1799,7 @@ namespace RalviVio
 			{
 				using (NetworkSettingsHolder settings = new NetworkSettingsHolder(this))
 				{
-					DeviceEntry myDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry myDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (myDevice != null && myDevice.FindDestination(otherDeviceName) != null)
 						return;
@@ -1868,7 +1866,7 @@ namespace RalviVio
 						planInfo = plannedRoutesPlanInfo;
 					}
 
-					cached = planInfo.PlanBestRoute(LORVATROApp.DeviceName, destination);
+					cached = planInfo.PlanBestRoute(EPOApp.DeviceName, destination);
 
 					lock (plannedRoutesCache)
 					{
@@ -1899,12 +1897,12 @@ namespace RalviVio
 				using (NetworkSettingsHolder settings = new NetworkSettingsHolder(this))
 				{
 					//--- find this device
-					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName);
+					DeviceEntry thisDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName);
 
 					if (thisDevice == null) // this shouldn't happen in this function...
 					{
 						settings.GetWriteLock();
-						thisDevice = settings.NetworkSettings.FindDevice(LORVATROApp.DeviceName, true);
+						thisDevice = settings.NetworkSettings.FindDevice(EPOApp.DeviceName, true);
 						settings.ChangedNetworkSettings();
 					}
 

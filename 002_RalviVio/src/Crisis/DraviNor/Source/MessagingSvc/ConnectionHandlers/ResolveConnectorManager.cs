@@ -6,8 +6,6 @@ namespace        RalviVio.ConnectionHandlers {
   using         EPO.Framework.Console;
   using         EPO.Framework.Messaging;
   using         EPO.Framework.Messaging.Settings;
-  using         EPO.Framework.Persistance;
-  using         EPO.Framework.EDH;
   using         EPO.Framework.Net;
   using         EPO.Framework.Threading;
 
