@@ -121,6 +121,7 @@ public class ClientTests : IDisposable
 	{
 		ServerSelectForm asked = null;
 		When<ServerSelectForm>(f => { asked = f; f.DialogResult = DialogResult.Cancel; });
+		CloseErrorDialog();
 		Assert.Equal(ReturnCodes.ReturnCodeOperationCancelled, new ClientApplication().Run(new[] { "-CI", name }));
 		Assert.NotNull(asked);
 	}
@@ -284,17 +285,18 @@ public class ClientTests : IDisposable
 		mf.StartPosition = FormStartPosition.Manual;
 		mf.Bounds = new Rectangle(40, 50, 500, 400);
 		mf.Show();
-		Size size = mf.Size;
 		var w = ((IWinFormsApplication)mf).CreateForm(new ClientTestBox { Text = "kept" });
 		w.Show();
 		w.Location = new Point(70, 80);
 		Application.DoEvents();
+		Size size = mf.Size;
 		string xml = XmlExporter.ExportToXmlString("usersettings", mf.Persist());
 		w.Close();
 		mf.Bounds = new Rectangle(0, 0, 300, 300);
+		Pump(() => mf.Size == new Size(300, 300));
 
 		((IPersistedPluginLoader)XmlBuilder.BuildFromXmlString(null, xml)).Load();
-		Assert.Equal(size, mf.Size);
+		Pump(() => mf.Size == size);
 		ClientTestBox box = FormWrapper.AllMDIControls.OfType<ClientTestBox>().Single();
 		cleanup.Add(box);
 		Assert.Equal("kept", box.Text);

@@ -42,7 +42,7 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>udpPort 0 = no discovery; else AutoDiscover on that port through the loopback broadcast.</summary>
-		public ChildService (string device, int udpPort)
+		public ChildService (string device, int udpPort, bool start = true)
 		{
 			Device = device;
 			Directory.CreateDirectory (Root);
@@ -66,7 +66,8 @@ namespace BackEnd.Tests
 			XmlDocument doc = new XmlDocument ();
 			XmlExporter.ExportToXmlNode (doc, "settings", s);
 			doc.Save (Path.Combine (Root, "RalviVio.settings.xml"));
-			Start ();
+			if (start)
+				Start ();
 		}
 
 		public void Start ()
@@ -139,6 +140,8 @@ namespace BackEnd.Tests
 
 		public void Stop ()
 		{
+			if (process == null)
+				return;
 			if (!process.HasExited)
 				process.Kill ();
 			process.WaitForExit (10000);
@@ -216,8 +219,8 @@ namespace BackEnd.Tests
 		[Fact]
 		public void ResolveRoutesForwardBothWaysAndReportAvailability ()
 		{
-			using (ChildService a = new ChildService ("ResA", 0))
-			using (ChildService b = new ChildService ("ResB", 0))
+			using (ChildService a = new ChildService ("ResA", 0, false))
+			using (ChildService b = new ChildService ("ResB", 0, false))
 			{
 				NetworkSettings net = new NetworkSettings ();
 				DestinationRouteEntry ab = new DestinationRouteEntry (TcpIpTransit.CreateFromConnectionString ("127.0.0.1:" + b.BinPort));
@@ -226,17 +229,23 @@ namespace BackEnd.Tests
 				net.FindDevice ("ResB", true).FindDestination ("ResA", true).Routes = new DestinationRouteEntry[] { ba };
 				a.WriteSettings (NetworkSettingsManager.NetworkSettingsName, net);
 				b.WriteSettings (NetworkSettingsManager.NetworkSettingsName, net);
+				a.Start ();
+				b.Start ();
 				Forward (a, Msg ("Res/Box", "<device protocol=\"resolve\">ResB</device>"), b, "Res/Box");
 				Forward (b, Msg ("Res/Box", "<device protocol=\"resolve\">ResA</device>"), a, "Res/Box");
 				Forward (a, Msg ("Res/All", "<device protocol=\"resolve\">*</device>"), b, "Res/All");
 				Forward (a, Msg ("Res/Self", "<device protocol=\"resolve\">ResA</device>"), a, "Res/Self");
-				using (MessageManager m = new MessageManager ("127.0.0.1:" + a.BinPort, null))
+				foreach (ChildService svc in new ChildService[] { a, b })
 				{
-					ServerInfo info = null;
-					Assert.True (ChildService.WaitUntil (() => Array.Exists ((info = m.GetInfo ()).AvailableRoutes, r => r.RouteId == ab.RouteId), 30), a.Output);
-					Assert.Equal ("ResA", info.DeviceName);
-					Assert.Contains ("ResB", info.ReachableDevices);
-					Assert.Contains ("ResB", info.ReachableByDevices);
+					using (MessageManager m = new MessageManager ("127.0.0.1:" + svc.BinPort, null))
+					{
+						ServerInfo info = null;
+						Assert.True (ChildService.WaitUntil (() => (info = m.GetInfo ()).AvailableRoutes.Length == 2, 30), svc.Output);
+						Assert.Equal (new Guid[] { ab.RouteId, ba.RouteId }.OrderBy (g => g), info.AvailableRoutes.Select (r => r.RouteId).OrderBy (g => g));
+						string other = svc == a ? "ResB" : "ResA";
+						Assert.Equal (new string[] { other }, info.ReachableDevices);
+						Assert.Equal (new string[] { other }, info.ReachableByDevices);
+					}
 				}
 			}
 		}
@@ -266,17 +275,18 @@ namespace BackEnd.Tests
 		[Fact]
 		public void RegisteredResolveNameReachesItsPostBoxAlsoFromAnotherDevice ()
 		{
-			using (ChildService a = new ChildService ("RegA", 0))
+			using (ChildService a = new ChildService ("RegA", 0, false))
 			using (ChildService b = new ChildService ("RegB", 0))
 			{
 				using (MessageManager m = new MessageManager ("127.0.0.1:" + b.BinPort, null))
 					m.RegisterResolve ("MyApp", "Apps/MyApp/In");
 				Assert.True (ChildService.WaitUntil (() => b.Network.FindDevice ("RegB").GlobalResolves[0].DestinationPostBox == "Apps/MyApp/In", 20), b.Output);
 				Forward (b, Msg (PostBoxName.ResolvePostBox ("MyApp"), ""), b, "Apps/MyApp/In");
-				// B's network settings, with a route from A, reach A as a settings replication would bring them
+				// B's network settings, with a route from A, are A's too (as a settings replication would bring them)
 				NetworkSettings net = b.Network;
 				net.FindDevice ("RegA", true).FindDestination ("RegB", true).Routes = new DestinationRouteEntry[] { new DestinationRouteEntry (TcpIpTransit.CreateFromConnectionString ("127.0.0.1:" + b.BinPort)) };
 				a.WriteSettings (NetworkSettingsManager.NetworkSettingsName, net);
+				a.Start ();
 				Forward (a, Msg (PostBoxName.ResolvePostBox ("MyApp"), ""), b, "Apps/MyApp/In");
 			}
 		}
@@ -331,7 +341,8 @@ namespace BackEnd.Tests
 		[Fact]
 		public void PlanningTakesTheCheapestAvailableEnabledRoute ()
 		{
-			string oldRoot = EPOApp.ApplicationRootPath;
+			string oldRoot = EPOApp.ApplicationRootPath, oldName = EPOApp.DeviceName;
+			EPOApp.DeviceName = "PlanMe";
 			EPOApp.ApplicationRootPath = Path.Combine (Path.GetTempPath (), "msgsvc-plan-" + Guid.NewGuid ().ToString ("N"));
 			NetworkManager nm = null;
 			try
@@ -373,6 +384,7 @@ namespace BackEnd.Tests
 				if (nm != null)
 					nm.Dispose ();
 				EPOApp.ApplicationRootPath = oldRoot;
+				EPOApp.DeviceName = oldName;
 			}
 		}
 

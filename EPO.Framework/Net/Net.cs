@@ -87,8 +87,14 @@ namespace EPO.Framework.Net
 		/// <summary>Raised when the host's addresses change.</summary>
 		public static event EventHandler OnChanged
 		{
-			add { NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler (value); }
-			remove { NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler (value); }
+			add { NetworkChange.NetworkAddressChanged += Wrap (value); }
+			remove { NetworkChange.NetworkAddressChanged -= Wrap (value); }
+		}
+
+		/// <summary>The same target and method, so that a handler made anew for -= matches the one added.</summary>
+		private static NetworkAddressChangedEventHandler Wrap (EventHandler h)
+		{
+			return (NetworkAddressChangedEventHandler) Delegate.CreateDelegate (typeof (NetworkAddressChangedEventHandler), h.Target, h.Method);
 		}
 
 		/// <summary>The host's IPv4 addresses.</summary>
