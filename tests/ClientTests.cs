@@ -111,7 +111,9 @@ public class ClientTests : IDisposable
 		Assert.Equal(new Uri("tcp://localhost:8737/"), new ConnectionInfo { Server = "." }.ServerUri);
 		Assert.False(new ConnectionInfo { Server = "." }.IsComplete(true));
 		Assert.True(new ConnectionInfo { UseIntegratedSecurity = true }.IsComplete(false));
-		Assert.Equal(EPOLoginFlags.UseIntegratedSecurity | EPOLoginFlags.EmergencyLogin, new ConnectionInfo { UseIntegratedSecurity = true, EmergencyLogin = true }.LoginFlags);
+		EPOLoginFlags admin = Environment.UserName == "root" ? EPOLoginFlags.OSAdministrator : EPOLoginFlags.None; // the server lets an OS administrator claim admin
+		Assert.Equal(EPOLoginFlags.UseIntegratedSecurity | EPOLoginFlags.EmergencyLogin | admin, new ConnectionInfo { UseIntegratedSecurity = true, EmergencyLogin = true }.LoginFlags);
+		Assert.Equal(EPOLoginFlags.None, new ConnectionInfo { LoginName = "root" }.LoginFlags);
 		Assert.Equal("", ConnectionInfo.ReadFromRegistry(name + "-none").Server);
 	}
 
@@ -178,6 +180,29 @@ public class ClientTests : IDisposable
 		CloseErrorDialog();
 		Assert.Equal(ReturnCodes.ReturnCodeError, new ClientApplication().Run(new[] { "LoginLocallyIntegrated" }));
 		Assert.False(asked);
+	}
+
+	// Job 2: Emergency asks for an emergency login
+	[Fact]
+	public void EmergencyOptionAsksForAnEmergencyLogin()
+	{
+		bool? emergency = null;
+		When<ServerSelectForm>(f => { emergency = Field<CheckBox>(f, "checkEmergencyLogin").Checked; f.DialogResult = DialogResult.Cancel; });
+		Assert.Equal(ReturnCodes.ReturnCodeOperationCancelled, new ClientApplication().Run(new[] { "-CI", name, "Emergency" }));
+		Assert.True(emergency);
+	}
+
+	// Job 2: SilentRecovery starts without asking, auto-connect off too (-CI <name> followed by an option keeps the saved server)
+	[Fact]
+	public void SilentRecoveryDoesNotAsk()
+	{
+		new ConnectionInfo { Server = "127.0.0.1:" + FreePort(), LoginName = "u" }.SaveToRegistry(name);
+		bool asked = false;
+		When<ServerSelectForm>(f => { asked = true; f.DialogResult = DialogResult.Cancel; });
+		CloseErrorDialog();
+		Assert.Equal(ReturnCodes.ReturnCodeError, new ClientApplication().Run(new[] { "-CI", name, "SilentRecovery" }));
+		Assert.False(asked);
+		Assert.Equal("Unable to connect to the EPO server.", errorShown);
 	}
 
 	// Job 2: -CI <name> <server> replaces the saved server; an unreachable server ends in txtErrorUnableToConnect,

@@ -327,7 +327,7 @@ namespace BrareTia
 								// Read the connection info out of the registry
 								connectionInfo = ConnectionInfo.ReadFromRegistry(connectionName);
 
-								if (args.Length == 3)
+								if (args.Length >= 3 && !System.Text.RegularExpressions.Regex.IsMatch(args[2], "^(Emergency|SilentRecovery|LoginLocallyIntegrated)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
 								{
 									// The server was specified after the name. Use it instead
 									connectionInfo.Server = args[2].Trim();

@@ -8,6 +8,7 @@ using System;
 using System.Configuration;
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -138,6 +139,8 @@ namespace BrareTia
 				EPOLoginFlags flags = EPOLoginFlags.None;
 				if (UseIntegratedSecurity)
 					flags |= EPOLoginFlags.UseIntegratedSecurity;
+				if (UseIntegratedSecurity && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
+					flags |= EPOLoginFlags.OSAdministrator;	// under Mono: a member of the group root
 				if (EmergencyLogin)
 					flags |= EPOLoginFlags.EmergencyLogin;
 				return flags;
