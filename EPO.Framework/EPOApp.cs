@@ -101,21 +101,16 @@ namespace EPO.Framework
 
 		public static object[] FindPlugins (Type type)
 		{
-			return Find ((PluginLocations) (-1), type);
-		}
-
-		public static object[] FindPlugins (PluginLocations locations, Type type)
-		{
-			return Find (locations, type);
+			return FindPlugins ((PluginLocations) (-1), type);
 		}
 
 		/// <summary>All plug-ins registered at the locator's location.</summary>
 		public static ICollection FindPlugins (PluginLocatorByLocation locator)
 		{
-			return Find (locator.Locations, typeof (object));
+			return FindPlugins (locator.Locations, typeof (object));
 		}
 
-		private static object[] Find (PluginLocations locations, Type type)
+		public static object[] FindPlugins (PluginLocations locations, Type type)
 		{
 			ArrayList found = new ArrayList ();
 			lock (plugins)

@@ -34,17 +34,13 @@ namespace EPO.Framework.Console
 				System.Console.Out.Write (text);
 		}
 
-		internal static ConsoleColor SetForeColor (ConsoleColor color)
+		internal static void SetForeColor (ConsoleColor color)
 		{
 			OutputRedirector r = redirect;
 			if (r != null)
-			{
 				r.SetForeColor (color);
-				return color;
-			}
-			ConsoleColor old = System.Console.ForegroundColor;
-			System.Console.ForegroundColor = color;
-			return old;
+			else
+				System.Console.ForegroundColor = color;
 		}
 	}
 

@@ -64,10 +64,7 @@ namespace EPO.Framework.Objects
 					}
 					foreach (Type c in types)
 					{
-						if (c == null || !c.IsDefined (typeof (ShortTypeNameAttribute), false))
-							continue;
-						ShortTypeNameAttribute sn = (ShortTypeNameAttribute) Attribute.GetCustomAttribute (c, typeof (ShortTypeNameAttribute), false);
-						if (sn.Name == name)
+						if (c != null && c.IsDefined (typeof (ShortTypeNameAttribute), false) && GetTypeName (c) == name)
 						{
 							t = c;
 							break;

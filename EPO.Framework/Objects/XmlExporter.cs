@@ -167,10 +167,14 @@ namespace EPO.Framework.Objects
 				text = Convert.ToString (value, CultureInfo.InvariantCulture);
 			else if (type.IsArray || HasFields (type))
 				return false;
-			else if (GetConverter (type) != null)
-				text = GetConverter (type).ConvertToInvariantString (null, value);
-			else if (GetParse (type) != null)
-				text = Convert.ToString (value, CultureInfo.InvariantCulture);
+			else
+			{
+				TypeConverter c = GetConverter (type);
+				if (c != null)
+					text = c.ConvertToInvariantString (null, value);
+				else if (GetParse (type) != null)
+					text = Convert.ToString (value, CultureInfo.InvariantCulture);
+			}
 			return text != null;
 		}
 
@@ -200,12 +204,17 @@ namespace EPO.Framework.Objects
 				value = Convert.ChangeType (text, type, CultureInfo.InvariantCulture);
 			else if (type.IsArray || type == typeof (object) || type.IsInterface || type.IsAbstract || HasFields (type))
 				return false;
-			else if (GetConverter (type) != null)
-				value = GetConverter (type).ConvertFromInvariantString (text);
-			else if (GetParse (type) != null)
-				value = GetParse (type).Invoke (null, new object[] { text });
 			else
-				return false;
+			{
+				TypeConverter c = GetConverter (type);
+				MethodInfo parse = c == null ? GetParse (type) : null;
+				if (c != null)
+					value = c.ConvertFromInvariantString (text);
+				else if (parse != null)
+					value = parse.Invoke (null, new object[] { text });
+				else
+					return false;
+			}
 			return true;
 		}
 	}

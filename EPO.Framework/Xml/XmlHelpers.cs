@@ -21,10 +21,7 @@ namespace EPO.Framework.Xml
 		/// <summary>The first child element of that name; null if none.</summary>
 		public static XmlElement First (XmlElement parent, string name)
 		{
-			foreach (XmlNode n in parent.ChildNodes)
-				if (n is XmlElement && n.Name == name)
-					return (XmlElement) n;
-			return null;
+			return parent[name];
 		}
 	}
 
