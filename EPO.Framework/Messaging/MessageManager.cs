@@ -420,7 +420,7 @@ namespace EPO.Framework.Messaging
 		/// An extension request forwarded by the service: an answer given while StartHandling runs goes back
 		/// with the 0x82 answer, a later one as request 0x10 (id, packet).
 		/// </summary>
-		private class CommandInfo : IExtensionCommandInfo
+		private class CommandInfo : ExtensionCommandInfo
 		{
 			private readonly MessageManager owner;
 			private readonly string id;
@@ -428,22 +428,13 @@ namespace EPO.Framework.Messaging
 			internal Packet Immediate;
 
 			public CommandInfo (MessageManager owner, string id, Packet request)
+				: base (request)
 			{
 				this.owner = owner;
 				this.id = id;
-				Request = request;
-				Reader = new BinaryPackageReader (request.Data);
 			}
 
-			public int CommandNumber { get { return Request.CommandNumber; } }
-			public Packet Request { get; private set; }
-			public BinaryPackageReader Reader { get; private set; }
-			public void SendResponse (byte[] response) { SendResponse (new Packet (CommandNumber, response)); }
-			public void SendResponse (BinaryPackageWriter response) { SendResponse (response.GetData ()); }
-			public void SendError (string error) { SendResponse (Packet.ErrorPacket (error)); }
-			public void SendError (Exception error) { SendError (error.Message); }
-
-			public void SendResponse (Packet response)
+			public override void SendResponse (Packet response)
 			{
 				lock (this)
 				{

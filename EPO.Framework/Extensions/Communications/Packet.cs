@@ -148,25 +148,17 @@ namespace EPO.Framework.Extensions.Communications
 				h (this, info);
 		}
 
-		private class RequestInfo : IExtensionCommandInfo
+		private class RequestInfo : ExtensionCommandInfo
 		{
 			private readonly EPOConnection connection;
 
 			public RequestInfo (EPOConnection connection, Packet request)
+				: base (request)
 			{
 				this.connection = connection;
-				Request = request;
-				Reader = new BinaryPackageReader (request.Data);
 			}
 
-			public int CommandNumber { get { return Request.CommandNumber; } }
-			public Packet Request { get; private set; }
-			public BinaryPackageReader Reader { get; private set; }
-			public void SendResponse (Packet response) { connection.Send (response); }
-			public void SendResponse (byte[] response) { connection.Send (new Packet (CommandNumber, response)); }
-			public void SendResponse (BinaryPackageWriter response) { SendResponse (response.GetData ()); }
-			public void SendError (string error) { connection.Send (Packet.ErrorPacket (error)); }
-			public void SendError (Exception error) { SendError (error.Message); }
+			public override void SendResponse (Packet response) { connection.Send (response); }
 		}
 	}
 }
