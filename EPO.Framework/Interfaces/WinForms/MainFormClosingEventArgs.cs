@@ -9,12 +9,10 @@ namespace EPO.Interfaces.WinForms
 	/// </summary>
 	public class MainFormClosingEventArgs : FormClosingEventArgs
 	{
+		/// <param name="canCancel">Whether a handler may cancel; no handler asks, so it is not kept.</param>
 		public MainFormClosingEventArgs(bool canCancel, CloseReason closeReason, bool cancel)
 			: base(closeReason, cancel)
 		{
-			CanCancel = canCancel;
 		}
-
-		public bool CanCancel { get; private set; }
 	}
 }

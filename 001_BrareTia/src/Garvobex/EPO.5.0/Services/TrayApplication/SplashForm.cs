@@ -693,6 +693,7 @@ public class WindowPlacement {
 
   // user32 is absent under Mono: there the form's own bounds and state stand in
   private static bool TryGetWindowPlacement(Form form, ref WINDOWPLACEMENT windowPlacement) {
+    windowPlacement.length = System.Runtime.InteropServices.Marshal.SizeOf(windowPlacement);
     try {
       return GetWindowPlacement(form.Handle, ref windowPlacement) != 0;
     } catch (Exception) {
@@ -744,7 +745,6 @@ public class WindowPlacement {
     }
     WindowPlacement result = new WindowPlacement();
     WINDOWPLACEMENT windowPlacement = new WINDOWPLACEMENT();
-    windowPlacement.length = System.Runtime.InteropServices.Marshal.SizeOf(windowPlacement);
     if (!TryGetWindowPlacement(form, ref windowPlacement)) {
       Rectangle bounds = form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
       windowPlacement.rcNormalPosition = new WINDOWPLACEMENT.RECT(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
@@ -821,7 +821,6 @@ public class WindowPlacement {
     if ((flags & Flag.State) != 0) {
       if (form.IsHandleCreated) {
         WINDOWPLACEMENT currentWindowPlacement = new WINDOWPLACEMENT();
-        currentWindowPlacement.length = System.Runtime.InteropServices.Marshal.SizeOf(currentWindowPlacement);
         if (!TryGetWindowPlacement(form, ref currentWindowPlacement)) {
           currentWindowPlacement.showCmd = form.WindowState == FormWindowState.Normal ? 1 : 0;
         }
