@@ -6,8 +6,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using BrareTia;
@@ -54,7 +52,6 @@ public class ClientTests : IDisposable
 
 	static void SetStatic(string field, object value) { typeof(ClientApplication).GetField(field, Private).SetValue(null, value); }
 	static T Field<T>(object o, string field) { return (T)o.GetType().GetField(field, Private).GetValue(o); }
-	static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
 	// Runs act once on the first visible form of type T, from this thread's message loop (modal dialogs pump it).
 	IDisposable When<T>(Action<T> act, string text = null) where T : Form
@@ -132,7 +129,9 @@ public class ClientTests : IDisposable
 	[Fact]
 	public void LoginToRunningServerEndsInInsufficientEPoints()
 	{
-		int port = StartServer();
+		var server = new ServerProcess();
+		cleanup.Add(server);
+		int port = server.Port;
 		When<ServerSelectForm>(f =>
 		{
 			Field<TextBox>(f, "textServer").Text = "127.0.0.1:" + port;
@@ -144,24 +143,6 @@ public class ClientTests : IDisposable
 		Assert.Equal(ReturnCodes.ReturnCodeError, new ClientApplication().Run(new[] { "-CI", name }));
 		Assert.Equal(EPO.Framework.Localize.User_InsufficientEPoints, errorShown);
 		Assert.Equal("127.0.0.1:" + port, ConnectionInfo.ReadFromRegistry(name).Server);
-	}
-
-	int StartServer()
-	{
-		string dir = Path.Combine(Path.GetTempPath(), "epocli-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(dir);
-		string bin = AppDomain.CurrentDomain.BaseDirectory;
-		foreach (var f in Directory.GetFiles(bin, "*.dll").Concat(new[] { Path.Combine(bin, "EPOServerSvc.exe") }))
-			File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-		int port = FreePort();
-		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.exe.config"), File.ReadAllText(Path.Combine(bin, "EPOServerSvc.exe.config"))
-			.Replace("\"8737\"", "\"" + port + "\"").Replace("\"0.0.0.0\"", "\"127.0.0.1\""));
-		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.settings.xml"), "<settings><Roles><item>User=1</item></Roles><Accounts><item>alice;secret;User</item></Accounts></settings>");
-		var p = Process.Start(new ProcessStartInfo("mono", "EPOServerSvc.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
-		cleanup.Add(new Ender(p));
-		string line;
-		while ((line = p.StandardOutput.ReadLine()) != null && !line.Contains("ready:")) { }
-		return port;
 	}
 
 	class Ender : IDisposable
@@ -196,7 +177,7 @@ public class ClientTests : IDisposable
 	[Fact]
 	public void SilentRecoveryDoesNotAsk()
 	{
-		new ConnectionInfo { Server = "127.0.0.1:" + FreePort(), LoginName = "u" }.SaveToRegistry(name);
+		new ConnectionInfo { Server = "127.0.0.1:" + BackEnd.Tests.MsgSvcFixture.FreePort(), LoginName = "u" }.SaveToRegistry(name);
 		bool asked = false;
 		When<ServerSelectForm>(f => { asked = true; f.DialogResult = DialogResult.Cancel; });
 		CloseErrorDialog();
@@ -214,7 +195,7 @@ public class ClientTests : IDisposable
 		string temp = Path.Combine(Path.GetTempPath(), "EPO");
 		Directory.CreateDirectory(Path.Combine(temp, "x"));
 		CloseErrorDialog();
-		Assert.Equal(ReturnCodes.ReturnCodeError, new ClientApplication().Run(new[] { "-CI", name, "127.0.0.1:" + FreePort() }));
+		Assert.Equal(ReturnCodes.ReturnCodeError, new ClientApplication().Run(new[] { "-CI", name, "127.0.0.1:" + BackEnd.Tests.MsgSvcFixture.FreePort() }));
 		Assert.Equal("Unable to connect to the EPO server.", errorShown);
 		Assert.False(ConnectionInfo.ReadFromRegistry(name).AutoConnect);
 		Assert.False(Directory.Exists(temp));
@@ -441,7 +422,7 @@ public class ClientTests : IDisposable
 	{
 		using (var x = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
 		{
-			if (!x.WaitForExit(30000)) { x.Kill(); Assert.True(false, "xdotool " + args + " timed out"); }
+			if (!x.WaitForExit(30000)) { x.Kill(); Assert.Fail("xdotool " + args + " timed out"); }
 			return x.ExitCode;
 		}
 	}

@@ -50,7 +50,8 @@ namespace BackEnd.Tests
 		}
 	}
 
-	public class MsgSvcBinaryTests : IClassFixture<MsgSvcFixture>
+	[Collection ("MsgSvc")]
+	public class MsgSvcBinaryTests
 	{
 		private readonly MsgSvcFixture svc;
 		private static int extPort;
@@ -89,12 +90,7 @@ namespace BackEnd.Tests
 		private int ExtensionPort (IPRange[] allow, bool answered)
 		{
 			if (extPort == 0)
-			{
-				System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
-				l.Start ();
-				extPort = ((IPEndPoint) l.LocalEndpoint).Port;
-				l.Stop ();
-			}
+				extPort = MsgSvcFixture.FreePort ();
 			MessageServiceSettings s = new MessageServiceSettings ();
 			s.ExtensionListener.Enabled = true;
 			s.ExtensionListener.PortNumber = extPort;
@@ -354,10 +350,7 @@ namespace BackEnd.Tests
 				t.GetStream ().WriteByte (0);
 				Assert.Equal (-1, t.GetStream ().ReadByte ());
 			}
-			System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
-			l.Start ();
-			l.Stop ();
-			Assert.Throws<SocketException> (() => ClientProviders.ConnectTo ("127.0.0.1:" + ((IPEndPoint) l.LocalEndpoint).Port, null));
+			Assert.Throws<SocketException> (() => ClientProviders.ConnectTo ("127.0.0.1:" + MsgSvcFixture.FreePort (), null));
 			Assert.Throws<IOException> (() => new MessageManager ("127.0.0.1:" + svc.Port, null).GetInfo ());
 			Assert.Throws<IOException> (() => new MessageManager ("127.0.0.1:" + svc.EncryptedPort, new byte[0]).GetInfo ());
 		}

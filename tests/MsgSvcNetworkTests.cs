@@ -28,18 +28,9 @@ namespace BackEnd.Tests
 	{
 		public readonly string Root = Path.Combine (Path.GetTempPath (), "msgsvc-net-" + Guid.NewGuid ().ToString ("N"));
 		public readonly string Device;
-		public readonly int TextPort = FreePort (), BinPort = FreePort ();
+		public readonly int TextPort = MsgSvcFixture.FreePort (), BinPort = MsgSvcFixture.FreePort ();
 		private readonly StringBuilder output = new StringBuilder ();
 		private Process process;
-
-		public static int FreePort ()
-		{
-			System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
-			l.Start ();
-			int port = ((IPEndPoint) l.LocalEndpoint).Port;
-			l.Stop ();
-			return port;
-		}
 
 		/// <summary>udpPort 0 = no discovery; else AutoDiscover on that port through the loopback broadcast.</summary>
 		public ChildService (string device, int udpPort, bool start = true)
@@ -52,14 +43,7 @@ namespace BackEnd.Tests
 			File.Copy (Path.Combine (bin, "RalviVio.exe"), Path.Combine (Root, "RalviVio.exe"));
 			File.WriteAllText (Path.Combine (Root, "RalviVio.exe.config"), "<configuration><appSettings><add key=\"DeviceName\" value=\"" + device + "\"/><add key=\"LogLevel\" value=\"Info\"/></appSettings></configuration>");
 			global::RalviVio.RalviVio s = new global::RalviVio.RalviVio ();
-			ListenOn text = new ListenOn ();
-			text.IPAddress = IPAddress.Loopback;
-			text.Port = TextPort;
-			text.EncryptionKey = "none";
-			ListenOn binary = new ListenOn ();
-			binary.IPAddress = IPAddress.Loopback;
-			binary.Port = BinPort;
-			s.ListenOn = new ListenOn[] { text, binary };
+			s.ListenOn = new ListenOn[] { MsgSvcFixture.Listener (TextPort, "none"), MsgSvcFixture.Listener (BinPort, null) };
 			s.AutoDiscover = udpPort != 0;
 			s.DiscoverOn[0].Port = s.DiscoverableOn[0].Port = udpPort;
 			s.DiscoverOn[0].MulticastAddress = s.DiscoverableOn[0].MulticastAddress = IPAddress.Parse ("127.255.255.255");
@@ -294,7 +278,7 @@ namespace BackEnd.Tests
 		[Fact]
 		public void AutoDiscoverFindsTheOtherServiceAsADestination ()
 		{
-			int udp = ChildService.FreePort ();
+			int udp = MsgSvcFixture.FreePort ();
 			using (ChildService a = new ChildService ("DiscA", udp))
 			using (ChildService b = new ChildService ("DiscB", udp))
 			{

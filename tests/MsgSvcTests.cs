@@ -38,28 +38,35 @@ namespace BackEnd.Tests
 			e.Route.PostBox = "Test/Echoed";
 			rs.Entries = new ResolveSettingsEntry[] { e };
 			SettingsManager.UpdateSettings (SettingsManager.Get ("Resolve"), rs, false);
+			Port = FreePort ();
+			do EncryptedPort = FreePort (); while (EncryptedPort == Port);
+			Start ();
+		}
+
+		/// <summary>A listener on 127.0.0.1:port with that key (null: the default key).</summary>
+		public static ListenOn Listener (int port, string key)
+		{
+			ListenOn l = new ListenOn ();
+			l.IPAddress = IPAddress.Loopback;
+			l.Port = port;
+			if (key != null)
+				l.EncryptionKey = key;
+			return l;
+		}
+
+		public static int FreePort ()
+		{
 			System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
 			l.Start ();
-			Port = ((IPEndPoint) l.LocalEndpoint).Port;
-			System.Net.Sockets.TcpListener l2 = new System.Net.Sockets.TcpListener (IPAddress.Loopback, 0);
-			l2.Start ();
-			EncryptedPort = ((IPEndPoint) l2.LocalEndpoint).Port;
+			int port = ((IPEndPoint) l.LocalEndpoint).Port;
 			l.Stop ();
-			l2.Stop ();
-			Start ();
+			return port;
 		}
 
 		public void Start ()
 		{
 			Service = new global::RalviVio.RalviVio ();
-			ListenOn lo = new ListenOn ();
-			lo.IPAddress = IPAddress.Loopback;
-			lo.Port = Port;
-			lo.EncryptionKey = "none";
-			ListenOn encrypted = new ListenOn ();
-			encrypted.IPAddress = IPAddress.Loopback;
-			encrypted.Port = EncryptedPort;
-			Service.ListenOn = new ListenOn[] { lo, encrypted };
+			Service.ListenOn = new ListenOn[] { Listener (Port, "none"), Listener (EncryptedPort, null) };
 			Service.UpdateLocalConnectionString = "127.0.0.1:" + Port;
 			File.Delete (Service.SettingsFileName);
 			thread = new Thread (() => Service.Start (new string[] { "-service" }));
@@ -98,6 +105,12 @@ namespace BackEnd.Tests
 			{
 			}
 		}
+	}
+
+	/// <summary>The one service that the text and binary protocol tests share.</summary>
+	[CollectionDefinition ("MsgSvc")]
+	public class MsgSvcCollection : ICollectionFixture<MsgSvcFixture>
+	{
 	}
 
 	/// <summary>The text protocol from the client side: '!' then UTF-8 through SimpleEncryptStream.</summary>
@@ -196,7 +209,8 @@ namespace BackEnd.Tests
 		}
 	}
 
-	public class MsgSvcTests : IClassFixture<MsgSvcFixture>
+	[Collection ("MsgSvc")]
+	public class MsgSvcTests
 	{
 		private readonly MsgSvcFixture svc;
 

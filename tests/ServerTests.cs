@@ -29,8 +29,6 @@ public class ServerTests
 	[Serializable] public class FailAction : EPOAction { public override object Execute() { throw new InvalidOperationException("boom"); } }
 	[Serializable] public class SlowAction : EPOAction { public override object Execute() { Thread.Sleep(1000); return "done"; } }
 
-	static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
-
 	static readonly string[] Accounts = { "alice;secret;User" };
 
 	// Login through RemoteEPOServerSvc in this process, as if called by a client at `from` (null: no remote call).
@@ -49,46 +47,29 @@ public class ServerTests
 	[Fact]
 	public void ServerProcessAnswersRemoteClient()
 	{
-		string dir = Path.Combine(Path.GetTempPath(), "eposrv-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(dir);
-		string bin = AppDomain.CurrentDomain.BaseDirectory;
-		foreach (var f in Directory.GetFiles(bin, "*.dll"))
-			File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-		File.Copy(Path.Combine(bin, "EPOServerSvc.exe"), Path.Combine(dir, "EPOServerSvc.exe"));
-		int port = FreePort();
-		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.exe.config"), File.ReadAllText(Path.Combine(bin, "EPOServerSvc.exe.config"))
-			.Replace("\"8737\"", "\"" + port + "\"").Replace("\"0.0.0.0\"", "\"127.0.0.1\""));
-		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.settings.xml"), "<settings><Roles><item>User=1</item></Roles><Accounts><item>alice;secret;User</item></Accounts></settings>");
-		var psi = new ProcessStartInfo("mono", "EPOServerSvc.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
-		using (var p = Process.Start(psi))
+		using (var server = new ServerProcess())
 		{
-			try
-			{
-				string line;
-				while ((line = p.StandardOutput.ReadLine()) != null && !line.Contains("ready:")) { }
-				Assert.Contains("ready: tcp://127.0.0.1:" + port + "/EPOServerSvc", line);
-				var env = new RemotingEnvironment(new Uri("tcp://127.0.0.1:" + port + "/"), false);
-				env.Start();
-				var s = (IEPOServer)Configuration.Remoting.CreateObject(env, "EPOServerSvc");
-				Assert.True(Math.Abs((s.ServerTime - DateTime.Now).TotalMinutes) < 1);
-				Assert.Equal(new Version(12, 5, 2, 1), s.VersionNumber);
-				Assert.Equal("1-g6e7ac96a4", s.VersionRevision);
-				Assert.Null(s.VersionAdditionalInformation);
-				Assert.Equal(EPOApp.DeviceName, s.ServerName);
-				Assert.Equal(EPOApp.DeviceName, s.GetServerPrincipal().Identity.Name);
-				Assert.Equal("User", Assert.Single(s.InstalledRoles).Name);
-				Assert.Equal(5, s.Execute(new AddAction { A = 2, B = 3 }));
-				Assert.Equal("boom", Assert.Throws<InvalidOperationException>(() => s.Execute(new FailAction())).Message);
-				var li = s.ExecuteLong(new SlowAction());
-				Assert.False(li.IsCompleted);
-				Assert.Equal("done", li.Result);
-				Assert.True(li.IsCompleted);
-				var refused = Assert.Throws<ApplicationException>(() => s.Login(new UserPasswordHolder("alice", "secret", EPOLoginFlags.None), 9999));
-				Assert.Equal(Localize.User_InsufficientEPoints, refused.Message);
-				Assert.Throws<SecurityException>(() => s.Login(new UserPasswordHolder("alice", "wrong", EPOLoginFlags.None)));
-				env.Stop();
-			}
-			finally { p.Kill(); p.WaitForExit(); Directory.Delete(dir, true); }
+			Assert.Contains("ready: tcp://127.0.0.1:" + server.Port + "/EPOServerSvc", server.ReadyLine);
+			var env = new RemotingEnvironment(new Uri("tcp://127.0.0.1:" + server.Port + "/"), false);
+			env.Start();
+			var s = (IEPOServer)Configuration.Remoting.CreateObject(env, "EPOServerSvc");
+			Assert.True(Math.Abs((s.ServerTime - DateTime.Now).TotalMinutes) < 1);
+			Assert.Equal(new Version(12, 5, 2, 1), s.VersionNumber);
+			Assert.Equal("1-g6e7ac96a4", s.VersionRevision);
+			Assert.Null(s.VersionAdditionalInformation);
+			Assert.Equal(EPOApp.DeviceName, s.ServerName);
+			Assert.Equal(EPOApp.DeviceName, s.GetServerPrincipal().Identity.Name);
+			Assert.Equal("User", Assert.Single(s.InstalledRoles).Name);
+			Assert.Equal(5, s.Execute(new AddAction { A = 2, B = 3 }));
+			Assert.Equal("boom", Assert.Throws<InvalidOperationException>(() => s.Execute(new FailAction())).Message);
+			var li = s.ExecuteLong(new SlowAction());
+			Assert.False(li.IsCompleted);
+			Assert.Equal("done", li.Result);
+			Assert.True(li.IsCompleted);
+			var refused = Assert.Throws<ApplicationException>(() => s.Login(new UserPasswordHolder("alice", "secret", EPOLoginFlags.None), 9999));
+			Assert.Equal(Localize.User_InsufficientEPoints, refused.Message);
+			Assert.Throws<SecurityException>(() => s.Login(new UserPasswordHolder("alice", "wrong", EPOLoginFlags.None)));
+			env.Stop();
 		}
 	}
 
@@ -274,4 +255,30 @@ public class ServerTests
 		}
 		finally { RemotingServices.Disconnect(probe); server.Stop(); RemotingEnvironment.ClosedAfter = old; }
 	}
+}
+
+// `mono EPOServerSvc.exe` run from a copy of the test's bin folder, on 127.0.0.1 at a free port, with the one account
+// alice/secret in the role User; it is ready once constructed. Dispose ends it and removes the copy.
+sealed class ServerProcess : IDisposable
+{
+	readonly string dir = Path.Combine(Path.GetTempPath(), "eposrv-" + Guid.NewGuid().ToString("N"));
+	readonly Process p;
+	public readonly int Port = BackEnd.Tests.MsgSvcFixture.FreePort();
+	public readonly string ReadyLine;
+
+	public ServerProcess()
+	{
+		Directory.CreateDirectory(dir);
+		string bin = AppDomain.CurrentDomain.BaseDirectory;
+		foreach (var f in Directory.GetFiles(bin, "*.dll"))
+			File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+		File.Copy(Path.Combine(bin, "EPOServerSvc.exe"), Path.Combine(dir, "EPOServerSvc.exe"));
+		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.exe.config"), File.ReadAllText(Path.Combine(bin, "EPOServerSvc.exe.config"))
+			.Replace("\"8737\"", "\"" + Port + "\"").Replace("\"0.0.0.0\"", "\"127.0.0.1\""));
+		File.WriteAllText(Path.Combine(dir, "EPOServerSvc.settings.xml"), "<settings><Roles><item>User=1</item></Roles><Accounts><item>alice;secret;User</item></Accounts></settings>");
+		p = Process.Start(new ProcessStartInfo("mono", "EPOServerSvc.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
+		while ((ReadyLine = p.StandardOutput.ReadLine()) != null && !ReadyLine.Contains("ready:")) { }
+	}
+
+	public void Dispose() { if (!p.HasExited) p.Kill(); p.WaitForExit(); p.Dispose(); Directory.Delete(dir, true); }
 }
