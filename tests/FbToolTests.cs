@@ -20,7 +20,7 @@ public class FbToolTests
 
 	string Script(string text) { var f = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".sql"); File.WriteAllText(f, text); return f; }
 	string Db => Path.Combine(dir, "test.fdb");
-	const string Rows = "CREATE TABLE T (A INTEGER, B VARCHAR(10))\nGO\nINSERT INTO T VALUES (1, 'one');\nINSERT INTO T VALUES (2, NULL)\nGO\nSELECT A, B FROM T\n";
+	const string Rows = "CREATE TABLE T (A INTEGER, B VARCHAR(10))\nGO\nINSERT INTO T VALUES (1, 'one')\nGO\nINSERT INTO T VALUES (2, NULL)\nGO\nSELECT A, B FROM T\n";
 
 	[Fact]
 	public void CreateRunsScriptAndPrintsRows()
@@ -47,10 +47,10 @@ public class FbToolTests
 	public void ExecuteRunsGoBatches()
 	{
 		Run(out _, "create", cs, "batch");
-		Assert.Equal(0, Run(out var o, "execute", cs, Script(Rows + "GO\nSELECT COUNT(*) FROM T WHERE B IS NULL")));
+		Assert.Equal(0, Run(out var o, "execute", cs, Script(Rows + "GO\nCREATE PROCEDURE ADD2 (X INTEGER)\nAS\nBEGIN\n  INSERT INTO T VALUES (:X, NULL);\n  INSERT INTO T VALUES (:X + 1, NULL);\nEND\nGO\nEXECUTE PROCEDURE ADD2(40)\nGO\nSELECT SUM(A) FROM T WHERE B IS NULL")));
 		Assert.Contains("Executing sql-file", o);
 		Assert.Contains("Returned 2 rows", o);
-		Assert.Contains("\t1" + Environment.NewLine + "Returned 1 rows", o);
+		Assert.Contains("\t83" + Environment.NewLine + "Returned 1 rows", o);
 	}
 
 	[Fact]
@@ -97,6 +97,8 @@ public class FbToolTests
 		Assert.Equal(1, Run(out var o, "copy", cs));
 		Assert.StartsWith("Usage: FirebirdDatabaseCreator create|overwrite", o);
 		Assert.Equal(1, Run(out o, "create", cs, Script(Rows), "typo"));
+		Assert.StartsWith("Usage:", o);
+		Assert.Equal(1, Run(out o, "execute2", cs, Script(Rows), "batch"));
 		Assert.StartsWith("Usage:", o);
 		Assert.False(File.Exists(Db));
 	}

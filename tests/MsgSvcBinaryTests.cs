@@ -175,6 +175,10 @@ namespace BackEnd.Tests
 		[Fact]
 		public void StoreWatchListExtractFlushOnClearAndEncryptedListeners ()
 		{
+			using (MessageManager m = Clear ())
+				for (int i = 1; i <= 5; i++)
+					m.Store (Msg ("Bin/Order", "m" + i), "Bin/Order");
+			DateTime onDisk = DateTime.UtcNow.AddSeconds (5);
 			foreach (MessageManager m in new MessageManager[] { Clear (), new MessageManager ("127.0.0.1:" + svc.EncryptedPort, null) })
 			{
 				using (m)
@@ -192,6 +196,10 @@ namespace BackEnd.Tests
 				}
 				Assert.False (m.IsConnected ());
 			}
+			Thread.Sleep (onDisk > DateTime.UtcNow ? onDisk - DateTime.UtcNow : TimeSpan.Zero);
+			using (MessageManager m = Clear ())
+				for (int i = 1; i <= 5; i++)
+					Assert.Contains (">m" + i + "</data>", m.ExtractMessage ("Bin/Order").MessageAsString);
 		}
 
 		[Fact]

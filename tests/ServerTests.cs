@@ -107,6 +107,8 @@ public class ServerTests
 			EPOLoginFlags.OSAdministrator | EPOLoginFlags.UseIntegratedSecurity, "127.0.0.1", out var error);
 		Assert.Equal(EPOLoginFlags.OSAdministrator | EPOLoginFlags.UseIntegratedSecurity | EPOLoginFlags.ClientIsLocal | EPOLoginFlags.ClaimAdmin, flags);
 		Assert.Equal(Localize.User_InsufficientEPoints, error.Message);
+		Login(new SettingsSecurityProvider(new string[0], new[] { "User" }), "x", EPOLoginFlags.ClaimAdmin, "127.0.0.1", out error);
+		Assert.Equal("Unknown user or wrong password", Assert.IsType<SecurityException>(error).Message);
 	}
 
 	[Fact]
@@ -115,6 +117,9 @@ public class ServerTests
 		var flags = Login(new SettingsSecurityProvider(Accounts, new string[0]), "secret", EPOLoginFlags.ClientIsLocal, "192.0.2.7", out var error);
 		Assert.Equal(EPOLoginFlags.None, flags);
 		Assert.Equal(Localize.User_InsufficientEPoints, error.Message);
+		Login(new SettingsSecurityProvider(new string[0], new[] { "User" }), null,
+			EPOLoginFlags.ClaimAdmin | EPOLoginFlags.OSAdministrator | EPOLoginFlags.UseIntegratedSecurity, "192.0.2.7", out error);
+		Assert.IsType<SecurityException>(error);
 	}
 
 	class Watcher : MarshalByRefObject, IEPODatabaseWatcher

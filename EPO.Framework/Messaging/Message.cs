@@ -9,14 +9,14 @@ namespace EPO.Framework.Messaging
 {
 	/// <summary>
 	/// A message. Its XML:
-	/// &lt;message [priority="Interactive|Alarm|High|Low"] [expiretimeout="seconds"]&gt;
+	/// &lt;message [priority="Interactive|Alarm|High|Low"] [expiretimeout="seconds"] [created="UTC, round-trip format"]&gt;
 	///   &lt;to postbox="Box/Name"&gt;device*&lt;/to&gt;
 	///   &lt;data content-type="type"&gt;...&lt;/data&gt;
 	///   &lt;from [postbox=".."]&gt;device*&lt;/from&gt;
 	/// &lt;/message&gt;
 	/// Devices (transits) are &lt;device protocol="resolve|tcpip|halt|split" [senton=".."]&gt;...&lt;/device&gt; (see Transit).
-	/// Other child elements are kept as they are. The creation time is not in the XML: it is the time the
-	/// message object was made (post box files keep it beside the XML).
+	/// Other child elements are kept as they are. Without a created attribute the creation time is the time the
+	/// message object was made (post box files keep it beside the XML too).
 	/// </summary>
 	public class Message
 	{
@@ -52,6 +52,8 @@ namespace EPO.Framework.Messaging
 				Priority = (PriorityLevel) Enum.Parse (typeof (PriorityLevel), root.GetAttribute ("priority"), true);
 			if (root.HasAttribute ("expiretimeout"))
 				ExpireTimeout = TimeSpan.FromSeconds (double.Parse (root.GetAttribute ("expiretimeout"), CultureInfo.InvariantCulture));
+			if (root.HasAttribute ("created"))
+				LocalTimeCreatedUtc = DateTime.Parse (root.GetAttribute ("created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 			foreach (XmlNode n in root.ChildNodes)
 			{
 				XmlElement e = n as XmlElement;
@@ -146,6 +148,7 @@ namespace EPO.Framework.Messaging
 						w.WriteAttributeString ("priority", Priority.ToString ());
 					if (ExpireTimeout != TimeSpan.Zero)
 						w.WriteAttributeString ("expiretimeout", ExpireTimeout.TotalSeconds.ToString (CultureInfo.InvariantCulture));
+					w.WriteAttributeString ("created", DateTime.SpecifyKind (LocalTimeCreatedUtc, DateTimeKind.Utc).ToString ("o", CultureInfo.InvariantCulture));
 					to.Write (w, "to");
 					if (dataXml != null)
 						w.WriteRaw (dataXml);

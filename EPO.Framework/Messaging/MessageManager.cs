@@ -122,8 +122,9 @@ namespace EPO.Framework.Messaging
 
 		private static BinaryPackageWriter WithMessage (BinaryPackageWriter w, Message message)
 		{
+			string xml = message.MessageAsString;
 			w.AddLong (DateTime.UtcNow.Ticks);
-			w.AddString (message.MessageAsString);
+			w.AddString (xml);
 			return w;
 		}
 

@@ -71,7 +71,7 @@ namespace FirebirdDatabaseTool
                 using (StreamReader sr = new StreamReader(fileName))
                 {
                     foreach (var statement in SplitScript(sr))
-                    { var s = new FbScript(statement); s.Parse(); fbe.AppendSqlStatements(s); }
+                    { var s = new FbScript("SET TERM ^GO^ ;" + statement); s.Parse(); fbe.AppendSqlStatements(s); }
                 }
                 fbe.CommandExecuting += fbe_CommandExecuting;
                 fbe.CommandExecuted += fbe_CommandExecuted;
@@ -182,7 +182,7 @@ namespace FirebirdDatabaseTool
 						}
 						break;
 					case "EXECUTE2":
-						if (n == 3)
+						if (args.Length == 3)
 						{
 							Console.WriteLine("Executing sql-file {0}", args[2]);
 							DoExecuteSql2(connString, args[2]);
