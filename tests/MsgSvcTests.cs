@@ -38,6 +38,8 @@ namespace BackEnd.Tests
 			e.Route.PostBox = "Test/Echoed";
 			rs.Entries = new ResolveSettingsEntry[] { e };
 			SettingsManager.UpdateSettings (SettingsManager.Get ("Resolve"), rs, false);
+			// Stored before the start: a service without them saves its defaults 5 s later, over the tests' own.
+			SettingsManager.UpdateSettings (SettingsManager.Get ("RalviVio"), new MessageServiceSettings (), false);
 			Port = FreePort ();
 			do EncryptedPort = FreePort (); while (EncryptedPort == Port);
 			Start ();
