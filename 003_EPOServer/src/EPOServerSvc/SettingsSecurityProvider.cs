@@ -13,7 +13,8 @@ namespace EPOServerSvc
 	/// Checks logins against the accounts of the server's settings (EPOServerSvc.Accounts), one string each:
 	/// "&lt;login name&gt;;&lt;password&gt;;&lt;role&gt;,&lt;role&gt;..." (no ';' in the name or the password).
 	/// The accounts get the user ids 1, 2, ... in their order. Without any account only a claimed
-	/// administrator (EPOLoginFlags.ClaimAdmin) who is a local, integrated-security OS administrator logs in, as user id 0 in all the given admin roles.
+	/// administrator (EPOLoginFlags.ClaimAdmin) who is a local, integrated-security OS administrator logs in,
+	/// as user id 0 in all the given admin roles.
 	/// </summary>
 	public class SettingsSecurityProvider : ISecurityProvider
 	{
@@ -49,8 +50,8 @@ namespace EPOServerSvc
 		public IPrincipal Login(UserPasswordHolder login, LoginOptions options, out string loginWarning)
 		{
 			loginWarning = null;
-			const EPOLoginFlags localAdmin = EPOLoginFlags.ClaimAdmin | EPOLoginFlags.OSAdministrator | EPOLoginFlags.UseIntegratedSecurity | EPOLoginFlags.ClientIsLocal;
-			if (accounts.Count == 0 && (login.LoginFlags & localAdmin) == localAdmin)
+			if (accounts.Count == 0 && (login.LoginFlags & EPOLoginFlags.ClaimAdmin) != 0
+				&& login.OSAdministrator && login.UseIntegratedSecurity && login.ClientIsLocal)
 			{
 				return new EPOPrincipal(new EPOIdentity(login.UserName, 0), adminRoles);
 			}
