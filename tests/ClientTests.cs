@@ -31,6 +31,15 @@ public class ClientTestDatabase : IEPODatabaseProvider
 	public void RegisterWatcher(IEPODatabaseWatcher watcher) { }
 	public void UnRegisterWatcher(IEPODatabaseWatcher watcher) { }
 }
+// Mono's WinForms is not safe with two UI threads: the client's splash thread drawing while a test's dialogs do
+// crashed the test run now and then. The in-process starts get this splash, which shows nothing.
+public class ClientTestSplash : ISplashProgress
+{
+	public string Text { get; set; }
+	public void AddModuleInfo(ModuleInfo moduleInfo) { }
+	public void HideSplashNow() { }
+	public void HideSplashFade() { }
+}
 
 public class ClientTests : IDisposable
 {
@@ -41,7 +50,11 @@ public class ClientTests : IDisposable
 	// The watchdog ends the process 10 s after a run: keep it from ending the test run
 	static ClientTests() { SetStatic("watchDogThreadStarted", true); }
 
-	public ClientTests() { SetStatic("shuttingDown", false); SetStatic("connectionClosed", false); }
+	public ClientTests()
+	{
+		SetStatic("shuttingDown", false); SetStatic("connectionClosed", false);
+		cleanup.Add(new PluginDisposer(EPOApp.RegisterPlugin(new ClientTestSplash())));
+	}
 
 	public void Dispose()
 	{
