@@ -319,6 +319,9 @@ namespace BrareTia
 					Environment.NewLine +
                     str.Replace("\r","").Replace("\n",Environment.NewLine) +
 					Environment.NewLine;
+				if(ident!=null)
+					ident.Dispose();
+				Exception shownException = ex;
 				while(ex.InnerException!=null)
 				{
 					ex = ex.InnerException;
@@ -361,7 +364,7 @@ namespace BrareTia
 				else
 				{
 					if(buttons==ExceptionButtons.None)
-						if(ex is System.Security.SecurityException)
+						if(shownException is System.Security.SecurityException)
 							buttons=ExceptionButtons.OK;
 					else
 						buttons=ExceptionButtons.ExitApplication | ExceptionButtons.Ignore;

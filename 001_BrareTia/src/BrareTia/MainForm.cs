@@ -509,12 +509,14 @@ namespace BrareTia
 						mp = new Bitmap(	this.ClientRectangle.Width,
 											this.ClientRectangle.Height);
 
-						Graphics g = Graphics.FromImage( mp);
-						int	di		= (Width-ClientSize.Width)/2;
-						int	dt		= Height-ClientSize.Height-2*di;
+						using( Graphics g = Graphics.FromImage( mp))
+						{
+							int	di		= (Width-ClientSize.Width)/2;
+							int	dt		= Height-ClientSize.Height-2*di;
 
-						g.CopyFromScreen( this.Bounds.X+di, this.Bounds.Y+dt+di, 0, 0,
-							new Size( this.ClientRectangle.Width, this.ClientRectangle.Height));
+							g.CopyFromScreen( this.Bounds.X+di, this.Bounds.Y+dt+di, 0, 0,
+								new Size( this.ClientRectangle.Width, this.ClientRectangle.Height));
+						}
 
 						string[] tempFiles = System.IO.Directory.GetFiles( EPOApp.ApplicationRootPath, "temp-*-*-.bmp");
 

@@ -49,6 +49,7 @@ namespace BrareTia
 						finally
 						{
 							this.splashForm = null;
+							SilentSplashControl.splashForm = null;
 						}
 					}
 				}

@@ -29,8 +29,9 @@ namespace BrareTia
 				if ( files.Length == 1 )
 				{
 					using ( FileStream file = File.OpenRead( files[ 0 ] ) )
+					using ( Image image = Image.FromStream( file ) )
 					{
-						staticLoadingImage = (Bitmap)Bitmap.FromStream( file );
+						staticLoadingImage = new Bitmap( image );
 					}
 
 					fullPath = EPOApp.CombinePaths( EPOApp.ApplicationRootPath, files[ 0 ] );

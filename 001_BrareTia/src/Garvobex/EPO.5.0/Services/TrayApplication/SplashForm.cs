@@ -251,7 +251,9 @@ public class SplashForm : System.Windows.Forms.Form {
           }
           gBitmap.DrawImageUnscaled(BackgroundImage, 0, 0);
         }
-        Region = new Region(CalculateControlGraphicsPath(backColor, bitmap));
+        using (GraphicsPath path = CalculateControlGraphicsPath(backColor, bitmap)) {
+          Region = new Region(path);
+        }
       }
     } else {
       Region = null;
@@ -367,11 +369,16 @@ public class SplashForm : System.Windows.Forms.Form {
   }
   
   private void SetNextState(State nextState, int ms) {
-    waitNextState = nextState;
-    waitNextStateCountDown = ms / timer.Interval;
-    inWaitState = waitNextStateCountDown > 0;
-    if (!inWaitState) {
-      currentState = nextState;
+    lock (imageLock) {
+      if (currentState == State.Finished) {
+        return;
+      }
+      waitNextState = nextState;
+      waitNextStateCountDown = ms / timer.Interval;
+      inWaitState = waitNextStateCountDown > 0;
+      if (!inWaitState) {
+        currentState = nextState;
+      }
     }
   }
 
@@ -413,9 +420,13 @@ public class SplashForm : System.Windows.Forms.Form {
         if (--waitNextStateCountDown > 0) {
           return;
         }
-        waitNextStateCountDown = 0;
-        currentState = waitNextState;
-        inWaitState = false;
+        lock (imageLock) {
+          waitNextStateCountDown = 0;
+          if (inWaitState) {
+            currentState = waitNextState;
+          }
+          inWaitState = false;
+        }
       }
       switch (currentState) {
       case State.FadingIn:
@@ -537,12 +548,13 @@ public class SplashForm : System.Windows.Forms.Form {
           e.Graphics.FillRectangle(brushFillImageRect, progressRectangle);
         }
         if (progressText!=null && progressText!="") {
-          StringFormat sf = new StringFormat();
-          sf.LineAlignment = StringAlignment.Far;
-          sf.Alignment = StringAlignment.Near;
-          e.Graphics.Clip = new Region(progressRectangle);
-          sf.FormatFlags = StringFormatFlags.NoWrap;
-          e.Graphics.DrawString(progressText, this.Font, Brushes.White, progressRectangle, sf);
+          using (StringFormat sf = new StringFormat()) {
+            sf.LineAlignment = StringAlignment.Far;
+            sf.Alignment = StringAlignment.Near;
+            e.Graphics.SetClip(progressRectangle);
+            sf.FormatFlags = StringFormatFlags.NoWrap;
+            e.Graphics.DrawString(progressText, this.Font, Brushes.White, progressRectangle, sf);
+          }
         }
         lock (imageLock) {
           if (images.Length > 0) {
@@ -564,7 +576,7 @@ public class SplashForm : System.Windows.Forms.Form {
                 new float[] {0,0,0,0,1}
           };
             ColorMatrix colorMatrix = new ColorMatrix(colorMatrixElements);
-            e.Graphics.Clip = new Region(imageRectangle);
+            e.Graphics.SetClip(imageRectangle);
             for (int i = startIndex; i < images.Length; ++i) {
               // max out with the stateOpacity!
               double o = Math.Min(opacity[i], stateOpacity);
@@ -588,9 +600,10 @@ public class SplashForm : System.Windows.Forms.Form {
                 e.Graphics.DrawImage(images[i], rect);
               } else {
                 colorMatrix.Matrix33 = (float)o;
-                ImageAttributes imageAttribute = new ImageAttributes();
-                imageAttribute.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                e.Graphics.DrawImage(images[i], Rectangle.Round(rect), 0f, 0f, (float)rect.Width, (float)rect.Height, GraphicsUnit.Pixel, imageAttribute);
+                using (ImageAttributes imageAttribute = new ImageAttributes()) {
+                  imageAttribute.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
+                  e.Graphics.DrawImage(images[i], Rectangle.Round(rect), 0f, 0f, (float)rect.Width, (float)rect.Height, GraphicsUnit.Pixel, imageAttribute);
+                }
               }
               totalWidthDelta += rect.Width * 1.1f;
             }
