@@ -151,8 +151,13 @@ namespace BackEnd.Tests
 			return w.GetData ();
 		}
 
-		private class Watcher : IClientPostBoxWatcher, IExtensionCommandHandler, IClientSettingsManagersWatcher, IClientNetworkAvailabilityWatcher
+		private class Watcher : IClientPostBoxWatcher, IExtensionCommandHandler, IClientSettingsManagersWatcher, IClientNetworkAvailabilityWatcher, IHandleSettingsChange, IPostBoxMonitorMessageHandler
 		{
+			public readonly ManualResetEvent Updated = new ManualResetEvent (false);
+			public void SettingsUpdate (SettingsVersion v) { if (v.IsName ("BinLater")) Updated.Set (); }
+			public int Failed;
+			public void ReceivedMessage (PostBoxMonitor m, string box, Message msg) { Failed++; throw new InvalidOperationException ("fails"); }
+			public bool ShouldRetryMessageOnError (PostBoxMonitor m, string box, ref Message msg, out Message stored, ref bool wait, Exception ex) { stored = null; return false; }
 			public readonly ManualResetEvent NewKey = new ManualResetEvent (false);
 			public string Key;
 			public void WeHaveNewSettingsManagers (string key) { Key = key; NewKey.Set (); }
@@ -272,6 +277,43 @@ namespace BackEnd.Tests
 			Assert.Contains (local.ListPostBoxes (), r => r.Name == "Bin/Local" && r.Count == 2);
 			Assert.NotNull (local.ExtractMessage ("Bin/Local"));
 			Assert.Equal (EPOApp.DeviceName, local.GetInfo ().DeviceName);
+		}
+
+		[Fact]
+		public void SettingsChangeReachesHandlersWhileAnotherSettingsFileIsOpen ()
+		{
+			Watcher w = new Watcher ();
+			SettingsManager.UpdateSettings (SettingsManager.Get ("BinOpen"), "<settings />", false);
+			SettingsManager.AddSettingsChangeHandler (w);
+			try
+			{
+				using (new FileStream (Path.Combine (EPOApp.ExpandFileName ("Settings"), "BinOpen.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+				{
+					SettingsManager.UpdateSettings (SettingsManager.Get ("BinLater"), "<settings />", false);
+					Assert.True (w.Updated.WaitOne (5000));
+				}
+			}
+			finally
+			{
+				SettingsManager.RemoveSettingsChangeHandler (w);
+			}
+		}
+
+		[Fact]
+		public void PostBoxMonitorGoesOnWhenAFailedMessageCannotBeStored ()
+		{
+			Watcher w = new Watcher ();
+			PostBoxMonitor monitor = new PostBoxMonitor ();
+			monitor.Setup ("Bin/Monitored", "Bin/Monitored Errors", w);
+			using (IClient local = ClientProviders.ConnectTo (null, Configuration.DefaultEncryptionKey))
+				for (int i = 0; i < 2; i++)
+					local.Store (Msg ("Bin/Monitored", "m" + i), "Bin/Monitored");
+			monitor.Start ();
+			for (int i = 0; i < 40 && w.Failed < 2; i++)
+				Thread.Sleep (250);
+			monitor.AskToQuit ();
+			monitor.Join ();
+			Assert.Equal (2, w.Failed);
 		}
 
 		[Fact]
@@ -428,6 +470,11 @@ namespace BackEnd.Tests
 				}
 			}
 			Assert.Equal (3, count);
+			BinaryPackageWriter w = new BinaryPackageWriter ();
+			w.AddInt (7);
+			w.AddInt (-1);
+			int o = 0, n = 8;
+			Assert.Throws<IOException> (() => new Packet.ReadState ().Process (w.GetData (), ref o, ref n));
 		}
 	}
 }

@@ -48,6 +48,8 @@ namespace EPO.Framework.Messaging
 					catch (Exception ex)
 					{
 						EPOApp.LogE ("Unable to read post box {0}: {1}", postBox, ex.Message);
+						if (client != null)
+							client.Dispose ();
 						client = null;
 					}
 					if (m == null)
@@ -63,15 +65,22 @@ namespace EPO.Framework.Messaging
 					{
 						Message stored;
 						bool wait = false;
-						if (handler.ShouldRetryMessageOnError (this, postBox, ref m, out stored, ref wait, ex))
+						try
 						{
-							client.Store (m, postBox);
-							QuitWaitHandle.WaitOne (wait ? 5000 : 500, false);
+							if (handler.ShouldRetryMessageOnError (this, postBox, ref m, out stored, ref wait, ex))
+							{
+								client.Store (m, postBox);
+								QuitWaitHandle.WaitOne (wait ? 5000 : 500, false);
+							}
+							else
+							{
+								EPOApp.LogE ("Message from {0} failed, moved to {1}: {2}", postBox, errorPostBox, ex);
+								client.Store (stored ?? m, errorPostBox);
+							}
 						}
-						else
+						catch (Exception storeError)
 						{
-							EPOApp.LogE ("Message from {0} failed, moved to {1}: {2}", postBox, errorPostBox, ex);
-							client.Store (stored ?? m, errorPostBox);
+							EPOApp.LogE ("Failed message from {0} could not be stored, it is lost: {1}", postBox, storeError.Message);
 						}
 					}
 				}

@@ -148,7 +148,16 @@ namespace EPO.Framework.Settings
 					pending.Clear ();
 					foreach (string name in new List<string> (versions.Keys))
 					{
-						string xml = ReadFile (name);
+						string xml;
+						try
+						{
+							xml = ReadFile (name);
+						}
+						catch (Exception ex)
+						{
+							EPOApp.LogE ("Settings file of {0} not read: {1}", name, ex.Message);
+							continue;
+						}
 						if (xml != versions[name].SettingsAsString)
 						{
 							SettingsVersion v = new SettingsVersion (name, xml);

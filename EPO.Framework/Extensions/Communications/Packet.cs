@@ -68,6 +68,8 @@ namespace EPO.Framework.Extensions.Communications
 				BinaryPackageReader r = new BinaryPackageReader (all);
 				int command = r.GetInt ();
 				int size = r.GetInt ();
+				if (size < 0 || size > int.MaxValue - 8)
+					throw new IOException ("Invalid packet length " + size);
 				if (all.Length < 8 + size)
 					return null;
 				byte[] payload = new byte[size];
