@@ -470,6 +470,8 @@ namespace BackEnd.Tests
 			Assert.Equal (e.Route, back.Entries[0].Route);
 			string[] s = (string[]) XmlBuilder.BuildFromXmlString (null, XmlExporter.ExportToXmlString ("x", new string[] { "a", null }));
 			Assert.Equal (new string[] { "a", null }, s);
+			Assert.Equal (1.0 / 3, XmlBuilder.BuildFromXmlString (null, XmlExporter.ExportToXmlString ("x", 1.0 / 3)));
+			Assert.Equal (1f / 3, XmlBuilder.BuildFromXmlString (null, XmlExporter.ExportToXmlString ("x", 1f / 3)));
 		}
 	}
 }

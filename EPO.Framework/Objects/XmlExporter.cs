@@ -163,6 +163,8 @@ namespace EPO.Framework.Objects
 				text = ((DateTime) value).ToString ("o", CultureInfo.InvariantCulture);
 			else if (type.IsEnum)
 				text = value.ToString ();
+			else if (value is double || value is float)
+				text = ((IFormattable) value).ToString (value is double ? "G17" : "G9", CultureInfo.InvariantCulture);
 			else if (type.IsPrimitive || value is decimal)
 				text = Convert.ToString (value, CultureInfo.InvariantCulture);
 			else if (type.IsArray || HasFields (type))
