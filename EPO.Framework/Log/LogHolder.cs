@@ -43,8 +43,8 @@ namespace EPO.Framework.Log
 			{
 				LogLevel l = LogLevel.Info;
 				string s = ConfigurationManager.AppSettings["LogLevel"];
-				if (!string.IsNullOrEmpty (s))
-					Enum.TryParse (s, true, out l);
+				if (!string.IsNullOrEmpty (s) && !Enum.TryParse (s, true, out l))
+					l = LogLevel.Info;
 				maxLevel = l;
 			}
 			if (level > maxLevel.Value)

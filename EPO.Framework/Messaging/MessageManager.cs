@@ -333,8 +333,7 @@ namespace EPO.Framework.Messaging
 
 		private void ConnectionClosed (Exception reason)
 		{
-			foreach (IClientNetworkAvailabilityWatcher w in Copy (availabilityWatchers))
-				ThreadPool.QueueUserWorkItem (delegate { w.Shutdown (reason); });
+			IClientNetworkAvailabilityWatcher[] shut = Copy (availabilityWatchers);
 			lock (postBoxWatchers)
 				postBoxWatchers.Clear ();
 			lock (settingsWatchers)
@@ -346,6 +345,8 @@ namespace EPO.Framework.Messaging
 				extensionMasks.Clear ();
 				extensionHandlers.Clear ();
 			}
+			foreach (IClientNetworkAvailabilityWatcher w in shut)
+				ThreadPool.QueueUserWorkItem (delegate { w.Shutdown (reason); });
 		}
 
 		/// <summary>Requests from the service: 0x0A box, 0x0C key, 0x0D availability, 0x82 extension command, 0xFE idle close.</summary>
