@@ -318,6 +318,27 @@ namespace BackEnd.Tests
 				Assert.Null (c.Extract ("Quota/Box"));
 			}
 		}
+
+		[Fact]
+		public void ResolveManagerDisposeStopsGlobalAndDiscoveredResolves ()
+		{
+			PostBoxManager pbm = (PostBoxManager) typeof (global::RalviVio.RalviVio).GetField ("pbm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue (svc.Service);
+			NetworkSettings net = new NetworkSettings ();
+			DeviceEntry me = net.FindDevice (EPOApp.DeviceName, true);
+			me.FullDnsName = "x";
+			me.GlobalResolves = new GlobalResolveEntry[] { new GlobalResolveEntry ("Global", "Global/In") };
+			SettingsManager.UpdateSettings (SettingsManager.Get (NetworkSettingsManager.NetworkSettingsName), net, false);
+			// the service's own resolve manager has taken the change, so it reaches the new one only through its constructor
+			Assert.True (ChildService.WaitUntil (() => pbm.GetAllPostBoxes ().Cast<PostBox> ().Any (b => b.Name == PostBoxName.ResolvePostBox ("Global")), 10));
+			ResolveManager rm = new ResolveManager (pbm);
+			MessageRoute route = new MessageRoute ();
+			route.Add (new ResolveTransit ("Other"));
+			rm.SetAutoDiscoveredSettingsManagers (route);
+			System.Collections.Hashtable handlers = (System.Collections.Hashtable) typeof (ResolveManager).GetField ("installedResolveHandlersByLowerName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue (rm);
+			Assert.True (handlers.Contains ("global") && handlers.Contains ("settingsmanager"));
+			rm.Dispose ();
+			Assert.Empty (handlers);
+		}
 	}
 
 	public class MsgSvcNetworkRuleTests

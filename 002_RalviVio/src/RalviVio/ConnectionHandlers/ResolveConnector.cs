@@ -899,7 +899,7 @@ namespace RalviVio.ConnectionHandlers
 												{
 													clientConnected = client.IsConnected();
 												}
-												catch (NotImplementedException)
+												catch (NotSupportedException)
 												{
 													client.ListPostBoxes();
 													clientConnected = true;
@@ -1041,6 +1041,7 @@ namespace RalviVio.ConnectionHandlers
 										// Repeat run asap!
 										repeatRun = true;
 										waitTimeOut = 0;
+										break;
 									}
 									PostBox pb;
 									Message message = ReadNext(out pb);

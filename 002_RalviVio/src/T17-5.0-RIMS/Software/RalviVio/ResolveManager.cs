@@ -87,7 +87,7 @@ namespace RalviVio
         }
 
         // now the networksettings turned into allowed resolve entries...
-        NetworkSettings networkSettings = SettingsManager.Get(NetworkSettingsManager.NetworkSettingsName).GetSettings(null) as NetworkSettings;
+        NetworkSettings networkSettings = settingsVersion == null ? null : SettingsManager.Get(NetworkSettingsManager.NetworkSettingsName).GetSettings(null) as NetworkSettings;
         if (networkSettings != null)
         {
           Hashtable lowerToGlobalResolveArrayList = new Hashtable();              // adapated from the network settings... using lists so we can have multiple options per entry
@@ -301,6 +301,7 @@ namespace RalviVio
     public void Dispose()
     {
       SettingsManager.RemoveSettingsChangeHandler(this);
+      settingsManagerRoute = null;
       UpdateSettings(null);
     }
 

@@ -233,6 +233,7 @@ namespace        RalviVio.ConnectionHandlers {
 
           manager.signalWaitHandle                   = e;
           try {
+            LocalIPAddress.OnChanged                 += new EventHandler (LocalIPAddress_OnChanged);
             try {
                 Hashtable                            resolveConnectors                = new Hashtable ();
                 Hashtable                            destDevices                      = new Hashtable ();
