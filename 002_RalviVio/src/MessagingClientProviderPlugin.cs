@@ -167,7 +167,7 @@ namespace RalviVio
                 ICollection watchers;
                 if (notify)
                 {
-                    lock (settingsManagersWatchers)
+                    lock (watchersLock)
                     {
                         watchers = settingsManagersWatchers;
                     }
@@ -190,7 +190,7 @@ namespace RalviVio
                         rcm.InformOfAvailabilityChanges();
                     }
 
-                    lock (networkAvailabilityWatchers)
+                    lock (watchersLock)
                     {
                         watchers = networkAvailabilityWatchers;
                     }
@@ -205,7 +205,7 @@ namespace RalviVio
                         }
                     }
                 }
-                return true;
+                return notify || notifyExplicitly;
             }
 
 			public string GetDebugOutputAsHtml(int level)
@@ -381,7 +381,7 @@ namespace RalviVio
 
 		    public void EndWatchSettingsManagers(IClientSettingsManagersWatcher watcher)
 		    {
-                lock (settingsManagersWatchers)
+                lock (watchersLock)
                 {
                     settingsManagersWatchers = new ArrayList(settingsManagersWatchers);
                     settingsManagersWatchers.Remove(watcher);
@@ -391,7 +391,7 @@ namespace RalviVio
 
 		    public void EndWatchNetworkAvailability(IClientNetworkAvailabilityWatcher watcher)
 		    {
-		        lock (networkAvailabilityWatchers)
+		        lock (watchersLock)
 		        {
 		            networkAvailabilityWatchers = new ArrayList(networkAvailabilityWatchers);
 		            networkAvailabilityWatchers.Remove(watcher);
@@ -408,7 +408,7 @@ namespace RalviVio
                         previousServerInfo = manager.GetInfo();
                     }
                 }
-                lock (networkAvailabilityWatchers)
+                lock (watchersLock)
                 {
                     networkAvailabilityWatchers = new ArrayList(networkAvailabilityWatchers);
                     networkAvailabilityWatchers.Add(watcher);
@@ -425,7 +425,7 @@ namespace RalviVio
                         previousServerInfo = manager.GetInfo();
                     }
                 }
-                lock (settingsManagersWatchers)
+                lock (watchersLock)
                 {
                     settingsManagersWatchers = new ArrayList(settingsManagersWatchers);
                     settingsManagersWatchers.Add(watcher);
@@ -439,6 +439,7 @@ namespace RalviVio
 		    }
 
 		    private readonly object clientNotifyLock = new object();
+		    private readonly object watchersLock = new object();
             private ServerInfo previousServerInfo = null;
             private bool previousNofitySettingsManagerKey = false;
 

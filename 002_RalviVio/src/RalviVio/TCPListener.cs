@@ -135,8 +135,10 @@ namespace RalviVio
 						LocatorPublisher.UnPublish(this.listenOn.EncryptionKeyAsBytes, "ascii", bonjourName);
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				if (!terminateEvent.WaitOne(0, false))
+					EPOApp.LogE("Listening on port {0} failed: {1}", this.listenOn.Port, ex.Message);
 			}
 		}
 		#endregion

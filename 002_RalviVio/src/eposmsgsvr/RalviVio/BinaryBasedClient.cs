@@ -402,6 +402,7 @@ namespace RalviVio
 
                             PostBox box = bbc.postBoxManager.Get(postBoxName);
                             box.Flush();
+                            bbc.hadRequest = true;
 
                             return emptyByteArr;
                         }
@@ -837,17 +838,14 @@ namespace RalviVio
                     {
                         for (int i = 0; i < registeredExtensionCommands.Length; i++)
                         {
-                            if (watchingNetworkAvailability)
+                            if (!wroteWatching)
                             {
-                                if (!wroteWatching)
-                                {
-                                    wroteWatching = true;
-                                    Output.Write("      Watching:");
-                                }
-                                using (new UsingForeColor((ConsoleColor)(shouldNotifyNetworkAvailability ? 10 : 15)))
-                                {
-                                    Output.Write(string.Format(CultureInfo.InvariantCulture, "  [Extensions {0:X8}/{1:X8}]", registeredExtensionCommands[i], registeredExtensionMasks[i]));
-                                }
+                                wroteWatching = true;
+                                Output.Write("      Watching:");
+                            }
+                            using (new UsingForeColor(ConsoleColor.White))
+                            {
+                                Output.Write(string.Format(CultureInfo.InvariantCulture, "  [Extensions {0:X8}/{1:X8}]", registeredExtensionCommands[i], registeredExtensionMasks[i]));
                             }
                         }
                     }

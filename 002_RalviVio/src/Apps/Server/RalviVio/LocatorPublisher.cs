@@ -229,7 +229,10 @@ namespace RalviVio
                     using (LogHolder closer = new LogHolder (GetType ()))
                     {
                         closer.LogI ("Advertising: {0}", info.What);
-                        published.Add (info);
+                        if (!published.Contains (info))
+                        {
+                            published.Add (info);
+                        }
                         if (publisher == null)
                         {
                             try

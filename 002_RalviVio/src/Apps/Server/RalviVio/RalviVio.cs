@@ -274,8 +274,9 @@ namespace RalviVio
                         {
                             LocatorPublisher.SetDiscoverable (netMgr, DiscoverableOn);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            EPOApp.LogE ("Error setting up the discoverable publishers: {0}", ex);
                         }
                     }
 

@@ -147,21 +147,23 @@ namespace RalviVio.PostBoxHandlers
 						return;
 
 					this.lastSetAvailable = what;
+					this.lastSetAvailableAt = DateTime.UtcNow;
 				}
 			}
 
 			private bool GetAvailable()
 			{
-				if (this.lastSetAvailable == null)
+				object available = this.lastSetAvailable;
+				if (available == null)
 				{
 					NetworkManager networkManager = this.postBoxManager.NetworkManager;
 					if (networkManager == null)
 						return true;
 
-					this.lastSetAvailable = networkManager.GetAvailable(transit, encryptionKey);
+					available = this.lastSetAvailable = networkManager.GetAvailable(transit, encryptionKey);
 				}
 
-				return (bool)lastSetAvailable;
+				return (bool)available;
 			}
 
             private void ClearMessagesArrays()

@@ -1244,6 +1244,7 @@ namespace RalviVio
 		public void Dispose()
 		{
 			disposed = true;
+			SettingsManager.RemoveSettingsChangeHandler(this);
 
 			// dispose it lockless so we don't get locks while the job is processing
 			DiscoverJob dj = this.discoverJob;
@@ -1939,11 +1940,11 @@ namespace RalviVio
 						settings.GetWriteLock();
 
 						// search again
-						foreach (GlobalResolveEntry entry in thisDevice.GlobalResolves)
+						foreach (GlobalResolveEntry entry in thisDevice.InstalledGlobalResolves)
 						{
 							if (entry.Name.ToLower() == resolveName.ToLower())
 							{
-								resolveEntry = entry;
+								installGlobalResolveEntry = entry;
 								break;
 							}
 						}
