@@ -662,6 +662,9 @@ namespace RalviVio.PostBoxes {
 		public void Store(Message message) {
       try {
         lock (this) {
+          if (openFile == null) {
+            UpdateEntiesCache();
+          }
           OpenFile();
           cachedInfo = null;
 

@@ -169,7 +169,7 @@ namespace RalviVio
                 try
                 {
                     currentHandlers = new System.Collections.ArrayList(this.handlers);
-                    this.handlers.Clear();
+                    this.handlers = new System.Collections.ArrayList();
                 }
                 finally
                 {

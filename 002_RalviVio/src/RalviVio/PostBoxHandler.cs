@@ -71,6 +71,7 @@ namespace RalviVio
                 Thread st = this.startThread;
                 if (st != null) st.Join();
                 this.postBox.DetachHandler(this);
+                this.terminateEvent.Close();
             }
         }
         

@@ -121,20 +121,23 @@ namespace RalviVio.PostBoxes
 			base.Dispose (disposed);
 
 			if (disposed) {
-				if (postBoxFiles != null) {
-					ArrayList tmp = postBoxFiles;
-					postBoxFiles = null;
+				lock (this) {
+					if (postBoxFiles != null) {
+						ArrayList tmp = postBoxFiles;
+						postBoxFiles = null;
 
-					foreach (PostBoxFile file in tmp) {
-						if (file.Count == 0) {
-							file.DeleteFile ();
-						}
-						else {
-							file.Close ();
+						foreach (PostBoxFile file in tmp) {
+							if (file.Count == 0) {
+								file.DeleteFile ();
+							}
+							else {
+								file.Close ();
+							}
 						}
 					}
+					waitHandle.Close ();
+					waitHandle = null;
 				}
-				waitHandle.Close ();
 
 				lock (allFileListPostBoxes) {
 					allFileListPostBoxes.Remove (this);

@@ -107,17 +107,16 @@ namespace RalviVio.PostBoxes
 				bool something = false;
 
 				while (true) {
-					int index = internalStorage.Count - 1;
-					if (index < 0) {
+					if (internalStorage.Count <= 0) {
 						break;
 					}
-					object obj = internalStorage [index];
+					object obj = internalStorage [0];
 					Message message = (obj as Message);
 					if (message == null) {
 						message = new Message (obj.ToString ());
 					}
 					realStoragePostBox.Store (message);
-					internalStorage.RemoveAt (index);
+					internalStorage.RemoveAt (0);
 					ClearInternalStorage ();
 					haveAnyInRealPostBox = true;
 					internalStorageCostCount -= MessageCost (message);
@@ -322,7 +321,7 @@ namespace RalviVio.PostBoxes
 		public override bool DropOldest ()
 		{
 			lock (this) {
-				if (haveAnyInRealPostBox) {
+				if (haveAnyInRealPostBox && internalStorage.Count == 0) {
 					if (realStoragePostBox.DropOldest ()) {
 						if (realStoragePostBox.Count == 0) {
 							haveAnyInRealPostBox = false;
@@ -334,7 +333,11 @@ namespace RalviVio.PostBoxes
 					}
 				}
 				if (internalStorage.Count != 0) {
+					internalStorageCostCount -= MessageCost (internalStorage [0] as Message);
 					internalStorage.RemoveAt (0);
+					if (!HaveAny) {
+						waitHandle.Reset ();
+					}
 					return true;
 				}
 				return false;

@@ -409,7 +409,9 @@ namespace RalviVio {
 		}	
 
 		public IList GetAllPostBoxes() {
-			return (IList) this.postBoxes.Clone();
+			lock (this) {
+				return (IList) this.postBoxes.Clone();
+			}
 		}
 
 		public IClient CreateClient() {
@@ -753,7 +755,7 @@ namespace RalviVio {
                 messagesCount += info.Count;
                 messagesSize += ((info.Size + 1023) / 1024);
             }
-            if (messagesCount == this.totalMessagesCount || messagesSize == this.totalMessagesSize) {
+            if (messagesCount == this.totalMessagesCount && messagesSize == this.totalMessagesSize) {
                 sendData = false;
             }
             if (postBox != null) {

@@ -53,6 +53,7 @@ namespace RalviVio.PostBoxes
 				}
 
 				this.waitHandle.Close();
+				this.waitHandle = null;
 			}
 		}
 
