@@ -140,6 +140,7 @@ namespace RalviVio.Extensions
                 }
                 catch (Exception ex)
                 {
+                    info = null; // so that a later Setup with the same settings tries again
                     log.LogE("Unable to start Extension listener (tcp port {0}): {1}", newInfo == null ? "none" : newInfo.PortNumber.ToString(), ex);
                 }
             }

@@ -38,7 +38,7 @@ namespace RalviVio
 		{
 			if (nrChars == 0)
 				return String.Empty;
-			StringBuilder sb = new StringBuilder(nrChars);
+			StringBuilder sb = new StringBuilder();
 			char[] buffer = new char[1024];
 			if (lastWasCR)
 			{
@@ -88,7 +88,7 @@ namespace RalviVio
 						s = s.Trim();
 						if (s == "")
 							continue;
-						string sUpper = s.ToUpper();
+						string sUpper = s.ToUpperInvariant();
 						if (sUpper == "HELLO")
 						{
 							WriteLine(writer, "LORVATROMsgQueue");

@@ -64,7 +64,7 @@ namespace RalviVio
             {
                 Guid g1 = a1[i];
                 Guid g2 = a2[i];
-                if (g1.GetHashCode () != g2.GetHashCode () && !a1[i].Equals (a2[i]))
+                if (g1.GetHashCode () != g2.GetHashCode () || !a1[i].Equals (a2[i]))
                 {
                     return false;
                 }

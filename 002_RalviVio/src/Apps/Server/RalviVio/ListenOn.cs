@@ -11,6 +11,7 @@ namespace RalviVio
     {
         private IPAddress ipAddress = IPAddress.Any;
         [Field]
+        [TypeConverter (typeof (EPO.Framework.ComponentModel.IPAddressTypeConverter))]
         public IPAddress IPAddress
         {
             get
@@ -25,7 +26,6 @@ namespace RalviVio
         
         private int port = 7472;
         [Field]
-        [TypeConverter (typeof (EPO.Framework.ComponentModel.IPAddressTypeConverter))]
         public int Port
         {
             get

@@ -199,8 +199,9 @@ namespace RalviVio
       if (maxTime > 10)
         maxTime = 10;
 
+      int startTicks = Environment.TickCount;
       if (waitHandle.WaitOne(maxTime, false))
-        return true;
+        maxTime = Math.Min(Environment.TickCount - startTicks, maxTime);
 
       timeOut -= maxTime;
       return true;
@@ -442,7 +443,7 @@ namespace RalviVio
         if (threadLockInfo == null)
           throw new InvalidOperationException(String.Format("Thread {0} tried to release a non-locked SimpleLock", threadId));
 
-        bool hadExclusiveLock = threadLockInfo.nrExclusiveLocks >= 0;
+        bool hadExclusiveLock = threadLockInfo.nrExclusiveLocks > 0;
         threadLockInfo.ReleaseLock();
         if (hadExclusiveLock)
         {
