@@ -249,6 +249,13 @@ namespace BackEnd.Tests
 				Assert.Equal ("Unknown command: FOO", c.Line ());
 				Assert.Null (c.Line ());
 			}
+			using (TextClient c = new TextClient (svc.Port))
+			{
+				long before = GC.GetTotalMemory (true);
+				c.Send ("STORE 1.0 2147483000 Text/A\r\n<message>");
+				Thread.Sleep (1000);
+				Assert.True (GC.GetTotalMemory (false) - before < 1L << 30);
+			}
 		}
 
 		[Fact]
@@ -384,6 +391,8 @@ namespace BackEnd.Tests
 				c.Store ("Keep/Box", Msg ("Keep/Box", "", "high").Replace ("<message>", "<message priority=\"High\">"));
 				c.Store ("Keep/Box", Msg ("Keep/Box", "", "gone").Replace ("<message>", "<message priority=\"Alarm\" expiretimeout=\"1\">"));
 				c.Store ("Keep/Inter", Msg ("Keep/Inter", "", "i").Replace ("<message>", "<message priority=\"Interactive\">"));
+				for (int i = 1; i <= 3; i++)
+					c.Store ("Keep/Order", Msg ("Keep/Order", "", "o" + i).Replace ("<message>", "<message created=\"2020-01-01T00:00:00Z\">"));
 			}
 			svc.Stop ();
 			Thread.Sleep (1200);
@@ -394,7 +403,25 @@ namespace BackEnd.Tests
 				Assert.Contains (">high<", c.Extract ("Keep/Box"));
 				Assert.Contains (">low<", c.Extract ("Keep/Box"));
 				Assert.Null (c.Extract ("Keep/Box"));
+				for (int i = 1; i <= 3; i++)
+					Assert.Contains (">o" + i + "<", c.Extract ("Keep/Order"));
 			}
+		}
+
+		[Fact]
+		public void OptimizedPostBoxDropsItsOldestMessage ()
+		{
+			PostBoxManager pbm = (PostBoxManager) typeof (global::RalviVio.RalviVio).GetField ("pbm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue (svc.Service);
+			PostBox box = pbm.Get ("Drop/Box");
+			Assert.Null (box.Extract ());
+			for (int i = 1; i <= 101; i++)
+				box.Store (new Message (Msg ("Drop/Box", "", "d" + i)));
+			Assert.True (box.DropOldest ());
+			Assert.Contains (">d2<", box.Extract ().MessageAsString);
+			box.Flush ();
+			box.Store (new Message (Msg ("Drop/Box", "", "x")));
+			Assert.True (box.DropOldest ());
+			Assert.False (box.WaitHandle.WaitOne (0, false));
 		}
 	}
 
@@ -411,6 +438,47 @@ namespace BackEnd.Tests
 		public void PostBoxNameValidity (string name, bool valid)
 		{
 			Assert.Equal (valid, PostBoxName.IsNameValid (name));
+		}
+
+		[Fact]
+		public void ExtensionListenerStartsOnceItsPortIsFree ()
+		{
+			MessageServiceSettings.ExtensionListenerInfo info = new MessageServiceSettings.ExtensionListenerInfo ();
+			info.Enabled = true;
+			info.PortNumber = MsgSvcFixture.FreePort ();
+			global::RalviVio.Extensions.ExtensionListener l = new global::RalviVio.Extensions.ExtensionListener (null);
+			System.Net.Sockets.TcpListener busy = new System.Net.Sockets.TcpListener (IPAddress.Loopback, info.PortNumber);
+			busy.Start ();
+			l.Setup (info);
+			busy.Stop ();
+			l.Setup (info);
+			new TcpClient ("127.0.0.1", info.PortNumber).Close ();
+			l.Setup (null);
+		}
+
+		[Fact]
+		public void SimpleLockTimeoutEndsWhileOtherLocksAreReleased ()
+		{
+			SimpleLock held = new SimpleLock (), other = new SimpleLock ();
+			Thread owner = new Thread (() => held.ExclusiveLock ());
+			owner.Start ();
+			owner.Join ();
+			ManualResetEvent done = new ManualResetEvent (false);
+			Thread releaser = new Thread (() => { for (int i = 0; i < 3000 && !done.WaitOne (1, false); i++) { other.SharedLock (); other.ReleaseLock (); } });
+			releaser.Start ();
+			DateTime start = DateTime.UtcNow;
+			Assert.False (held.TrySharedLock (200));
+			Assert.True (DateTime.UtcNow - start < TimeSpan.FromSeconds (2));
+			done.Set ();
+			releaser.Join ();
+		}
+
+		[Fact]
+		public void ListenOnPropertiesConvertTheirOwnTypes ()
+		{
+			System.ComponentModel.PropertyDescriptorCollection p = System.ComponentModel.TypeDescriptor.GetProperties (typeof (ListenOn));
+			Assert.Equal (IPAddress.Loopback, p["IPAddress"].Converter.ConvertFromInvariantString ("127.0.0.1"));
+			Assert.Equal (7474, p["Port"].Converter.ConvertFromInvariantString ("7474"));
 		}
 
 		[Fact]
@@ -447,6 +515,10 @@ namespace BackEnd.Tests
 					Assert.Equal (m.ExpireTimeout, back.ExpireTimeout);
 					Assert.Equal (m.LocalTimeCreatedUtc, back.LocalTimeCreatedUtc);
 					Assert.Null (f.Extract ());
+					f.Store (m);
+					f.InvalidateEntiesCache ();
+					f.Store (m);
+					Assert.Equal (2, f.GetInfo ().Count);
 					f.Close ();
 				}
 				finally
