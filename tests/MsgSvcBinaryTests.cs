@@ -400,6 +400,15 @@ namespace BackEnd.Tests
 				t.GetStream ().WriteByte (0);
 				Assert.Equal (-1, t.GetStream ().ReadByte ());
 			}
+			using (TcpClient t = new TcpClient ("127.0.0.1", svc.Port))
+			{
+				long before = GC.GetTotalMemory (true);
+				t.GetStream ().Write (new byte[] { 0x62, 8 }, 0, 2);
+				Assert.Equal (8, t.GetStream ().ReadByte ());
+				t.GetStream ().Write (new byte[] { 0, 0, 0xF0, 0xFF, 0xFF, 0x7F }, 0, 6);
+				Thread.Sleep (1000);
+				Assert.True (GC.GetTotalMemory (false) - before < 1L << 30);
+			}
 			Assert.Throws<SocketException> (() => ClientProviders.ConnectTo ("127.0.0.1:" + MsgSvcFixture.FreePort (), null));
 			Assert.Throws<IOException> (() => new MessageManager ("127.0.0.1:" + svc.Port, null).GetInfo ());
 			Assert.Throws<IOException> (() => new MessageManager ("127.0.0.1:" + svc.EncryptedPort, new byte[0]).GetInfo ());

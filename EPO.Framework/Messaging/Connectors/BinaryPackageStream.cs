@@ -134,10 +134,12 @@ namespace EPO.Framework.Messaging.Connectors
 
 		private byte[] ReadExactly (int n)
 		{
-			byte[] b = new byte[n];
+			byte[] b = new byte[Math.Min (n, 65536)];
 			for (int got = 0; got < n; )
 			{
-				int r = stream.Read (b, got, n - got);
+				if (got == b.Length)
+					Array.Resize (ref b, (int) Math.Min (n, 2L * got));
+				int r = stream.Read (b, got, b.Length - got);
 				if (r <= 0)
 					return null;
 				got += r;
