@@ -32,8 +32,9 @@ namespace BackEnd.Tests
 		private readonly StringBuilder output = new StringBuilder ();
 		private Process process;
 
-		/// <summary>udpPort 0 = no discovery; else AutoDiscover on that port through the loopback broadcast.</summary>
-		public ChildService (string device, int udpPort, bool start = true)
+		/// <summary>udpPort 0 = no discovery; else AutoDiscover on that port through the loopback broadcast. key: that of the
+		/// binary listener and of the discovery (null = the default key).</summary>
+		public ChildService (string device, int udpPort, bool start = true, string key = null)
 		{
 			Device = device;
 			Directory.CreateDirectory (Root);
@@ -43,9 +44,11 @@ namespace BackEnd.Tests
 			File.Copy (Path.Combine (bin, "RalviVio.exe"), Path.Combine (Root, "RalviVio.exe"));
 			File.WriteAllText (Path.Combine (Root, "RalviVio.exe.config"), "<configuration><appSettings><add key=\"DeviceName\" value=\"" + device + "\"/><add key=\"LogLevel\" value=\"Info\"/></appSettings></configuration>");
 			global::RalviVio.RalviVio s = new global::RalviVio.RalviVio ();
-			s.ListenOn = new ListenOn[] { MsgSvcFixture.Listener (TextPort, "none"), MsgSvcFixture.Listener (BinPort, null) };
+			s.ListenOn = new ListenOn[] { MsgSvcFixture.Listener (TextPort, "none"), MsgSvcFixture.Listener (BinPort, key) };
 			s.AutoDiscover = udpPort != 0;
 			s.DiscoverOn[0].Port = s.DiscoverableOn[0].Port = udpPort;
+			if (key != null)
+				s.DiscoverOn[0].EncryptionKey = s.DiscoverableOn[0].EncryptionKey = key;
 			s.DiscoverOn[0].MulticastAddress = s.DiscoverableOn[0].MulticastAddress = IPAddress.Parse ("127.255.255.255");
 			XmlDocument doc = new XmlDocument ();
 			XmlExporter.ExportToXmlNode (doc, "settings", s);
@@ -285,6 +288,23 @@ namespace BackEnd.Tests
 				Assert.True (ChildService.WaitUntil (() => Route (a.Network.FindDevice ("DiscA"), "DiscB") != null && Route (b.Network.FindDevice ("DiscB"), "DiscA") != null, 60), a.Output + b.Output);
 				Assert.Equal ("127.0.0.1:" + b.BinPort, ((TcpIpTransit) Route (a.Network.FindDevice ("DiscA"), "DiscB").Transit).ConnectionString);
 				Assert.Equal ("127.0.0.1:" + a.BinPort, ((TcpIpTransit) Route (b.Network.FindDevice ("DiscB"), "DiscA").Transit).ConnectionString);
+			}
+		}
+
+		[Fact]
+		public void AutoDiscoverKeepsTheKeyOfAnEncryptedServiceForItsRoute ()
+		{
+			int udp = MsgSvcFixture.FreePort ();
+			string key = Convert.ToBase64String (Encoding.ASCII.GetBytes ("a key of our own"));
+			using (ChildService a = new ChildService ("KeyA", udp, true, key))
+			using (ChildService b = new ChildService ("KeyB", udp, true, key))
+			{
+				Assert.True (ChildService.WaitUntil (() => Route (a.Network.FindDevice ("KeyA"), "KeyB") != null, 60), a.Output + b.Output);
+				Guid routeId = Route (a.Network.FindDevice ("KeyA"), "KeyB").RouteId;
+				Assert.True (ChildService.WaitUntil (() => EPO.Framework.Messaging.Encryption.Configuration.KeyToString (((MessageServiceSettings) a.ReadSettings (NetworkSettingsManager.MessageServiceSettingsName)).GetRouteEncryptionKey (routeId)) == key, 10), a.Output);
+				Forward (a, Msg ("Key/Box", "<device protocol=\"resolve\">KeyB</device>"), b, "Key/Box");
+				// processed again (when the saved settings are read back, and each cycle) the service matches its route: no second one
+				Assert.False (ChildService.WaitUntil (() => a.Network.FindDevice ("KeyA").FindDestination ("KeyB").Routes.Length != 1, 10), a.Output);
 			}
 		}
 	}

@@ -472,12 +472,14 @@ namespace RalviVio
 			/// <param name="device">The device name</param>
 			/// <param name="connectionString">The connection string</param>
 			/// <param name="error">The error</param>
-			public DiscoverResult(string device, string connectionString, Exception error)
+			/// <param name="encryptionKey">The encryption key of the locator that found it</param>
+			public DiscoverResult(string device, string connectionString, Exception error, byte[] encryptionKey)
 			{
 				this.device = device;
 				this.connectionString = connectionString;
 				this.error = error;
 				this.settingsManagerKnown = false;
+				this.encryptionKey = encryptionKey;
 			}
 
 			/// <summary>
@@ -813,7 +815,7 @@ namespace RalviVio
 								}
 								catch (Exception ex)
 								{
-									results.Add(new DiscoverResult(device, connectionString, ex));
+									results.Add(new DiscoverResult(device, connectionString, ex, encryptionKey));
 								}
 							} // for
 
@@ -1151,6 +1153,10 @@ namespace RalviVio
 					destination.Routes = (DestinationRouteEntry[]) newRoutes.ToArray(typeof(DestinationRouteEntry));
 
 					settings.ChangedNetworkSettings();
+
+					//--- keep the key of the locator that found it for the route
+					settings.MessageServiceSettings.SetRouteEncryptionKey(route.RouteId, result.EncryptionKey);
+					settings.ChangedMessageServiceSettings();
 				}
 			}
 
