@@ -415,6 +415,7 @@ namespace BackEnd.Tests
 		}
 	}
 
+	[Collection ("MsgSvc")]
 	public class BinaryFramingTests
 	{
 		[Fact]
