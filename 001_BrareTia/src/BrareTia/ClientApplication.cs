@@ -611,14 +611,14 @@ namespace BrareTia
 							disableLocalLoadingControl = false;
 
 							localLoadingControl.Text = this.txtSpAttachingGlobalServerPlugins;
-							foreach (object plugin in (object[])serverSession.GlobalServerPlugins)
+							foreach (object plugin in serverSession.GlobalServerPlugins)
 							{
 								cleanupQueue.Add(new KeepAlive(plugin as IMustBeKeptAlive));
 								cleanupQueue.Add(new PluginDisposer(EPOApp.RegisterPlugin(PluginLocations.Remote, plugin)));
 							}
 
 							localLoadingControl.Text = this.txtSpAttachingUserServerPlugins;
-							foreach (object plugin in (object[])serverSession.UserServerPlugins)
+							foreach (object plugin in serverSession.UserServerPlugins)
 							{
 								cleanupQueue.Add(new KeepAlive(plugin as IMustBeKeptAlive));
 								cleanupQueue.Add(new PluginDisposer(EPOApp.RegisterPlugin(PluginLocations.Remote, plugin)));
@@ -706,7 +706,7 @@ namespace BrareTia
 									string currentDirectory = EPOApp.ExpandFileName(Directory.GetCurrentDirectory());
 
 									foreach(IWantCommandLineArguments plugin in
-										(object[])EPOApp.FindPlugins(PluginLocations.Local |
+										EPOApp.FindPlugins(PluginLocations.Local |
 										PluginLocations.Global, typeof(IWantCommandLineArguments)))
 									{
 										plugin.ProcessCommandLineArguments(currentDirectory, args);
@@ -822,7 +822,7 @@ namespace BrareTia
 								if (persistedSessionSettingsAsXmlList == null)
 								{
 									persistedSessionSettingsAsXmlList = new ArrayList();
-									foreach(IPersistablePlugin persistablePlugin in (object[])
+									foreach(IPersistablePlugin persistablePlugin in
 										EPOApp.FindPlugins(PluginLocations.Local | PluginLocations.Global, typeof(IPersistablePlugin)))
 									{
 										try
