@@ -220,8 +220,7 @@ public class SplashForm : System.Windows.Forms.Form {
           
           // Found an opaque pixel, now go to the end of the
           // opaque part of the scanline.
-          int colNext = col;    
-          colNext = colOpaquePixel;   
+          int colNext = colOpaquePixel;    
 
           for (; colNext < bitmap.Width; colNext++) {
             if (bitmap.GetPixel(colNext, row) == colorTransparent) { 
@@ -602,7 +601,7 @@ public class SplashForm : System.Windows.Forms.Form {
                 colorMatrix.Matrix33 = (float)o;
                 using (ImageAttributes imageAttribute = new ImageAttributes()) {
                   imageAttribute.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
-                  e.Graphics.DrawImage(images[i], Rectangle.Round(rect), 0f, 0f, (float)rect.Width, (float)rect.Height, GraphicsUnit.Pixel, imageAttribute);
+                  e.Graphics.DrawImage(images[i], Rectangle.Round(rect), 0f, 0f, rect.Width, rect.Height, GraphicsUnit.Pixel, imageAttribute);
                 }
               }
               totalWidthDelta += rect.Width * 1.1f;
