@@ -84,8 +84,8 @@ namespace BrareTia
 
         public void WaitForPreviousImageToShow()
         {
-            SplashForm closure = splashForm;
-            if ( closure != null ) closure.WaitForPreviousImageToShow();
+            SplashForm form = splashForm;
+            if ( form != null ) form.WaitForPreviousImageToShow();
         }
 
         public void StartHideWithFade()
@@ -134,10 +134,10 @@ namespace BrareTia
             set
             {
                 lastProgressText = value;
-                SplashForm closure = splashForm;
-                if ( closure != null )
+                SplashForm form = splashForm;
+                if ( form != null )
                 {
-                    closure.SetProgressText( value );
+                    form.SetProgressText( value );
                 }
             }
         }
