@@ -292,10 +292,10 @@ namespace BrareTia
 
 				WindowsIdentity ident = WindowsIdentity.GetCurrent();
 
-                string str = ex.StackTrace;
-                if (str == null)
+                string stackTrace = ex.StackTrace;
+                if (stackTrace == null)
                 {
-                    str = "<N/A>";
+                    stackTrace = "<N/A>";
                 }
                 dlg.textBoxDetails.Text =
 					"Message:" +
@@ -317,7 +317,7 @@ namespace BrareTia
 					Environment.NewLine +
 					"Stack:" +
 					Environment.NewLine +
-                    str.Replace("\r","").Replace("\n",Environment.NewLine) +
+                    stackTrace.Replace("\r","").Replace("\n",Environment.NewLine) +
 					Environment.NewLine;
 				if(ident!=null)
 					ident.Dispose();
@@ -326,10 +326,10 @@ namespace BrareTia
 				{
 					ex = ex.InnerException;
 
-                    str = ex.StackTrace;
-                    if (str == null)
+                    stackTrace = ex.StackTrace;
+                    if (stackTrace == null)
                     {
-                        str = "<N/A>";
+                        stackTrace = "<N/A>";
                     }
                     if (ex.Message != null)
                     { 
@@ -346,7 +346,7 @@ namespace BrareTia
 						Environment.NewLine +
 						"Stack:" +
 						Environment.NewLine +
-                        str.Replace("\r", "").Replace("\n", Environment.NewLine) +
+                        stackTrace.Replace("\r", "").Replace("\n", Environment.NewLine) +
 						Environment.NewLine;
 				}
 				}
