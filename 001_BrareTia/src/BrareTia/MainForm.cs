@@ -63,7 +63,7 @@ namespace BrareTia
 		private System.Windows.Forms.MenuItem miTools;
 		private System.Windows.Forms.MenuItem miAdministration;
 		private bool realLoadCompletedFired = false;
-		private System.Drawing.Bitmap mp = null;
+		private System.Drawing.Bitmap windowPicture = null;
 
 		[Localize]
 		private string txtRestartToActivateSettings = "txtRestartToActivateSettings";
@@ -81,13 +81,13 @@ namespace BrareTia
 
 			if( rm != null)
 			{
-				foreach( KnownMenuItems kh in Enum.GetValues( typeof( KnownMenuItems)))
+				foreach( KnownMenuItems knownMenuItem in Enum.GetValues( typeof( KnownMenuItems)))
 				{
-					System.Windows.Forms.MenuItem mi = GetKnownMenuItem( kh);
+					System.Windows.Forms.MenuItem mi = GetKnownMenuItem( knownMenuItem);
 
 					if( mi != null)
 					{
-						string t = rm.GetString( "MenuItem." + kh.ToString());
+						string t = rm.GetString( "MenuItem." + knownMenuItem.ToString());
 
 						if(( t != null) && ( t != ""))
 							mi.Text = t;
@@ -500,16 +500,16 @@ namespace BrareTia
 			if( ClientApplication.ConnectionClosed &&
 				!ClientApplication.ShuttingDown)
 			{
-				if( this.mp == null)
+				if( this.windowPicture == null)
 				{
 					try
 					{
 						EPOApp.LogW( "The EPO client has lost its connection to the server. We will try to restart.");
 
-						mp = new Bitmap(	this.ClientRectangle.Width,
+						windowPicture = new Bitmap(	this.ClientRectangle.Width,
 											this.ClientRectangle.Height);
 
-						using( Graphics g = Graphics.FromImage( mp))
+						using( Graphics g = Graphics.FromImage( windowPicture))
 						{
 							int	di		= (Width-ClientSize.Width)/2;
 							int	dt		= Height-ClientSize.Height-2*di;
@@ -523,7 +523,7 @@ namespace BrareTia
 						foreach( string fileName in tempFiles)
 							System.IO.File.Delete( fileName);
 
-						mp.Save( EPOApp.CombinePaths( EPOApp.ApplicationRootPath, string.Format( "temp-{0}-{1}-.bmp",
+						windowPicture.Save( EPOApp.CombinePaths( EPOApp.ApplicationRootPath, string.Format( "temp-{0}-{1}-.bmp",
 							this.Left, this.Top)));
 					}
 					catch
@@ -645,12 +645,12 @@ namespace BrareTia
 			if( (lastWindowPlacement == null) && (arr.Count == 0))
 				return null;
 
-			MainFormPositionRestorer reg = new MainFormPositionRestorer();
+			MainFormPositionRestorer restorer = new MainFormPositionRestorer();
 
-			reg.WindowPlacement = lastWindowPlacement;
-			reg.Loaders  = (IPersistedPluginLoader[])arr.ToArray( typeof( IPersistedPluginLoader));
+			restorer.WindowPlacement = lastWindowPlacement;
+			restorer.Loaders  = (IPersistedPluginLoader[])arr.ToArray( typeof( IPersistedPluginLoader));
 
-			return reg;
+			return restorer;
 		}
 
 		public void ProcessCommandLineArguments( string workDirectory, string[] args)
