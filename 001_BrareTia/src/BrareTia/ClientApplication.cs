@@ -676,11 +676,11 @@ namespace BrareTia
 
 								// Now, we can restore the previous session
 								localLoadingControl.Text = this.txtSpRestoringPreviousState;
-								foreach(string xmlBuilder in persistedSessionSettingsAsXmlList)
+								foreach(string sessionSettingsXml in persistedSessionSettingsAsXmlList)
 								{
 									try
 									{
-										IPersistedPluginLoader pluginLoader = (IPersistedPluginLoader)XmlBuilder.BuildFromXmlString(null, xmlBuilder);
+										IPersistedPluginLoader pluginLoader = (IPersistedPluginLoader)XmlBuilder.BuildFromXmlString(null, sessionSettingsXml);
 										if (pluginLoader != null)
 										{
 											try
