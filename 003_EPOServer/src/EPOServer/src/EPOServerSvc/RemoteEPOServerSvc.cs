@@ -281,8 +281,7 @@ namespace EPOServerSvc
 		/// </summary>
         public IEPOServerLongInvokation ExecuteLong(EPOAction action)
         {
-            IEPOServerLongInvokation LI = EPOServerLongInvokation.Start(this, action);
-            return LI;
+            return EPOServerLongInvokation.Start(this, action);
         }
 
         private void ConnectedCaller(Caller caller, EPOServerClientSession session)
