@@ -86,8 +86,8 @@ namespace EPOServerSvc
                         try
                         {
                             lh.LogD("Fireing IEPODatabaseWatcher");
-                            IEPODatabaseWatcher saver = (IEPODatabaseWatcher)watchers.TransparentProxy;
-                            saver.Changed(changesToProcess);
+                            IEPODatabaseWatcher allWatchers = (IEPODatabaseWatcher)watchers.TransparentProxy;
+                            allWatchers.Changed(changesToProcess);
                         }
                         catch (Exception error)
                         {
