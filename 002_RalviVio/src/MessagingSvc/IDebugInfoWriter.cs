@@ -1,6 +1,6 @@
-namespace         RalviVio {
+namespace RalviVio {
 
-  public          interface IDebugInfoWriter {
-    void          OutputDebugInfo(int level);
+  public interface IDebugInfoWriter {
+    void OutputDebugInfo(int level);
   }
 }

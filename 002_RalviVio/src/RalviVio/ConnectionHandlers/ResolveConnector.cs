@@ -35,7 +35,7 @@ namespace RalviVio.ConnectionHandlers
 			this.routeId	= routeId;
 		}
 
-		public	Guid RouteId{get{return routeId;}}
+		public Guid RouteId{get{return routeId;}}
 
 		private readonly object lockObject = new Object();
 		private ManualResetEvent waitEvent = null;

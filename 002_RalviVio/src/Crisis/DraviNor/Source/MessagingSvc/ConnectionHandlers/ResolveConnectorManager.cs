@@ -1,55 +1,55 @@
-namespace        RalviVio.ConnectionHandlers {
-  using         System;
-  using         System.Threading;
-  using         System.Collections;
-  using         EPO.Framework;
-  using         EPO.Framework.Console;
-  using         EPO.Framework.Messaging;
-  using         EPO.Framework.Messaging.Settings;
-  using         EPO.Framework.Net;
-  using         EPO.Framework.Threading;
+namespace RalviVio.ConnectionHandlers {
+  using System;
+  using System.Threading;
+  using System.Collections;
+  using EPO.Framework;
+  using EPO.Framework.Console;
+  using EPO.Framework.Messaging;
+  using EPO.Framework.Messaging.Settings;
+  using EPO.Framework.Net;
+  using EPO.Framework.Threading;
 
 
-  public class  ResolveConnectorInfo {
-    public      byte[]                             EncryptionKey;
-    public      string                             ConnectionString;
-    public      bool                               Available;
+  public class ResolveConnectorInfo {
+    public byte[] EncryptionKey;
+    public string ConnectionString;
+    public bool Available;
 
-    public      string                             LowerSourceDevice;
-    public      string                             LowerDestinationDevice;
+    public string LowerSourceDevice;
+    public string LowerDestinationDevice;
 
-    public      string                             DestinationDevice;
-    public      DestinationRouteEntry              RouteEntry;
+    public string DestinationDevice;
+    public DestinationRouteEntry RouteEntry;
   }
 
-  public class  ResolveConnectorManager : IDebugInfoWriter {
+  public class ResolveConnectorManager : IDebugInfoWriter {
     /* FIELDS */
-    private PostBoxManager                           postBoxManager;
-    private NetworkManager                           networkManager;
+    private PostBoxManager postBoxManager;
+    private NetworkManager networkManager;
     
-    private UpdateJob                                updateJob;
+    private UpdateJob updateJob;
     
-    public          PostBoxManager          PostBoxManager {
-      get           {
+    public PostBoxManager PostBoxManager {
+      get {
         return        postBoxManager;
       }
     }
 
-    public          NetworkManager                     NetworkManager {
-      get           {
+    public NetworkManager NetworkManager {
+      get {
         return        networkManager;
       }
     }
 
-    private         System.Threading.ManualResetEvent signalWaitHandle =  null;
-    private         IList                             signalConnectionsToLowerDevices = new ArrayList();
-    private         bool                              signalAll = true;
+    private System.Threading.ManualResetEvent signalWaitHandle = null;
+    private IList signalConnectionsToLowerDevices = new ArrayList();
+    private bool signalAll = true;
 
-    private         readonly object                   debugInfoWritersLock = new object ();
-    private         IList                             debugInfoWriters = new ArrayList ();
+    private readonly object debugInfoWritersLock = new object ();
+    private IList debugInfoWriters = new ArrayList ();
 
     /*CONSTRUCTORS */
-    public          ResolveConnectorManager (PostBoxManager postBoxManager) {
+    public ResolveConnectorManager (PostBoxManager postBoxManager) {
       this.postBoxManager                            = postBoxManager;
 
       networkManager                                 = postBoxManager.NetworkManager;
@@ -77,7 +77,7 @@ namespace        RalviVio.ConnectionHandlers {
       TriggerUpdate (false);
     }
 
-    public void     TriggerUpdate (bool signalAll) {
+    public void TriggerUpdate (bool signalAll) {
       EventWaitHandle e                              = signalWaitHandle;
 
       if (e != null)
@@ -90,7 +90,7 @@ namespace        RalviVio.ConnectionHandlers {
         catch {}
     }
 
-    internal void   SignalAvailabilityMightBeChanged() {
+    internal void SignalAvailabilityMightBeChanged() {
       PostBoxManager pbm   = this.postBoxManager;
 
       if (pbm != null)
@@ -99,7 +99,7 @@ namespace        RalviVio.ConnectionHandlers {
         }
     }
 
-    public void     InformOfAvailabilityChanges() {
+    public void InformOfAvailabilityChanges() {
       ICollection                                    writers;
 
       lock (debugInfoWritersLock)
@@ -113,7 +113,7 @@ namespace        RalviVio.ConnectionHandlers {
       }
     }
 
-    public void     BuildAvailabilityReport          (NetworkAvailabilityBuilder builder) {
+    public void BuildAvailabilityReport (NetworkAvailabilityBuilder builder) {
       ICollection                                    writers;
 
       lock (debugInfoWritersLock)
@@ -128,11 +128,11 @@ namespace        RalviVio.ConnectionHandlers {
     }
 
     private ICollection DebugInfoWriters {
-      get           {
+      get {
         lock (debugInfoWritersLock)
           return      debugInfoWriters;
       }
-      set           {
+      set {
         ArrayList     newDebugWriters                = new ArrayList (value);
         newDebugWriters.Sort ();
 
@@ -141,7 +141,7 @@ namespace        RalviVio.ConnectionHandlers {
       }
     }
 
-    public void     OutputDebugInfo                  (int level) {
+    public void OutputDebugInfo (int level) {
       ICollection                                    writers       = DebugInfoWriters;
 
       Output.WriteLine ("Outgoing connections:");
@@ -154,32 +154,32 @@ namespace        RalviVio.ConnectionHandlers {
         w.OutputDebugInfo                            (level);
     }
 
-    private         class UpdateJob : BackgroundJob {
-      private         ResolveConnectorManager        manager;
-      private         Hashtable                      queues    = new Hashtable ();
+    private class UpdateJob : BackgroundJob {
+      private ResolveConnectorManager manager;
+      private Hashtable queues = new Hashtable ();
 
-      class           DIWNoRoute : IDebugInfoWriter {
-        public          void OutputDebugInfo         (int level) {
+      class DIWNoRoute : IDebugInfoWriter {
+        public void OutputDebugInfo (int level) {
           using (new UsingForeColor (ConsoleColor.Red))
             Output.WriteLine                         ("       [No route available]");
         }
       }
 
       class DIW : IDebugInfoWriter {
-        private         ResolveConnectorManager      manager;
-        private         string                       directDestDevice;
-        private         Guid                         routeId;
+        private ResolveConnectorManager manager;
+        private string directDestDevice;
+        private Guid routeId;
 
-        public          DIW                          (
-          ResolveConnectorManager                    manager,
-          string                                     directDestDevice,
-          Guid                                       routeId) {
+        public DIW (
+          ResolveConnectorManager manager,
+          string directDestDevice,
+          Guid routeId) {
           this.manager                               = manager;
           this.directDestDevice                      = directDestDevice;
           this.routeId                               = routeId;
       }
 
-        public          void OutputDebugInfo         (int level) {
+        public void OutputDebugInfo (int level) {
           if (ResolveConnector.EverybodyRouteId.Equals (routeId))
             Output.WriteLine                         ("       <Everybody>");
           else if (ResolveConnector.SelfRouteId.Equals (routeId))
@@ -189,11 +189,11 @@ namespace        RalviVio.ConnectionHandlers {
         }
       }
 
-      public        UpdateJob (ResolveConnectorManager manager) {
+      public UpdateJob (ResolveConnectorManager manager) {
         this.manager                                 = manager;
       }
 
-      private         void CheckToStartQueuing       (PostBox pb, string deviceName) {
+      private void CheckToStartQueuing (PostBox pb, string deviceName) {
         if (!PostBoxName.IsParentOf (pb.Name, "Protocol/Resolve/Queues"))
           return;
 
@@ -220,14 +220,14 @@ namespace        RalviVio.ConnectionHandlers {
         }
       }
 
-      private         void LocalIPAddress_OnChanged  (object sender, EventArgs e) {
+      private void LocalIPAddress_OnChanged (object sender, EventArgs e) {
         try {
           manager.TriggerUpdate                      (true);
         }
         catch {}
       }
 
-      protected       override object Run () {
+      protected override object Run () {
         try {
           ManualResetEvent                           e = new System.Threading.ManualResetEvent (false);
 
