@@ -158,19 +158,19 @@ namespace RalviVio.ConnectionHandlers {
       private ResolveConnectorManager manager;
       private Hashtable queues = new Hashtable ();
 
-      class DIWNoRoute : IDebugInfoWriter {
+      class NoRouteDebugInfo : IDebugInfoWriter {
         public void OutputDebugInfo (int level) {
           using (new UsingForeColor (ConsoleColor.Red))
             Output.WriteLine                         ("       [No route available]");
         }
       }
 
-      class DIW : IDebugInfoWriter {
+      class RouteDebugInfo : IDebugInfoWriter {
         private ResolveConnectorManager manager;
         private string directDestDevice;
         private Guid routeId;
 
-        public DIW (
+        public RouteDebugInfo (
           ResolveConnectorManager manager,
           string directDestDevice,
           Guid routeId) {
@@ -268,10 +268,10 @@ namespace RalviVio.ConnectionHandlers {
                     e.Reset ();
       
                     ResolveConnectorInfo[]               infos       = manager.networkManager.GetAllResolveConnectorInfos ();
-                    ArrayList                            destToCreate = new ArrayList (resolveConnectors.Keys);
+                    ArrayList                            routeIdsToClose = new ArrayList (resolveConnectors.Keys);
 
                     foreach (ResolveConnectorInfo info in infos) {
-                      destToCreate.Remove                (info.RouteEntry.RouteId);
+                      routeIdsToClose.Remove             (info.RouteEntry.RouteId);
 
                       ResolveConnector                   connector      = (ResolveConnector)resolveConnectors[info.RouteEntry.RouteId];
 
@@ -306,7 +306,7 @@ namespace RalviVio.ConnectionHandlers {
                     rcEverybody.StartBuildingPostBoxesList ();
                     rcSelf.StartBuildingPostBoxesList    ();
 
-                    foreach (object routeId in destToCreate) {
+                    foreach (object routeId in routeIdsToClose) {
                       if (Object.Equals (routeId, ResolveConnector.EverybodyRouteId))
                         continue;
 
@@ -349,7 +349,7 @@ namespace RalviVio.ConnectionHandlers {
 
                         if (destination == null) {
                           pb.ClearDebugInfoWriters       ();
-                          pb.AddDebugInfoWriter          (new DIWNoRoute ());
+                          pb.AddDebugInfoWriter          (new NoRouteDebugInfo ());
                           continue;
                         }
 
@@ -363,7 +363,7 @@ namespace RalviVio.ConnectionHandlers {
                       }
 
                       pb.ClearDebugInfoWriters           ();
-                      pb.AddDebugInfoWriter              (new DIW (
+                      pb.AddDebugInfoWriter              (new RouteDebugInfo (
                         manager,
                         directDevice,
                         routeId));
