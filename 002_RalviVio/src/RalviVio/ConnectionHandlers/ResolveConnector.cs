@@ -1230,7 +1230,7 @@ namespace RalviVio.ConnectionHandlers
 
 				switch (level)
 				{
-					case 1:
+					case DebugLevel.TransferSpeed:
 						long mCS1, mTotC1, chTot1, chCS1;
 						double sec1;
 						lock (lockObject)
@@ -1270,7 +1270,7 @@ namespace RalviVio.ConnectionHandlers
 							}
 						}
 						break;
-					case 2:
+					case DebugLevel.Availability:
 						lock (availabilityLock)
 						{
 							Output.WriteLine("      GettingNotifications: {0}", amGettingNetworkAvailabilityNotifications);

@@ -811,7 +811,7 @@ namespace RalviVio
                     wroteWatching = true;
                     Output.Write("      Watching:");
                 }
-                using (new UsingForeColor((ConsoleColor)(shouldNotifySettingsManager ? 10 : 15)))
+                using (new UsingForeColor(shouldNotifySettingsManager ? ConsoleColor.Green : ConsoleColor.White))
                 {
                     Output.Write("  [SettingsManagerKey]");
                 }
@@ -824,7 +824,7 @@ namespace RalviVio
                     wroteWatching = true;
                     Output.Write("      Watching:");
                 }
-                using (new UsingForeColor((ConsoleColor)(shouldNotifyNetworkAvailability ? 10 : 15)))
+                using (new UsingForeColor(shouldNotifyNetworkAvailability ? ConsoleColor.Green : ConsoleColor.White))
                 {
                     Output.Write("  [NetworkAvailability]");
                 }
@@ -884,10 +884,10 @@ namespace RalviVio
 
             switch (level)
             {
-                case 1:
+                case DebugLevel.TransferSpeed:
                     break;
 
-                case 2:
+                case DebugLevel.Availability:
                     lock (availabilityLock)
                     {
                         Output.WriteLine("      Isvalid:              {0}", availabilityInfoValid);
