@@ -433,7 +433,7 @@ namespace RalviVio.ConnectionHandlers
 						}
 
 						// Rebuild handles, if needed
-						if (oldmsgBoxes != (object)msgBoxes)
+						if (oldmsgBoxes != msgBoxes)
 						{
 							for (int i=0; i<msgBoxes.Count; i++)
 							{
@@ -723,10 +723,10 @@ namespace RalviVio.ConnectionHandlers
 											bool invalidInfo = false;
 											try
 											{
-												ServerInfo info2 = client.GetInfo();
+												ServerInfo remoteInfo = client.GetInfo();
 
-												if (info2.DeviceName != null
-													&& String.Compare(info2.DeviceName, info.DestinationDevice, true, CultureInfo.InvariantCulture) != 0)
+												if (remoteInfo.DeviceName != null
+													&& String.Compare(remoteInfo.DeviceName, info.DestinationDevice, true, CultureInfo.InvariantCulture) != 0)
 												{
 													invalidInfo = true;
 													throw new ApplicationException(
@@ -734,7 +734,7 @@ namespace RalviVio.ConnectionHandlers
 														"Route {0}: expected device {1}, but found {2}",
 														routeId,
 														info.DestinationDevice,
-														info2.DeviceName
+														remoteInfo.DeviceName
 														)
 														);
 
@@ -742,8 +742,8 @@ namespace RalviVio.ConnectionHandlers
 
 												// Get routing information from the client
 												ProcessNewAvailabilityInfo(
-													info2.AvailableRoutes,
-													info2.UnavailableRoutes
+													remoteInfo.AvailableRoutes,
+													remoteInfo.UnavailableRoutes
 													);
 												getInfoAtUtc = DateTime.UtcNow;
 												availabilityInfoValid = true;
@@ -1231,31 +1231,31 @@ namespace RalviVio.ConnectionHandlers
 				switch (level)
 				{
 					case DebugLevel.TransferSpeed:
-						long mCS1, mTotC1, chTot1, chCS1;
-						double sec1;
+						long messagesSinceReset, messagesTotal, charsTotal, charsSinceReset;
+						double seconds;
 						lock (lockObject)
 						{
-							mTotC1	= processedCount;
-							chTot1	= processedCharsCount;
-							mCS1	= processedCountSinceReset;
-							chCS1	= processedCharsCountSinceReset;
-							sec1	= processRunTime.Elapsed.TotalSeconds;
+							messagesTotal	= processedCount;
+							charsTotal	= processedCharsCount;
+							messagesSinceReset	= processedCountSinceReset;
+							charsSinceReset	= processedCharsCountSinceReset;
+							seconds	= processRunTime.Elapsed.TotalSeconds;
 
-							if (mCS1 != 0)
+							if (messagesSinceReset != 0)
 							{
 								processedCountSinceReset = 0;
 								processedCharsCountSinceReset = 0;
 								processRunTime.Stop();
 								processRunTime.Start();
 							}
-							if (sec1 > 60) sec1 = (int)sec1;
-							else if (sec1 > 10) sec1 = (int)(sec1*10)/10d;
+							if (seconds > 60) seconds = (int)seconds;
+							else if (seconds > 10) seconds = (int)(seconds*10)/10d;
 						}
 
-						if (mCS1 == 0)
+						if (messagesSinceReset == 0)
 						{
 							Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "      Processed total: {0} ({1} characters), idle over last {2} second(s)",
-								mTotC1, chTot1, sec1)
+								messagesTotal, charsTotal, seconds)
 								);
 						}
 						else
@@ -1263,10 +1263,10 @@ namespace RalviVio.ConnectionHandlers
 							using (new UsingForeColor(ConsoleColor.Yellow))
 							{
 								Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "      Processed total: {0} ({1} characters), averages over the last {2} second(s):",
-									mTotC1, chTot1, sec1)
+									messagesTotal, charsTotal, seconds)
 									);
-								Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "         Messages   {0} -> {1} /sec", mCS1, (int)(100 * mCS1/sec1)/100d));
-								Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "         Characters {0} -> {1} /sec", chCS1, (int)(100 * chCS1/sec1)/100d));
+								Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "         Messages   {0} -> {1} /sec", messagesSinceReset, (int)(100 * messagesSinceReset/seconds)/100d));
+								Output.WriteLine(String.Format(CultureInfo.InvariantCulture, "         Characters {0} -> {1} /sec", charsSinceReset, (int)(100 * charsSinceReset/seconds)/100d));
 							}
 						}
 						break;
