@@ -672,9 +672,9 @@ namespace RalviVio
                 PostBoxManager pbm = this.postBoxManager;
                 if (null != pbm)
                 {
-                    global::RalviVio.ConnectionHandlers.ResolveConnectorManager cloudConnManager = pbm.ResolveConnectorManager;
-                    if (null != cloudConnManager)
-                        cloudConnManager.SignalAvailabilityMightBeChanged();
+                    global::RalviVio.ConnectionHandlers.ResolveConnectorManager connectorManager = pbm.ResolveConnectorManager;
+                    if (null != connectorManager)
+                        connectorManager.SignalAvailabilityMightBeChanged();
                 }
             }
         }
