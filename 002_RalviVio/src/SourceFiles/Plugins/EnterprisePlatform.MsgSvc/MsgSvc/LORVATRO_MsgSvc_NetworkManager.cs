@@ -29,7 +29,7 @@ namespace RalviVio
 			private static readonly object reachable = true;
 			private static readonly object unreachable = false;
 
-			private Hashtable hash = new Hashtable();
+			private Hashtable reachableByRouteId = new Hashtable();
 
 			/// <summary>
 			/// Initializes a PlanningHelper object with the route statuses.
@@ -40,14 +40,14 @@ namespace RalviVio
 			{
 				if (liveAvailableRouteIds != null)
 				{
-					foreach (ServerRouteInfo routeId in liveAvailableRouteIds)
-						hash[routeId.RouteId] = reachable;
+					foreach (ServerRouteInfo routeInfo in liveAvailableRouteIds)
+						reachableByRouteId[routeInfo.RouteId] = reachable;
 				}
 
 				if (liveUnAvailableRouteIds != null)
 				{
-					foreach (ServerRouteInfo routeId in liveUnAvailableRouteIds)
-						hash[routeId.RouteId] = unreachable;
+					foreach (ServerRouteInfo routeInfo in liveUnAvailableRouteIds)
+						reachableByRouteId[routeInfo.RouteId] = unreachable;
 				}
 			}
 
@@ -59,7 +59,7 @@ namespace RalviVio
 			/// <param name="available">Initially set to false.  Set to true to indicate this route is available</param>
 			public void IsAvailable(string lowerSourceDevice, DestinationRouteEntry destination, ref bool available)
 			{
-				object val = hash[destination.RouteId];
+				object val = reachableByRouteId[destination.RouteId];
 
 				if (val != null)
 				{
@@ -590,11 +590,11 @@ namespace RalviVio
 			/// <returns>true if the object is a DiscoverResult object and is "equal"</returns>
 			public override bool Equals(object obj)
 			{
-				DiscoverResult msl = obj as DiscoverResult;
+				DiscoverResult other = obj as DiscoverResult;
 
-				if (msl == null) return false;
+				if (other == null) return false;
 
-				return Equals(this.Key, msl.Key);
+				return Equals(this.Key, other.Key);
 			}
 
 			/// <summary>
@@ -780,12 +780,12 @@ namespace RalviVio
 
 										if (resManager != null && resManager.SettingsManagerKnown || Equals(true, knowsDirectoryMessage[connectionString]))
 										{
-											bool sidk = false;
+											bool settingsManagerKnown = false;
 
 											if (knowsDirectoryMessage.Contains(connectionString))
-												sidk = (bool) knowsDirectoryMessage[connectionString];
+												settingsManagerKnown = (bool) knowsDirectoryMessage[connectionString];
 
-											results.Add(new DiscoverResult(device, connectionString, sidk, encryptionKey));
+											results.Add(new DiscoverResult(device, connectionString, settingsManagerKnown, encryptionKey));
 											continue;
 										}
 									}
