@@ -1135,11 +1135,9 @@ namespace RalviVio
 					settings.GetWriteLock();
 					route = new DestinationRouteEntry(checkTransit);
 
-					TcpIpTransit tcpIpTransit = checkTransit;
-
-					if (tcpIpTransit != null && tcpIpTransit.TcpProtocol != null && tcpIpTransit.TcpProtocol != "")
+					if (checkTransit != null && checkTransit.TcpProtocol != null && checkTransit.TcpProtocol != "")
 					{
-						string proto = tcpIpTransit.TcpProtocol.ToLower();
+						string proto = checkTransit.TcpProtocol.ToLower();
 
 						if (proto.StartsWith("ascii")) route.Cost = 1000;
 						else if (proto.StartsWith("bin")) route.Cost = 100;
@@ -1195,8 +1193,7 @@ namespace RalviVio
 			{
 				if (available.Count == 1)
 				{
-					discoveredNetworkRoutes = new MessageRoute();
-					discoveredNetworkRoutes = (MessageRoute) available[0];
+					discoveredNetworkRoutes = available[0];
 				}
 				else
 				{
@@ -1530,8 +1527,8 @@ namespace RalviVio
 
 						if (this.plannedRoutesPlanInfo != null &&
 							Object.Equals(this.plannedRoutesCacheVersion, checkVersion) &&
-							Helper.AreArraysEqual((ServerRouteInfo[]) this.liveAvailableRoutes, availableRoutes) &&
-							Helper.AreArraysEqual((ServerRouteInfo[]) this.liveUnAvailableRoutes, unavailableRoutes))
+							Helper.AreArraysEqual(this.liveAvailableRoutes, availableRoutes) &&
+							Helper.AreArraysEqual(this.liveUnAvailableRoutes, unavailableRoutes))
 						{
 							planInfo = this.plannedRoutesPlanInfo;
 						}
