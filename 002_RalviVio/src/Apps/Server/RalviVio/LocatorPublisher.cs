@@ -40,8 +40,7 @@ namespace RalviVio
             lock (internalPublishersLock)
             {
                 ArrayList al = new ArrayList (published);
-                UdpServicePublisherSettings[] newDiscoverableOn = list;
-                discoverableOn = newDiscoverableOn;
+                discoverableOn = list;
                 StopAll ();
                 internalPublishers = newInternalPublishers;
                 foreach (PublishInfo info in al)
