@@ -29,7 +29,7 @@ namespace RalviVio
 			private static readonly object reachable = true;
 			private static readonly object unreachable = false;
 
-			private Hashtable hash = new Hashtable();
+			private Hashtable reachableByRouteId = new Hashtable();
 
 			/// <summary>
 			/// Initializes a PlanningHelper object with the route statuses.
@@ -40,14 +40,14 @@ namespace RalviVio
 			{
 				if (liveAvailableRouteIds != null)
 				{
-					foreach (ServerRouteInfo routeId in liveAvailableRouteIds)
-						hash[routeId.RouteId] = reachable;
+					foreach (ServerRouteInfo routeInfo in liveAvailableRouteIds)
+						reachableByRouteId[routeInfo.RouteId] = reachable;
 				}
 
 				if (liveUnAvailableRouteIds != null)
 				{
-					foreach (ServerRouteInfo routeId in liveUnAvailableRouteIds)
-						hash[routeId.RouteId] = unreachable;
+					foreach (ServerRouteInfo routeInfo in liveUnAvailableRouteIds)
+						reachableByRouteId[routeInfo.RouteId] = unreachable;
 				}
 			}
 
@@ -59,7 +59,7 @@ namespace RalviVio
 			/// <param name="available">Initially set to false.  Set to true to indicate this route is available</param>
 			public void IsAvailable(string lowerSourceDevice, DestinationRouteEntry destination, ref bool available)
 			{
-				object val = hash[destination.RouteId];
+				object val = reachableByRouteId[destination.RouteId];
 
 				if (val != null)
 				{
@@ -590,11 +590,11 @@ namespace RalviVio
 			/// <returns>true if the object is a DiscoverResult object and is "equal"</returns>
 			public override bool Equals(object obj)
 			{
-				DiscoverResult msl = obj as DiscoverResult;
+				DiscoverResult other = obj as DiscoverResult;
 
-				if (msl == null) return false;
+				if (other == null) return false;
 
-				return Equals(this.Key, msl.Key);
+				return Equals(this.Key, other.Key);
 			}
 
 			/// <summary>
@@ -780,12 +780,12 @@ namespace RalviVio
 
 										if (resManager != null && resManager.SettingsManagerKnown || Equals(true, knowsDirectoryMessage[connectionString]))
 										{
-											bool sidk = false;
+											bool settingsManagerKnown = false;
 
 											if (knowsDirectoryMessage.Contains(connectionString))
-												sidk = (bool) knowsDirectoryMessage[connectionString];
+												settingsManagerKnown = (bool) knowsDirectoryMessage[connectionString];
 
-											results.Add(new DiscoverResult(device, connectionString, sidk, encryptionKey));
+											results.Add(new DiscoverResult(device, connectionString, settingsManagerKnown, encryptionKey));
 											continue;
 										}
 									}
@@ -1135,11 +1135,9 @@ namespace RalviVio
 					settings.GetWriteLock();
 					route = new DestinationRouteEntry(checkTransit);
 
-					TcpIpTransit tcpIpTransit = checkTransit;
-
-					if (tcpIpTransit != null && tcpIpTransit.TcpProtocol != null && tcpIpTransit.TcpProtocol != "")
+					if (checkTransit != null && checkTransit.TcpProtocol != null && checkTransit.TcpProtocol != "")
 					{
-						string proto = tcpIpTransit.TcpProtocol.ToLower();
+						string proto = checkTransit.TcpProtocol.ToLower();
 
 						if (proto.StartsWith("ascii")) route.Cost = 1000;
 						else if (proto.StartsWith("bin")) route.Cost = 100;
@@ -1195,8 +1193,7 @@ namespace RalviVio
 			{
 				if (available.Count == 1)
 				{
-					discoveredNetworkRoutes = new MessageRoute();
-					discoveredNetworkRoutes = (MessageRoute) available[0];
+					discoveredNetworkRoutes = available[0];
 				}
 				else
 				{
@@ -1530,8 +1527,8 @@ namespace RalviVio
 
 						if (this.plannedRoutesPlanInfo != null &&
 							Object.Equals(this.plannedRoutesCacheVersion, checkVersion) &&
-							Helper.AreArraysEqual((ServerRouteInfo[]) this.liveAvailableRoutes, availableRoutes) &&
-							Helper.AreArraysEqual((ServerRouteInfo[]) this.liveUnAvailableRoutes, unavailableRoutes))
+							Helper.AreArraysEqual(this.liveAvailableRoutes, availableRoutes) &&
+							Helper.AreArraysEqual(this.liveUnAvailableRoutes, unavailableRoutes))
 						{
 							planInfo = this.plannedRoutesPlanInfo;
 						}
