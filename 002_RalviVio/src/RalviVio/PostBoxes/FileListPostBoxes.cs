@@ -153,7 +153,7 @@ namespace RalviVio.PostBoxes
 
 		/// <summary>
 		/// Gets or sets the path to post boxes storage folder.
-		/// The default value is the postboxes folder at LORVATRO root folder.
+		/// The default value is the postboxes folder at EPO root folder.
 		/// You can use environment variables in this string.
 		/// </summary>
 		public static string BasePath
