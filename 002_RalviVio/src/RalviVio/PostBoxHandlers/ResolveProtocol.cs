@@ -52,9 +52,9 @@ namespace RalviVio.PostBoxHandlers
 				throw new ApplicationException("Message's first to-device must have protocol resolve");
 			rt.Validate();
 			
-			string haltPostBoxName = "Protocol/Resolve/Queues/" + rt.Device;
-			PostBox haltQueue = postBoxManager.Get(haltPostBoxName);
-			haltQueue.Store(messageObj);
+			string resolvePostBoxName = "Protocol/Resolve/Queues/" + rt.Device;
+			PostBox resolveQueue = postBoxManager.Get(resolvePostBoxName);
+			resolveQueue.Store(messageObj);
 		}
 	}
 }
