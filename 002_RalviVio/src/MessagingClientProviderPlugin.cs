@@ -88,7 +88,7 @@ namespace RalviVio
 						continue;
 					}
 					PBMClient c = (PBMClient)wr.Target;
-					if (c == null || c.Disposed || (object)c == (object)client)
+					if (c == null || c.Disposed || c == client)
 					{
 						weakReferencedClients.RemoveAt(i);
 						continue;

@@ -251,7 +251,7 @@ namespace RalviVio.Extensions
                 {
                     int cmdNumber = requestInfo.CommandNumber;
 
-                    foreach (IExtensionCommandHandler ch in (object[])EPOApp.FindPlugins(typeof(IExtensionCommandHandler)))
+                    foreach (IExtensionCommandHandler ch in EPOApp.FindPlugins(typeof(IExtensionCommandHandler)))
                     {
                         if (ch.HandlesCommand(requestInfo))
                         {

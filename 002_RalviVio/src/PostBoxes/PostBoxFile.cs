@@ -346,10 +346,10 @@ namespace RalviVio.PostBoxes {
             return null;
         }
         byte version = header[1];
-        int dataSize = (int)(((header[2] << 0) +
+        int dataSize = ((header[2] << 0) +
                               (header[3] << 8) +
                               (header[4] << 16) +
-                              (header[5] << 24)));
+                              (header[5] << 24));
         if (dataSize > ReadHeaderSize - 6) {
           advanceStreamAfterHeader = dataSize - (ReadHeaderSize - 6);
         }
@@ -502,7 +502,7 @@ namespace RalviVio.PostBoxes {
           while (true) {
             try {
               //reserve header
-              buf = postBoxFile.byteBuffer1.GetBuffer(ReadHeaderSize + (int)(maxXmlBytes));
+              buf = postBoxFile.byteBuffer1.GetBuffer(ReadHeaderSize + maxXmlBytes);
               int bufAvailable = buf.Length - ReadHeaderSize;
               int xmlBytes = System.Text.Encoding.UTF8.GetBytes(xml, 0, xml.Length, buf, ReadHeaderSize);
               if (xmlBytes >= bufAvailable) {

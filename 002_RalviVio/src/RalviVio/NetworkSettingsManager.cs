@@ -185,7 +185,7 @@ namespace RalviVio
                 this.prevSettings = settings;
                 this.prevSettingsKey = settingsVersion.Key;
                 this.saveSettingsAsXmlString = settingsAsXmlStringValue;
-                this.settings = (Settings)newSettings;
+                this.settings = newSettings;
                 this.settingsAsXml = settingsAsXmlStringValue;
                 this.versionNumber++;
             }

@@ -329,7 +329,7 @@ namespace RalviVio
 								//   and setPostBox semantics, but that isn't supported yet.
 								ArrayList arrProtocolVersionsClient = new ArrayList();
 								bool protocolVersionAgreed = false;
-								byte protocolVersionToUse = (byte)0;
+								byte protocolVersionToUse = 0;
 
 								byte[] supportedProtocolVersions;
 								if (symetricAlgorithm == null)
@@ -344,9 +344,9 @@ namespace RalviVio
 										return;
 									}
 									byte protocolVersion = a[0];
-									if (protocolVersion == (byte)0)
+									if (protocolVersion == 0)
 									{
-										if (protocolVersionAgreed && protocolVersionToUse != (byte)0)
+										if (protocolVersionAgreed && protocolVersionToUse != 0)
 										{
 											break;
 										}

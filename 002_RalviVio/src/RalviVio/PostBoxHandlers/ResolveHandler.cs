@@ -11,7 +11,7 @@ namespace RalviVio.PostBoxHandlers
 			: base(postBox)
 		{
 			this.postBoxManager = postBoxManager;
-            this.route = (MessageRoute)route.Clone();
+            this.route = route.Clone();
 		}
 		#endregion
 
@@ -42,7 +42,7 @@ namespace RalviVio.PostBoxHandlers
 		{
 			lock (this)
 			{
-				this.route = (MessageRoute)route.Clone();
+				this.route = route.Clone();
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace RalviVio.PostBoxHandlers
 				if (splitTransit != null)
 				{
 					for (int i = 0; i < splitTransit.Count; i++)
-						WriteRoute((MessageRoute)splitTransit[i]);
+						WriteRoute(splitTransit[i]);
 					return;
 				}
 			}

@@ -354,7 +354,7 @@ namespace RalviVio {
 				}
 			}
 
-			if ((object) this == PostBoxManager.thePostBoxManager) {
+			if (this == PostBoxManager.thePostBoxManager) {
 				PostBoxManager.thePostBoxManager = null;
 			}
 		}
@@ -440,8 +440,8 @@ namespace RalviVio {
 				}
 			}
 			ServerInfo serverInfo = this.GetInfo();
-			ServerRouteInfo[] avail = (ServerRouteInfo[]) serverInfo.AvailableRoutes;
-			ServerRouteInfo[] unavail = (ServerRouteInfo[]) serverInfo.UnavailableRoutes;
+			ServerRouteInfo[] avail = serverInfo.AvailableRoutes;
+			ServerRouteInfo[] unavail = serverInfo.UnavailableRoutes;
 
 			if (avail != null) {
 				avail = (ServerRouteInfo[]) avail.Clone();

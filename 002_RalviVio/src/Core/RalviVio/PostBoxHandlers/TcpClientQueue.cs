@@ -578,8 +578,8 @@ namespace RalviVio.PostBoxHandlers
 
 			Message cloneMessage = messageObj.Clone();
 
-            ((RouteMessagePartBase)messageObj.To).RemoveAt(0);
-            ((RouteMessagePartBase)messageObj.From).Add(tcpipTransit);
+            messageObj.To.RemoveAt(0);
+            messageObj.From.Add(tcpipTransit);
 			messageObj.UnCacheXml(true);
 
             sendJob.SendMessage(cloneMessage, messageObj);
