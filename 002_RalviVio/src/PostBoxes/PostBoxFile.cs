@@ -293,8 +293,7 @@ namespace RalviVio.PostBoxes {
                        (((Int64)bytes[offset + 5]) << 40) +
                        (((Int64)bytes[offset + 6]) << 48) +
                        (((Int64)bytes[offset + 7]) << 56));
-        DateTime dt = new DateTime(ticks);
-        return dt;
+        return new DateTime(ticks);
       }
       private static TimeSpan TimeSpanFromBytes(byte[] bytes, int offset) {
         Int64 ticks = ((bytes[offset + 0] << 0) +
@@ -305,8 +304,7 @@ namespace RalviVio.PostBoxes {
                        (((Int64)bytes[offset + 5]) << 40) +
                        (((Int64)bytes[offset + 6]) << 48) +
                        (((Int64)bytes[offset + 7]) << 56));
-        TimeSpan ts = new TimeSpan(ticks);
-        return ts;
+        return new TimeSpan(ticks);
       }
 
       private static void DateTimeToBytes(DateTime dt, byte[] bytes, int offset) {

@@ -167,9 +167,7 @@ namespace RalviVio.PostBoxHandlers
 					String.Format("Tcpip protocol encountered an invalid destination address {0}", tcpipQueue));
 			}
 
-			string queuePBName = "Protocol/Tcpip/Queues/" + tcpipQueue;
-
-			return (queuePBName);
+			return "Protocol/Tcpip/Queues/" + tcpipQueue;
 		}
 
 		protected override void Tick()
