@@ -216,7 +216,7 @@ namespace RalviVio.PostBoxes {
       private readonly DateTime localSentAtUtcTime;
       private readonly int expireTimeOutInSeconds;
 
-      public const int ReadHeaderSize = 6 + 8 + 8;
+      public const int ReadHeaderSize = 6 + DateTimeBytes + TimeSpanBytes;
       private const int DateTimeBytes = 8;
       private const int TimeSpanBytes = 8;
 
@@ -434,7 +434,7 @@ namespace RalviVio.PostBoxes {
                   MessageReconstructer reconstructer = new MessageReconstructer();
                   reconstructer.Start(str);
                   reconstructer.SetLocalUtcCreated(DateTimeFromBytes(buf, 0));
-                  reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, 8));
+                  reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, DateTimeBytes));
                   message = reconstructer.Finish();
                 }
               }
@@ -460,7 +460,7 @@ namespace RalviVio.PostBoxes {
                       MessageReconstructer reconstructer = new MessageReconstructer();
                       reconstructer.Start(str);
                       reconstructer.SetLocalUtcCreated(DateTimeFromBytes(buf, 0));
-                      reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, 8));
+                      reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, DateTimeBytes));
                       message = reconstructer.Finish();
                     }
                   }
@@ -587,7 +587,7 @@ namespace RalviVio.PostBoxes {
         buf[4] = (byte)(((dataSize & 0x00FF0000) >> 16));
         buf[5] = (byte)(((dataSize & 0xFF000000) >> 24));
         DateTimeToBytes(message.LocalTimeCreatedUtc, buf, 6);
-        TimeSpanToBytes(message.ExpireTimeout, buf, 6 + 8);
+        TimeSpanToBytes(message.ExpireTimeout, buf, 6 + DateTimeBytes);
 
         FileEntry entry = new FileEntry(version, (int)fileStream.Position, dataSize, message.LocalTimeCreatedUtc, message.ExpireTimeout);
 
