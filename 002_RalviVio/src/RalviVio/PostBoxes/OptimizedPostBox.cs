@@ -194,10 +194,10 @@ namespace RalviVio.PostBoxes
 							internalStorageCostCount = 0;
 							break;
 						}
-						object obj2 = internalStorage [index];
-						Message msg = (obj2 as Message);
+						object lastStored = internalStorage [index];
+						Message msg = (lastStored as Message);
 						if (msg == null) {
-							msg = new Message (obj2.ToString ());
+							msg = new Message (lastStored.ToString ());
 						}
 						realStoragePostBox.Store (msg);
 						internalStorage.RemoveAt (index);
@@ -221,15 +221,15 @@ namespace RalviVio.PostBoxes
 
 				if (internalStorage.Count <= 0) {
 					internalStorageCostCount = 0;
-					Message message1 = realStoragePostBox.Extract ();
-					if (message1 == null) {
+					Message realMessage = realStoragePostBox.Extract ();
+					if (realMessage == null) {
 						haveAnyInRealPostBox = false;
 						waitHandle.Reset ();
 					}
 					else {
 						allowPeriodicallyCheck = true;
 					}
-					return message1;
+					return realMessage;
 				}
 
 				allowPeriodicallyCheck = true;
@@ -303,13 +303,13 @@ namespace RalviVio.PostBoxes
 		/// <overloads/>
 		public override bool NotifyWeAreLowInSpace ()
 		{
-			bool convo = false;
+			bool result = false;
 			lock (this) {
 				if (realStoragePostBox != null) {
-					convo = realStoragePostBox.NotifyWeAreLowInSpace ();
+					result = realStoragePostBox.NotifyWeAreLowInSpace ();
 				}
 			}
-			return convo;
+			return result;
 		}
 
 		/// <summary>
