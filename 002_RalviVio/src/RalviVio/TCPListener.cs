@@ -107,8 +107,8 @@ namespace RalviVio
 							break;
 						try
 						{
-							Socket socket1 = listener.AcceptSocket();
-							ClientThread thr = new ClientThread(postBoxManager, socket1, this.listenOn.EncryptionKeyAsBytes, terminateEvent);
+							Socket socket = listener.AcceptSocket();
+							ClientThread thr = new ClientThread(postBoxManager, socket, this.listenOn.EncryptionKeyAsBytes, terminateEvent);
 							thr.Start();
 						}
 						catch (System.Threading.ThreadInterruptedException)

@@ -727,11 +727,11 @@ namespace RalviVio {
 				}
 			}
 
-            ConnectionHandlers.ResolveConnectorManager suo = this.ResolveConnectorManager;
+            ConnectionHandlers.ResolveConnectorManager connectorManager = this.ResolveConnectorManager;
 
-            if (suo != null)
+            if (connectorManager != null)
             {
-                suo.OutputDebugInfo(level);
+                connectorManager.OutputDebugInfo(level);
             }
 			
 			TcpListener.OutputAllDebugInfo(level);
