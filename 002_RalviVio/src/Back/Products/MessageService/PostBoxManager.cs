@@ -285,7 +285,7 @@ namespace RalviVio {
 			}
 		}
 
-		private void Dispose(bool disposed) {
+		private void Dispose(bool disposing) {
 			lock (this) {
 				if (this.localExtensionCommandsPluginEntry != null) {
 					EPOApp.UnregisterPlugin(this.localExtensionCommandsPluginEntry);
@@ -296,7 +296,7 @@ namespace RalviVio {
 				ArrayList postBoxes;
 
 				lock (this) {
-					if (disposed) {
+					if (disposing) {
 
 						if (resolveConnectorManager != null) {
 							resolveConnectorManager.ShuttingDown();
@@ -339,7 +339,7 @@ namespace RalviVio {
 				}
 				lock (this) {
 					this.disposed = true;
-					if (!disposed) {
+					if (!disposing) {
 						break;
 					}
 					if (!(this.postBoxes.Count > 0)) {
