@@ -515,7 +515,7 @@ namespace RalviVio
 				}
 			}
 			#endregion
-			static System.Collections.ICollection  emptyCollection = new object[0];
+			static System.Collections.ICollection emptyCollection = new object[0];
 			#endregion
 			
 			PostBoxManager postBoxManager;

@@ -4,7 +4,7 @@ using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class CommandPostBoxHandler :  PostBoxHandler
+	public class CommandPostBoxHandler : PostBoxHandler
 	{
 		#region Constructor
 		public CommandPostBoxHandler(PostBoxManager postBoxManager)

@@ -5,7 +5,7 @@ using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class HaltCommands :  PostBoxHandler
+	public class HaltCommands : PostBoxHandler
 	{
 		#region Constructor
 		public HaltCommands(PostBoxManager postBoxManager)

@@ -3,7 +3,7 @@ using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class HaltProtocol :  PostBoxHandler
+	public class HaltProtocol : PostBoxHandler
 	{
 		#region Constructor
 		public HaltProtocol(PostBoxManager postBoxManager)

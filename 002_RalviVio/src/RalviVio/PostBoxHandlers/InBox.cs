@@ -5,7 +5,7 @@ using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class InBox :  PostBoxHandler
+	public class InBox : PostBoxHandler
 	{
 		#region Constructor
 		public InBox(PostBoxManager postBoxManager)

@@ -4,7 +4,7 @@ using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class ResolveHandler :  PostBoxHandler
+	public class ResolveHandler : PostBoxHandler
 	{
 		#region Constructor
 		public ResolveHandler(PostBoxManager postBoxManager, PostBox postBox, MessageRoute route)

@@ -4,7 +4,7 @@ using EPO.Framework.Messaging;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class ResolveProtocol :  PostBoxHandler
+	public class ResolveProtocol : PostBoxHandler
 	{
 		#region Constructor
         public ResolveProtocol(PostBoxManager postBoxManager)
