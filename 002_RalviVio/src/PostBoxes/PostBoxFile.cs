@@ -216,7 +216,7 @@ namespace RalviVio.PostBoxes {
       private readonly DateTime localSentAtUtcTime;
       private readonly int expireTimeOutInSeconds;
 
-      public const int ReadHeaderSize = 6 + 8 + 8;
+      public const int ReadHeaderSize = 6 + DateTimeBytes + TimeSpanBytes;
       private const int DateTimeBytes = 8;
       private const int TimeSpanBytes = 8;
 
@@ -293,8 +293,7 @@ namespace RalviVio.PostBoxes {
                        (((Int64)bytes[offset + 5]) << 40) +
                        (((Int64)bytes[offset + 6]) << 48) +
                        (((Int64)bytes[offset + 7]) << 56));
-        DateTime dt = new DateTime(ticks);
-        return dt;
+        return new DateTime(ticks);
       }
       private static TimeSpan TimeSpanFromBytes(byte[] bytes, int offset) {
         Int64 ticks = ((bytes[offset + 0] << 0) +
@@ -305,8 +304,7 @@ namespace RalviVio.PostBoxes {
                        (((Int64)bytes[offset + 5]) << 40) +
                        (((Int64)bytes[offset + 6]) << 48) +
                        (((Int64)bytes[offset + 7]) << 56));
-        TimeSpan ts = new TimeSpan(ticks);
-        return ts;
+        return new TimeSpan(ticks);
       }
 
       private static void DateTimeToBytes(DateTime dt, byte[] bytes, int offset) {
@@ -346,10 +344,10 @@ namespace RalviVio.PostBoxes {
             return null;
         }
         byte version = header[1];
-        int dataSize = (int)(((header[2] << 0) +
+        int dataSize = ((header[2] << 0) +
                               (header[3] << 8) +
                               (header[4] << 16) +
-                              (header[5] << 24)));
+                              (header[5] << 24));
         if (dataSize > ReadHeaderSize - 6) {
           advanceStreamAfterHeader = dataSize - (ReadHeaderSize - 6);
         }
@@ -436,7 +434,7 @@ namespace RalviVio.PostBoxes {
                   MessageReconstructer reconstructer = new MessageReconstructer();
                   reconstructer.Start(str);
                   reconstructer.SetLocalUtcCreated(DateTimeFromBytes(buf, 0));
-                  reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, 8));
+                  reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, DateTimeBytes));
                   message = reconstructer.Finish();
                 }
               }
@@ -462,7 +460,7 @@ namespace RalviVio.PostBoxes {
                       MessageReconstructer reconstructer = new MessageReconstructer();
                       reconstructer.Start(str);
                       reconstructer.SetLocalUtcCreated(DateTimeFromBytes(buf, 0));
-                      reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, 8));
+                      reconstructer.SetExpireTimeOut(TimeSpanFromBytes(buf, DateTimeBytes));
                       message = reconstructer.Finish();
                     }
                   }
@@ -502,7 +500,7 @@ namespace RalviVio.PostBoxes {
           while (true) {
             try {
               //reserve header
-              buf = postBoxFile.byteBuffer1.GetBuffer(ReadHeaderSize + (int)(maxXmlBytes));
+              buf = postBoxFile.byteBuffer1.GetBuffer(ReadHeaderSize + maxXmlBytes);
               int bufAvailable = buf.Length - ReadHeaderSize;
               int xmlBytes = System.Text.Encoding.UTF8.GetBytes(xml, 0, xml.Length, buf, ReadHeaderSize);
               if (xmlBytes >= bufAvailable) {
@@ -589,7 +587,7 @@ namespace RalviVio.PostBoxes {
         buf[4] = (byte)(((dataSize & 0x00FF0000) >> 16));
         buf[5] = (byte)(((dataSize & 0xFF000000) >> 24));
         DateTimeToBytes(message.LocalTimeCreatedUtc, buf, 6);
-        TimeSpanToBytes(message.ExpireTimeout, buf, 6 + 8);
+        TimeSpanToBytes(message.ExpireTimeout, buf, 6 + DateTimeBytes);
 
         FileEntry entry = new FileEntry(version, (int)fileStream.Position, dataSize, message.LocalTimeCreatedUtc, message.ExpireTimeout);
 

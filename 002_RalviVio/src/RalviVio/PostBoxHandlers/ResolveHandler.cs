@@ -4,14 +4,14 @@ using EPO.Framework.Log;
 
 namespace RalviVio.PostBoxHandlers
 {
-	public class ResolveHandler :  PostBoxHandler
+	public class ResolveHandler : PostBoxHandler
 	{
 		#region Constructor
 		public ResolveHandler(PostBoxManager postBoxManager, PostBox postBox, MessageRoute route)
 			: base(postBox)
 		{
 			this.postBoxManager = postBoxManager;
-            this.route = (MessageRoute)route.Clone();
+            this.route = route.Clone();
 		}
 		#endregion
 
@@ -42,7 +42,7 @@ namespace RalviVio.PostBoxHandlers
 		{
 			lock (this)
 			{
-				this.route = (MessageRoute)route.Clone();
+				this.route = route.Clone();
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace RalviVio.PostBoxHandlers
 				if (splitTransit != null)
 				{
 					for (int i = 0; i < splitTransit.Count; i++)
-						WriteRoute((MessageRoute)splitTransit[i]);
+						WriteRoute(splitTransit[i]);
 					return;
 				}
 			}

@@ -285,7 +285,7 @@ namespace RalviVio {
 			}
 		}
 
-		private void Dispose(bool disposed) {
+		private void Dispose(bool disposing) {
 			lock (this) {
 				if (this.localExtensionCommandsPluginEntry != null) {
 					EPOApp.UnregisterPlugin(this.localExtensionCommandsPluginEntry);
@@ -296,7 +296,7 @@ namespace RalviVio {
 				ArrayList postBoxes;
 
 				lock (this) {
-					if (disposed) {
+					if (disposing) {
 
 						if (resolveConnectorManager != null) {
 							resolveConnectorManager.ShuttingDown();
@@ -339,7 +339,7 @@ namespace RalviVio {
 				}
 				lock (this) {
 					this.disposed = true;
-					if (!disposed) {
+					if (!disposing) {
 						break;
 					}
 					if (!(this.postBoxes.Count > 0)) {
@@ -354,7 +354,7 @@ namespace RalviVio {
 				}
 			}
 
-			if ((object) this == PostBoxManager.thePostBoxManager) {
+			if (this == PostBoxManager.thePostBoxManager) {
 				PostBoxManager.thePostBoxManager = null;
 			}
 		}
@@ -440,8 +440,8 @@ namespace RalviVio {
 				}
 			}
 			ServerInfo serverInfo = this.GetInfo();
-			ServerRouteInfo[] avail = (ServerRouteInfo[]) serverInfo.AvailableRoutes;
-			ServerRouteInfo[] unavail = (ServerRouteInfo[]) serverInfo.UnavailableRoutes;
+			ServerRouteInfo[] avail = serverInfo.AvailableRoutes;
+			ServerRouteInfo[] unavail = serverInfo.UnavailableRoutes;
 
 			if (avail != null) {
 				avail = (ServerRouteInfo[]) avail.Clone();
@@ -727,11 +727,11 @@ namespace RalviVio {
 				}
 			}
 
-            ConnectionHandlers.ResolveConnectorManager suo = this.ResolveConnectorManager;
+            ConnectionHandlers.ResolveConnectorManager connectorManager = this.ResolveConnectorManager;
 
-            if (suo != null)
+            if (connectorManager != null)
             {
-                suo.OutputDebugInfo(level);
+                connectorManager.OutputDebugInfo(level);
             }
 			
 			TcpListener.OutputAllDebugInfo(level);
