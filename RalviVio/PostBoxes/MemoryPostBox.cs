@@ -7,7 +7,7 @@ namespace RalviVio.PostBoxes
 	using System.Threading;
 
 	///<summary>
-	///An extremly simple implementation of a post box. The pollution is stored inside the process memory and not recoverable
+	///An extremly simple implementation of a post box. The messages are stored inside the process memory and not recoverable
 	///if the process is killed.
 	///</summary>
 	public sealed class MemoryPostBox : PostBox
